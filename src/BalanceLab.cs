@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using HarmonyLib;
 using UnityEngine;
 
@@ -433,5 +434,441 @@ internal sealed class BattleFrameObserver : MonoBehaviour
 			+ " maxMilliseconds=" + (sorted.Length == 0 ? 0f : sorted[^1]).ToString("F2", CultureInfo.InvariantCulture)
 			+ " managedBytes=" + GC.GetTotalMemory(false)
 			+ "\n");
+	}
+}
+
+internal static class BalanceLab
+{
+	/// <summary>
+	/// True while a balance run, a finale replay or the gate assault owns the map; the other labs
+	/// refuse to start and BattleFrameObserver records only meanwhile.
+	/// </summary>
+	internal static bool Running { get; private set; }
+	/// <summary>
+	/// While true the player's own input is replaced by the pilot's, or zeroed without one
+	/// (BalancePilot.NativePilotInput).
+	/// </summary>
+	internal static bool QuarantineInput { get; private set; }
+
+	private static void Check(StringBuilder report, bool pass, string label)
+		=> report.AppendLine((pass ? "PASS " : "FAIL ") + label);
+
+	private static void Save(string file, StringBuilder report)
+		=> File.WriteAllText(Path.Combine(Plugin.DataRoot, file), report.ToString());
+
+	// Balance fixtures take over the map, the clock and the player, so they start only by day on a
+	// ready lab map with no other one running; fresh ones also need nothing built and no night
+	// fought, because they replay the campaign from its start.
+	private static void RequireIdleMap(bool fresh)
+	{
+		if (!Plugin.Lab || !Plugin.Ready || Running
+			|| DayNightCycle.Instance.CurrentTimestate != DayNightCycle.Timestate.Day
+			|| fresh && (EnemySpawner.instance.Wavenumber != -1 || MapBuilder.KeptBuildings.Any(s => s.Level > 0)))
+			throw new InvalidOperationException("Balance fixture requires an idle " + (fresh ? "fresh " : "")
+				+ "isolated lab map by day; restart the lab for a fresh map.");
+	}
+
+	/// <summary>
+	/// Runs a fixture with nested routines inline, so an exception (a refusal included) becomes a
+	/// FAIL line and the report is still written with its totals. Routines left on the stack are
+	/// disposed, which runs their finally blocks.
+	/// </summary>
+	private static System.Collections.IEnumerator Guarded(string file, StringBuilder report, System.Collections.IEnumerator fixture)
+	{
+		var stack = new Stack<System.Collections.IEnumerator>();
+		stack.Push(fixture);
+		while (stack.Count > 0)
+		{
+			object current;
+			try
+			{
+				if (!stack.Peek().MoveNext()) { stack.Pop(); continue; }
+				current = stack.Peek().Current;
+			}
+			catch (Exception exception)
+			{
+				Check(report, false, "fixture stopped: " + exception.Message);
+				Plugin.Instance.Log("Balance fixture exception: " + exception);
+				break;
+			}
+			if (current is System.Collections.IEnumerator nested) stack.Push(nested);
+			else yield return current;
+		}
+		while (stack.Count > 0) (stack.Pop() as IDisposable)?.Dispose();
+		var lines = report.ToString().Split('\n');
+		int failures = lines.Count(l => l.StartsWith("FAIL ", StringComparison.Ordinal));
+		report.AppendLine("RESULT checks=" + (failures + lines.Count(l => l.StartsWith("PASS ", StringComparison.Ordinal)))
+			+ " failures=" + failures);
+		Save(file, report);
+		Plugin.Instance.Log(file + ": " + failures + " failures.");
+	}
+
+	/// <summary>
+	/// Pays the next level's quoted cost and applies that level's branch. As in LabCommands.Buy the
+	/// price is taken only once the level rose, so a refused upgrade costs nothing.
+	/// </summary>
+	internal static bool Buy(BuildSlot slot, int branch, StringBuilder report)
+	{
+		int level = slot.Level, cost = slot.NextUpgradeOrBuildCost, gold = PlayerInteraction.instance.Balance;
+		var branches = slot.CanBeUpgraded && level < slot.upgrades.Count ? slot.upgrades[level].upgradeBranches : null;
+		if (branches != null && branch >= 0 && branch < branches.Count && gold >= cost)
+			slot.ForceManualUpgradeWithoutFeedbackEffects(branches[branch]);
+		bool rose = slot.Level > level;
+		if (rose) PlayerInteraction.instance.SpendCoins(cost);
+		report.AppendLine((rose ? "BUY " : "NO BUY ") + slot.name + " level=" + level + "->" + slot.Level
+			+ " branch=" + branch + " cost=" + cost + " gold=" + gold + "->" + PlayerInteraction.instance.Balance);
+		return rose;
+	}
+
+	// Lab funding: exactly the quoted price is added first, so the treasury ends where it began.
+	private static bool Fund(BuildSlot slot, int branch, StringBuilder report)
+	{
+		if (slot.CanBeUpgraded) PlayerInteraction.instance.AddCoin(slot.NextUpgradeOrBuildCost);
+		return Buy(slot, branch, report);
+	}
+
+	// Passes only when the tier was quoted at the expected price; the purchase is made either way.
+	private static bool FundAt(BuildSlot slot, int price, int branch, StringBuilder report)
+	{
+		int quoted = slot.NextUpgradeOrBuildCost;
+		return Fund(slot, branch, report) && quoted == price;
+	}
+
+	private static bool IsExtendedTier(BuildSlot slot)
+		=> slot.GetComponent<ExtendedBuildingState>() is { } state && slot.Level >= state.NativeTierCount;
+
+	private static bool KeepStands()
+	{
+		var hp = ExtendedUpgrades.Keep && ExtendedUpgrades.Keep.BuildingParent
+			? ExtendedUpgrades.Keep.BuildingParent.GetComponent<Hp>() : null;
+		return hp && hp.HpValue > 0f;
+	}
+
+	internal static void VerifyInputQuarantine(StringBuilder report)
+	{
+		var movement = PlayerMovement.instance;
+		var start = movement.transform.position;
+		bool previous = QuarantineInput;
+		QuarantineInput = true;
+		try
+		{
+			// Full input through the native routine the pilot patch guards; ten calls would carry
+			// an unguarded player well away.
+			var move = AccessTools.Method(typeof(PlayerMovement), "MoveScript");
+			for (int i = 0; i < 10; i++) move.Invoke(movement, new object[] { new UnityEngine.Vector2(1f, 1f) });
+		}
+		finally { QuarantineInput = previous; }
+		float moved = UnityEngine.Vector3.Distance(start, movement.transform.position);
+		Check(report, !BalancePilot.Current && moved < .01f, "quarantined input without a pilot leaves the player in place: moved="
+			+ moved.ToString("F3", CultureInfo.InvariantCulture));
+	}
+
+	internal static void SaveEconomy()
+	{
+		var report = new StringBuilder("Ixlaza economy: " + CampaignBalance.Revision + "\nstartingGold=" + CampaignBalance.StartingGold + "\n");
+		int earned = CampaignBalance.StartingGold, cost = 0;
+		for (int night = 1; night <= CampaignBalance.Nights.Length; night++)
+		{
+			var authored = CampaignBalance.Nights[night - 1];
+			earned += authored.Reward;
+			report.AppendLine("night " + night + " reward=" + authored.Reward + " cumulative=" + earned
+				+ " enemies=" + authored.Count + " elites=" + authored.EliteCount + " difficulty=" + EnemyDifficulty.Percent(night) + "%");
+		}
+		// Each tier reads cost/income change, with one income per branch where a tier has several.
+		foreach (var slot in MapBuilder.KeptBuildings)
+		{
+			cost += slot.upgrades.Sum(u => u.cost);
+			report.AppendLine("site " + slot.name + " | " + slot.buildingName + " | level=" + slot.Level + " income=" + slot.GoldIncome
+				+ " | tiers=" + string.Join(", ", slot.upgrades.Select(u => u.cost + "/+" + string.Join("|", u.upgradeBranches.Select(b => b.goldIncomeChange)))));
+		}
+		report.AppendLine("totalEarned=" + earned + " totalSiteCost=" + cost + " sites=" + MapBuilder.KeptBuildings.Count);
+		Save("balance-economy.txt", report);
+	}
+
+	internal static System.Collections.IEnumerator VerifyExtensionComposition()
+	{
+		var report = new StringBuilder("Extended upgrade composition: keep Charter and Citadel, one tower of each role with its masterwork; explicit lab funding.\n");
+		return Guarded("upgrade-test.txt", report, ExtensionComposition(report));
+	}
+
+	private static System.Collections.IEnumerator ExtensionComposition(StringBuilder report)
+	{
+		RequireIdleMap(true);
+		var keep = ExtendedUpgrades.Keep;
+		int keepTiers = keep.GetComponent<ExtendedBuildingState>().NativeTierCount;
+		var towers = MapBuilder.KeptBuildings.Where(s => s.buildingName == "Defense Tower" && s.GetComponent<ExtendedBuildingState>()).Take(3).ToArray();
+		Check(report, keep.upgrades.Count == keepTiers + 2 && keep.upgrades[keepTiers].cost == ExtendedUpgrades.CharterCost
+			&& keep.upgrades[keepTiers + 1].cost == ExtendedUpgrades.CitadelCost, "keep adds Charter and Citadel after its " + keepTiers + " native tiers");
+		Check(report, towers.Length == 3, "three defense towers carry extended tiers");
+		if (towers.Length < 3) yield break;
+		// Native tiers come first, keep before towers, so every tower stands at its first extended
+		// tier while the keep still lacks the Charter.
+		while (keep.Level < keepTiers && Fund(keep, 0, report)) yield return null;
+		foreach (var tower in towers)
+		{
+			int tiers = tower.GetComponent<ExtendedBuildingState>().NativeTierCount;
+			Check(report, tower.upgrades.Count == tiers + 2 && tower.upgrades[tiers].cost == ExtendedUpgrades.SpecializationCost
+				&& tower.upgrades[tiers].upgradeBranches.Count == 3 && tower.upgrades[tiers + 1].cost == ExtendedUpgrades.MasterworkCost,
+				tower.name + " adds a three-role specialization and a masterwork after its " + tiers + " native tiers");
+			while (!IsExtendedTier(tower) && Fund(tower, 0, report)) yield return null;
+		}
+		Check(report, towers.All(t => IsExtendedTier(t) && !t.CanBeUpgraded), "specialization waits for the Charter");
+		Check(report, FundAt(keep, ExtendedUpgrades.CharterCost, 0, report), "Charter bought at its quoted cost");
+		// Branch i is role i + 1; the state's LateUpdate applies it, so a frame passes before it
+		// is read.
+		for (int i = 0; i < 3; i++)
+			Check(report, FundAt(towers[i], ExtendedUpgrades.SpecializationCost, i, report), towers[i].name + " specialization bought at its quoted cost");
+		yield return null;
+		for (int i = 0; i < 3; i++)
+			Check(report, ExtendedUpgrades.RoleOf(towers[i]) == (ExtendedUpgrades.TowerRole)(i + 1) && !ExtendedUpgrades.IsMastered(towers[i]),
+				towers[i].name + " takes role " + (ExtendedUpgrades.TowerRole)(i + 1) + ": " + ExtendedUpgrades.RoleOf(towers[i]));
+		Check(report, towers.All(t => !t.CanBeUpgraded), "masterwork waits for the Citadel");
+		Check(report, FundAt(keep, ExtendedUpgrades.CitadelCost, 0, report) && !keep.CanBeUpgraded, "Citadel bought at its quoted cost and completes the keep");
+		foreach (var tower in towers)
+			Check(report, FundAt(tower, ExtendedUpgrades.MasterworkCost, 0, report) && !tower.CanBeUpgraded,
+				tower.name + " masterwork bought at its quoted cost and completes the tower");
+		yield return null;
+		for (int i = 0; i < 3; i++)
+			Check(report, ExtendedUpgrades.RoleOf(towers[i]) == (ExtendedUpgrades.TowerRole)(i + 1) && ExtendedUpgrades.IsMastered(towers[i]),
+				towers[i].name + " keeps its role and is mastered");
+	}
+
+	internal static System.Collections.IEnumerator GateAssault()
+	{
+		var report = new StringBuilder("Gate assault: lab-funded keep and west gate, extra native rams and infantry on the west low road during the night.\n");
+		return Guarded("gate-assault-test.txt", report, Assault(report));
+	}
+
+	private static System.Collections.IEnumerator Assault(StringBuilder report)
+	{
+		RequireIdleMap(false);
+		var defense = GateDefense.Instance;
+		var west = new UnityEngine.Vector3(MapBuilder.GateCenters[0].x, 0f, MapBuilder.GateCenters[0].y);
+		var span = defense.Spans.OrderBy(s => UnityEngine.Vector3.Distance(s.Center, west)).First();
+		Running = true;
+		try
+		{
+			// The gate is bought after the keep, as in LabVerification.Gates.
+			if (ExtendedUpgrades.Keep.Level == 0) Fund(ExtendedUpgrades.Keep, 0, report);
+			if (span.Slot.Level == 0) Fund(span.Slot, 0, report);
+			// The built gate settles before it is read, as in LabVerification.Gates.
+			yield return new WaitForSecondsRealtime(.6f);
+			Check(report, span.Alive, span.Slot.name + " stands before the assault");
+			var spawns = new[] { new Spawn(MapBuilder.EnemyPrefabs["E Ram"], MapBuilder.RouteSpawns["west-low"], 2, 6f),
+				new Spawn(MapBuilder.EnemyPrefabs["E Melee"], MapBuilder.RouteSpawns["west-low"], 12, .65f) };
+			foreach (var spawn in spawns) spawn.Reset(true);
+			DayNightCycle.Instance.SwitchToNight();
+			int samples = 0;
+			bool closed = true, fell = false;
+			float start = Time.realtimeSinceStartup, next = 0f;
+			while (Time.realtimeSinceStartup < start + 180f && !fell
+				&& (spawns.Any(s => !s.Finished) || TagManager.instance.EnemyUnits.Any(e => e)))
+			{
+				foreach (var spawn in spawns) if (!spawn.Finished) spawn.Update(Time.deltaTime);
+				if (Time.realtimeSinceStartup >= next)
+				{
+					next = Time.realtimeSinceStartup + 2f;
+					defense.FlushNavigation();
+					// Only enemy graphs must be shut; player units pass their own gate.
+					var lines = defense.NavigationProbe().Split('\n')
+						.Where(l => l.StartsWith(span.Slot.name + " ", StringComparison.Ordinal) && !l.Contains("Player Units")).ToArray();
+					bool shut = lines.Length > 0 && lines.All(l => l.Contains("centerLineBlocked=True"));
+					fell = !span.Alive;
+					if (!fell) { samples++; closed &= shut; }
+					report.AppendLine("t=" + (Time.realtimeSinceStartup - start).ToString("F0", CultureInfo.InvariantCulture)
+						+ " gateAlive=" + !fell + " gateHp=" + (span.Health ? span.Health.HpValue.ToString("F0", CultureInfo.InvariantCulture) : "none")
+						+ " abutments=" + span.SideColliders.Count(c => c && c.enabled && c.gameObject.activeInHierarchy) + "/" + span.SideColliders.Length
+						+ " roadClosed=" + shut + " enemies=" + EnemySpawner.instance.NumberOfEnemiesOnTheMap);
+				}
+				yield return null;
+			}
+			Check(report, samples > 0 && closed, "enemy road stays closed while the gate stands (" + samples + " samples)");
+			Check(report, span.SideColliders.All(c => c && c.enabled), "cliff abutments stand through the assault");
+			report.AppendLine("gateFell=" + fell);
+			report.AppendLine(defense.Describe() + defense.NavigationProbe());
+		}
+		finally { Running = false; }
+	}
+
+	// Plays one night from the pilot's post to daybreak, game over or a ten-minute limit, and
+	// reports it. atDusk runs once the pilot is in place, just before the night starts.
+	private static System.Collections.IEnumerator PlayNight(int night, BalancePilot pilot, StringBuilder report, Action atDusk)
+	{
+		pilot.PrepareForNight(night);
+		float deadline = Time.realtimeSinceStartup + 60f;
+		while (!pilot.Prepared && Time.realtimeSinceStartup < deadline) yield return null;
+		bool prepared = pilot.Prepared;
+		atDusk?.Invoke();
+		var wave = EnemySpawner.instance.waves[night - 1];
+		int gold = PlayerInteraction.instance.Balance, keepbreakers = 0;
+		DayNightCycle.Instance.SwitchToNight();
+		deadline = Time.realtimeSinceStartup + 600f;
+		do
+		{
+			yield return null;
+			keepbreakers = Math.Max(keepbreakers, TagManager.instance.EnemyUnits.Count(CampaignBalance.IsKeepAssault));
+		}
+		while (DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Night
+			&& LocalGamestate.Instance.CurrentState == LocalGamestate.State.InGame && Time.realtimeSinceStartup < deadline);
+		Check(report, Held(), "night " + night + " held: prepared=" + prepared + " gold=" + gold + "->" + PlayerInteraction.instance.Balance
+			+ " keepStands=" + KeepStands() + " enemiesLeft=" + EnemySpawner.instance.NumberOfEnemiesOnTheMap
+			+ " " + CampaignBalance.DescribeObjectives(wave) + " peakKeepbreakers=" + keepbreakers);
+		report.AppendLine("  pilot " + pilot.Describe());
+	}
+
+	private static bool Held() => KeepStands() && !EnemySpawner.instance.SpawningInProgress
+		&& EnemySpawner.instance.NumberOfEnemiesOnTheMap == 0;
+
+	private static string Point(UnityEngine.Vector3 p)
+		=> string.Join(" ", new[] { p.x, p.y, p.z }.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
+
+	private static UnityEngine.Vector3 Point(string[] parts, int at)
+		=> new(float.Parse(parts[at], CultureInfo.InvariantCulture), float.Parse(parts[at + 1], CultureInfo.InvariantCulture),
+			float.Parse(parts[at + 2], CultureInfo.InvariantCulture));
+
+	internal static System.Collections.IEnumerator RunCampaign(bool funded, bool extended, int seed)
+	{
+		string name = "balance-" + (funded ? "funded" : "idle") + "-pilot-" + (extended ? "extended" : "native") + "-" + seed;
+		var report = new StringBuilder("Thirty-night balance run on earned gold: " + (funded ? "purchases by a plan seeded " + seed : "no purchases")
+			+ ", " + (extended ? "extended tiers allowed" : "native tiers only") + "; native scripted pilot" + (funded ? "" : " without combat")
+			+ ".\n" + CampaignBalance.Revision + "\n");
+		return Guarded(name + ".txt", report, Campaign(funded, extended, seed, name, report));
+	}
+
+	private static System.Collections.IEnumerator Campaign(bool funded, bool extended, int seed, string name, StringBuilder report)
+	{
+		RequireIdleMap(true);
+		var random = new System.Random(seed);
+		// The plan holds the purchases in their order, then where the player and the troops stood
+		// at the last dusk; ReplayFinale rebuilds night thirty from it.
+		var plan = new StringBuilder("# " + name + " night-30 defense: buy <site> <branch> <building> | player x y z | unit <site> <index> x y z\n");
+		void WritePlan()
+		{
+			plan.AppendLine("player " + Point(PlayerMovement.instance.transform.position));
+			for (int site = 0; site < MapBuilder.KeptBuildings.Count; site++)
+			{
+				var units = MapBuilder.KeptBuildings[site].GetComponentsInChildren<PathfindMovementPlayerunit>();
+				for (int i = 0; i < units.Length; i++) plan.AppendLine("unit " + site + " " + i + " " + Point(units[i].transform.position));
+			}
+			File.WriteAllText(Path.Combine(Plugin.DataRoot, name + "-night30-plan.txt"), plan.ToString());
+		}
+		Running = QuarantineInput = true;
+		var pilot = MapBuilder.Root.AddComponent<BalancePilot>();
+		// Set before the pilot's Start, which keeps the attacks inert when combat is off.
+		pilot.CombatEnabled = funded;
+		try
+		{
+			for (int night = 1; night <= CampaignBalance.NightCount; night++)
+			{
+				// Each day buys one random affordable upgrade of an active site at a time, with a
+				// random branch, until nothing is affordable.
+				while (funded)
+				{
+					var choices = MapBuilder.KeptBuildings.Where(s => s.gameObject.activeInHierarchy && s.CanBeUpgraded
+						&& s.Level < s.upgrades.Count && s.NextUpgradeOrBuildCost <= PlayerInteraction.instance.Balance
+						&& (extended || !IsExtendedTier(s))).ToArray();
+					if (choices.Length == 0) break;
+					var slot = choices[random.Next(choices.Length)];
+					int branch = random.Next(slot.upgrades[slot.Level].upgradeBranches.Count);
+					if (!Buy(slot, branch, report)) break;
+					plan.AppendLine("buy " + MapBuilder.KeptBuildings.IndexOf(slot) + " " + branch + " " + slot.buildingName);
+					yield return null;
+				}
+				yield return PlayNight(night, pilot, report, night == CampaignBalance.NightCount ? WritePlan : null);
+				Save(name + ".txt", report);
+				if (!Held()) break;
+				// A few frames let the new day pay its income before the next purchases.
+				for (int i = 0; i < 10; i++) yield return null;
+			}
+		}
+		finally
+		{
+			Running = QuarantineInput = false;
+			UnityEngine.Object.Destroy(pilot);
+		}
+	}
+
+	internal static System.Collections.IEnumerator ReplayFinale(string plan, bool funded, bool extended, int seed,
+		bool baseline = false, float speed = 1f, int candidateTuning = 0, bool deployFinalPositions = false)
+	{
+		var night = baseline ? CampaignBalance.BaselineNights[CampaignBalance.NightCount - 1]
+			: candidateTuning == 3 ? CampaignBalance.Candidate3Finale : candidateTuning == 5 ? CampaignBalance.Candidate5Finale : null;
+		string variant = (baseline ? "-baseline" : night != null ? "-candidate" + candidateTuning : "") + (deployFinalPositions ? "-deployed" : "");
+		var report = new StringBuilder("Night-thirty replay of " + plan + ": " + (baseline ? "authored baseline" : night != null ? "candidate " + candidateTuning : "campaign")
+			+ " finale, " + (extended ? "extended tiers" : "native tiers only") + ", pilot " + (funded ? "in combat" : "without combat")
+			+ (deployFinalPositions ? ", final positions deployed" : "") + ", speed " + speed.ToString(CultureInfo.InvariantCulture) + ".\n");
+		return Guarded("finale-" + (funded ? "funded" : "idle") + "-" + (extended ? "extended" : "native") + "-" + seed + variant + ".txt",
+			report, Finale(plan, funded, extended, night, speed, deployFinalPositions, report));
+	}
+
+	private static System.Collections.IEnumerator Finale(string plan, bool funded, bool extended, CampaignBalance.Night night,
+		float speed, bool deploy, StringBuilder report)
+	{
+		string path = Path.Combine(Plugin.DataRoot, plan);
+		if (!File.Exists(path))
+		{
+			Check(report, false, "plan file " + path + " is missing; run the balance campaign that writes it first");
+			yield break;
+		}
+		RequireIdleMap(true);
+		var spawner = EnemySpawner.instance;
+		var waves = spawner.waves;
+		float scale = Time.timeScale;
+		Running = QuarantineInput = true;
+		var pilot = MapBuilder.Root.AddComponent<BalancePilot>();
+		pilot.CombatEnabled = funded;
+		try
+		{
+			int planned = 0, bought = 0;
+			var positions = new List<string[]>();
+			foreach (var parts in File.ReadAllLines(path).Select(l => l.Split(' ')))
+			{
+				if (parts[0] == "player" || parts[0] == "unit") positions.Add(parts);
+				if (parts[0] != "buy") continue;
+				var slot = MapBuilder.KeptBuildings[int.Parse(parts[1], CultureInfo.InvariantCulture)];
+				// A native replay skips the extended tiers, which also leaves later tower tiers
+				// locked behind the missing Charter.
+				if (!extended && IsExtendedTier(slot)) continue;
+				planned++;
+				if (Fund(slot, int.Parse(parts[2], CultureInfo.InvariantCulture), report)) bought++;
+				yield return null;
+			}
+			Check(report, bought == planned, "night-30 defense rebuilt: " + bought + "/" + planned + " purchases");
+			if (deploy)
+			{
+				// Troops of the rebuilt sites get a moment to appear before they are placed.
+				yield return new WaitForSecondsRealtime(1f);
+				int placed = 0;
+				foreach (var parts in positions)
+				{
+					if (parts[0] == "player") { PlayerMovement.instance.TeleportTo(Point(parts, 1)); placed++; continue; }
+					var units = MapBuilder.KeptBuildings[int.Parse(parts[1], CultureInfo.InvariantCulture)].GetComponentsInChildren<PathfindMovementPlayerunit>();
+					int index = int.Parse(parts[2], CultureInfo.InvariantCulture);
+					if (index >= units.Length) continue;
+					units[index].transform.position = units[index].HomePosition = Point(parts, 3);
+					placed++;
+				}
+				Check(report, placed == positions.Count, "final positions deployed: " + placed + "/" + positions.Count);
+			}
+			// The chosen finale replaces night thirty in a copy of the wave list, and the night
+			// counter is set so the next night is the thirtieth.
+			if (night != null)
+			{
+				spawner.waves = new List<Wave>(waves);
+				spawner.waves[CampaignBalance.NightCount - 1] = CampaignBalance.BuildWave(night, MapBuilder.EnemyPrefabs, MapBuilder.RouteSpawns);
+			}
+			AccessTools.Field(typeof(EnemySpawner), "wavenumber").SetValue(spawner, CampaignBalance.NightCount - 2);
+			Time.timeScale = speed;
+			yield return PlayNight(CampaignBalance.NightCount, pilot, report, null);
+			var wave = spawner.waves[CampaignBalance.NightCount - 1];
+			Check(report, CampaignBalance.ObjectivesValid(wave), "keep-assault objectives bound to their units: " + CampaignBalance.DescribeObjectives(wave));
+		}
+		finally
+		{
+			spawner.waves = waves;
+			Time.timeScale = scale;
+			Running = QuarantineInput = false;
+			UnityEngine.Object.Destroy(pilot);
+		}
 	}
 }

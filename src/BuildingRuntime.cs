@@ -1,8 +1,11 @@
 using HarmonyLib;
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using UnityEngine;
 namespace Ixlaza
 {
@@ -156,6 +159,167 @@ namespace Ixlaza
 				// A selection meter with no progress stays hidden for owned UIs, so an empty meter
 				// is not drawn over idle buildings.
 				if(BuildingRuntime.Owns(__instance))visible=false;
+			}
+		}
+	}
+	/// <summary>
+	/// Lab fixtures for the runtime above: the diagnostics report the state they find, the test buys
+	/// one Barracks and one Archery Range and checks the runtime's rules on them.
+	/// </summary>
+	internal static class BuildingRuntimeLab
+	{
+		static readonly FieldInfo suspendedColliders=AccessTools.Field(typeof(SuspendPlayerCollisionUntilNoOverlap),"targetColliders");
+		static readonly FieldInfo mainCollider=AccessTools.Field(typeof(BuildSlot),"mainCollider");
+		static readonly FieldInfo selectProgress=AccessTools.Field(typeof(UnitProductionSelector),"currentSelectProgress");
+		// Set by the test's temporary postfix to the visibility SelectUnitUI.UpdateState actually
+		// received, i.e. after the runtime's meter prefix has had its say.
+		static bool? meterShown;
+		static void SeenMeter(bool visible)=>meterShown=visible;
+		static void Require(string fixture)
+		{
+			if(!Plugin.Lab||!Plugin.Ready||!MapBuilder.Root||BalanceLab.Running)
+				throw new InvalidOperationException(fixture+" requires a ready, idle lab map.");
+		}
+		static void Save(StringBuilder report,string file)=>File.WriteAllText(Path.Combine(Plugin.DataRoot,file),report.ToString());
+		static int Listed(UnitProductionSelector selector)=>UnitProductionSelector.allUnitProductionSelectors.Count(s=>s==selector);
+		static List<Collider> Suspended(SuspendPlayerCollisionUntilNoOverlap suspension)=>suspendedColliders.GetValue(suspension) as List<Collider>;
+		static IEnumerable<(BuildSlot Slot,BoxCollider Footprint,SuspendPlayerCollisionUntilNoOverlap Suspension)> CloneSuspensions()=>
+			MapBuilder.ClonedBuildings.Where(s=>s&&(s.buildingName=="House"||s.buildingName=="Defense Tower"||s.buildingName=="Barracks"||s.buildingName=="Archery Range"))
+			.SelectMany(s=>s.GetComponentsInChildren<SuspendPlayerCollisionUntilNoOverlap>(true).Select(x=>(s,mainCollider.GetValue(s) as BoxCollider,x)))
+			// Only suspensions on or above the footprint are repaired, as RepairCollisionCache does.
+			.Where(e=>e.Item2&&e.Item2.transform.IsChildOf(e.Item3.transform));
+		/// <summary>
+		/// Checks the runtime's standing rules on every owned site and repaired clone: a selector is
+		/// listed once when its site is built and it is enabled, otherwise not at all and with an
+		/// empty meter; a production bar is shown only while one of its respawners can train; a
+		/// clone's suspension holds its own footprint once.
+		/// </summary>
+		static void Inspect(StringBuilder report,Action<bool,string> check)
+		{
+			report.AppendLine($"frame={Time.frameCount} sites={BuildingRuntime.Sites.Count} globalSelectors={UnitProductionSelector.allUnitProductionSelectors.Count} time={DayNightCycle.Instance.CurrentTimestate}");
+			foreach(var slot in BuildingRuntime.Sites)
+			{
+				if(!slot){check(false,"Owned site still exists");continue;}
+				bool built=slot.Level>0&&slot.BuildingParent.activeInHierarchy;
+				report.AppendLine($"SITE {slot.name} type={slot.buildingName} level={slot.Level} built={built} clone={MapBuilder.ClonedBuildings.Contains(slot)}");
+				foreach(var selector in slot.GetComponentsInChildren<UnitProductionSelector>(true))
+				{
+					bool valid=built&&selector.isActiveAndEnabled;int count=Listed(selector);
+					check(count==(valid?1:0),$"{slot.name} selector {selector.name} enabled={selector.isActiveAndEnabled} listed {count}x, expected {(valid?1:0)}; ui={(bool)BuildingRuntime.SelectorUi(selector)}");
+					if(!valid)check((float)selectProgress.GetValue(selector)<=0,$"{slot.name} idle selector {selector.name} has an empty meter");
+				}
+				// Respawners sharing a bar are judged together, as the runtime keeps a shared bar while
+				// any of them can train.
+				foreach(var bar in slot.GetComponentsInChildren<UnitRespawnerForBuildings>(true).Where(r=>r.productionBar).GroupBy(r=>r.productionBar))
+				{
+					var canvas=BuildingRuntime.ProductionCanvas(bar.Key);bool trainable=bar.Any(BuildingRuntime.CanTrain);
+					check(!canvas||!canvas.activeSelf||trainable,$"{slot.name} production bar {bar.Key.name} shown={canvas&&canvas.activeSelf} canTrain={trainable}");
+				}
+			}
+			foreach(var (slot,footprint,suspension) in CloneSuspensions())
+			{
+				int count=Suspended(suspension)?.Count(c=>c==footprint)??0;
+				check(count==1,$"Clone {slot.name} suspension {suspension.name} holds its own footprint {count}x");
+			}
+		}
+		internal static IEnumerator RunDiagnostics()
+		{
+			Require("Building runtime diagnostics");
+			// One frame lets the runtime's LateUpdate settle selectors and bars before they are read.
+			yield return null;
+			var report=new StringBuilder("Building runtime diagnostics: read-only; no purchases, no changes.\n");
+			int checks=0,failures=0;
+			Inspect(report,(valid,label)=>{checks++;if(!valid)failures++;report.AppendLine((valid?"PASS ":"FAIL ")+label);});
+			int foreign=UnitProductionSelector.allUnitProductionSelectors.Count(s=>!s||!BuildingRuntime.Owns(s));
+			report.AppendLine($"SUMMARY checks={checks} failures={failures} unownedOrDestroyedGlobalSelectors={foreign}");
+			Save(report,"building-runtime-diagnostics.txt");
+			Plugin.Instance.Log("Building runtime diagnostics: "+checks+" checks, "+failures+" failures.");
+		}
+		internal static IEnumerator Run()
+		{
+			Require("Building runtime test");
+			const string file="building-runtime-test.txt";
+			var report=new StringBuilder("Building runtime test: funded native purchases of one Barracks and one Archery Range; selectors, meters, production bars and clone collision lists.\n");
+			int checks=0,failures=0;bool completed=false;
+			void Check(bool valid,string label){checks++;if(!valid)failures++;report.AppendLine((valid?"PASS ":"FAIL ")+label);}
+			var harmony=new Harmony("ixlaza.lab.building-runtime");
+			var updateState=AccessTools.Method(typeof(SelectUnitUI),nameof(SelectUnitUI.UpdateState));
+			harmony.Patch(updateState,postfix:new HarmonyMethod(typeof(BuildingRuntimeLab),nameof(SeenMeter)));
+			try
+			{
+				Inspect(report,Check);
+				Save(report,file);
+				var bought=new List<BuildSlot>();
+				foreach(var type in new[]{"Barracks","Archery Range"})
+				{
+					// A site already built is reused; otherwise the first reachable one is bought at its
+					// native price, funded by the lab.
+					var slot=BuildingRuntime.Sites.Where(s=>s&&s.buildingName==type&&s.gameObject.activeInHierarchy)
+						.OrderByDescending(s=>s.Level).FirstOrDefault(s=>s.Level>0||s.CanBeUpgraded);
+					Check(slot,"An owned "+type+" site can be built");
+					if(!slot)continue;
+					if(slot.Level==0){PlayerInteraction.instance.AddCoin(slot.NextUpgradeOrBuildCost);LabCommands.Buy(slot,true);}
+					bought.Add(slot);
+				}
+				// Levels are read only after the frames, so a native build that settles late still counts.
+				for(int frame=0;frame<3;frame++)yield return null;
+				foreach(var slot in bought)Check(slot.Level>0,slot.buildingName+" "+slot.name+" is built at level "+slot.Level);
+				bought.RemoveAll(s=>s.Level==0);
+				report.AppendLine("AFTER PURCHASE");
+				Inspect(report,Check);
+				Save(report,file);
+				var selectors=bought.SelectMany(s=>s.GetComponentsInChildren<UnitProductionSelector>(true)).Where(s=>s.isActiveAndEnabled).ToArray();
+				Check(selectors.Length>0,"Built sites have enabled unit selectors: "+selectors.Length);
+				// A second OnEnable or a stale registration would list a selector twice; the runtime
+				// must fold the copies back to one by the next frame.
+				foreach(var selector in selectors){UnitProductionSelector.allUnitProductionSelectors.Add(selector);UnitProductionSelector.allUnitProductionSelectors.Add(selector);}
+				yield return null;
+				foreach(var selector in selectors)Check(Listed(selector)==1,"Duplicate registrations of "+selector.name+" are folded to one: "+Listed(selector));
+				foreach(var selector in selectors)selector.enabled=false;
+				yield return null;
+				foreach(var selector in selectors)Check(Listed(selector)==0&&(float)selectProgress.GetValue(selector)<=0,"Disabled selector "+selector.name+" leaves the global list with an empty meter");
+				foreach(var selector in selectors)selector.enabled=true;
+				yield return null;
+				foreach(var selector in selectors)Check(Listed(selector)==1,"Re-enabled selector "+selector.name+" is listed once again");
+				Save(report,file);
+				foreach(var ui in BuildingRuntime.Sites.Where(s=>s).SelectMany(s=>s.GetComponentsInChildren<UnitProductionSelector>(true)).Select(BuildingRuntime.SelectorUi).Where(u=>u))
+				{
+					meterShown=null;ui.UpdateState(true,null,0f);
+					Check(meterShown==false,"Empty selection meter "+ui.name+" is hidden");
+					// A meter with progress must still show, so the prefix hides only empty ones.
+					meterShown=null;ui.UpdateState(true,null,.5f);
+					Check(meterShown==true,"Selection meter "+ui.name+" with progress is shown");
+					ui.UpdateState(false,null,0f);
+				}
+				// Bars whose respawners cannot train are switched on by hand; the runtime must switch
+				// them off again on its next LateUpdate.
+				var forced=BuildingRuntime.Sites.Where(s=>s).SelectMany(s=>s.GetComponentsInChildren<UnitRespawnerForBuildings>(true))
+					.Where(r=>r.productionBar).GroupBy(r=>r.productionBar).Where(g=>!g.Any(BuildingRuntime.CanTrain))
+					.Select(g=>BuildingRuntime.ProductionCanvas(g.Key)).Where(c=>c).ToArray();
+				foreach(var canvas in forced)canvas.SetActive(true);
+				yield return null;
+				Check(forced.All(c=>!c.activeSelf),"Production bars shown without possible training are hidden again: "+forced.Count(c=>!c.activeSelf)+"/"+forced.Length);
+				// A clone's footprint is taken out of its suspension list; two repairs must put it
+				// back exactly once.
+				var probe=CloneSuspensions().FirstOrDefault(e=>Suspended(e.Suspension)!=null);
+				Check(probe.Slot,"A cloned site has a collision suspension over its footprint");
+				if(probe.Slot)
+				{
+					Suspended(probe.Suspension).RemoveAll(c=>c==probe.Footprint);
+					BuildingRuntime.RepairCollisionCache(probe.Slot);BuildingRuntime.RepairCollisionCache(probe.Slot);
+					Check(Suspended(probe.Suspension).Count(c=>c==probe.Footprint)==1,"Repair restores the footprint of clone "+probe.Slot.name+" once");
+				}
+				report.AppendLine("FINAL");
+				Inspect(report,Check);
+				completed=true;
+			}
+			finally
+			{
+				harmony.Unpatch(updateState,HarmonyPatchType.Postfix,harmony.Id);
+				if(!completed)Check(false,"Fixture did not reach its end; inspect the native log for the exception or interruption");
+				report.AppendLine("SUMMARY checks="+checks+" failures="+failures+"; purchased buildings remain in this disposable fixture.");
+				Save(report,file);
+				Plugin.Instance.Log("Building runtime test: "+checks+" checks, "+failures+" failures.");
 			}
 		}
 	}

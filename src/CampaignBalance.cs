@@ -755,7 +755,7 @@ namespace Ixlaza
                 // targeting.
                 objectives.Add(new TargetPriority {
                     mustHaveTags = new List<TagManager.ETag> {
-                        TagManager.ETag.STATIC_UNIT, TagManager.ETag.ENEMY, TagManager.ETag.BUILDING },
+                        TagManager.ETag.STATIC_UNIT, TagManager.ETag.Enemy, TagManager.ETag.building },
                     mayNotHaveTags = new List<TagManager.ETag>(), range = 1000000f, minRange = 0f });
                 foreach (TargetPriority priority in pathEnemy.targetPriorities)
                     objectives.Add(new TargetPriority {

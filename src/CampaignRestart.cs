@@ -39,7 +39,7 @@ internal static class CampaignRestart
         // Only a normal-mode, in-match helper in a loaded scene qualifies; inactive or prefab
         // copies found by FindObjectsOfTypeAll are filtered out.
         selectionFrame = Resources.FindObjectsOfTypeAll<LoadoutUIHelper>().FirstOrDefault(h => h
-            && h.inMatch && h.mode == LocalGamestate.GameMode.normal && h.frame
+            && h.inMatch && h.mode == LocalGamestate.GameMode.Classic && h.frame
             && h.gameObject.scene.IsValid() && h.gameObject.scene.isLoaded)?.frame;
         if (!selectionFrame)
         {

@@ -48,7 +48,7 @@ internal static class CampaignRestartLab
                 "reloaded map becomes playable within 45 seconds");
         }
         static LoadoutUIHelper Loadout() => Resources.FindObjectsOfTypeAll<LoadoutUIHelper>().First(h => h
-            && h.inMatch && h.mode == LocalGamestate.GameMode.normal && h.frame
+            && h.inMatch && h.mode == LocalGamestate.GameMode.Classic && h.frame
             && h.gameObject.scene.IsValid() && h.gameObject.scene.isLoaded);
 
         var retry = Resources.FindObjectsOfTypeAll<EndscreenRetryHelper>().First(h => h && h.gameObject.scene.IsValid() && h.gameObject.scene.isLoaded);
@@ -109,7 +109,7 @@ internal static class CampaignRestartLab
         Check(EnemySpawner.instance.Wavenumber == 0, "actual first night starts");
         retry.RestartLastDay(); yield return WaitForMap();
         if (!Plugin.Ready) yield break;
-        Check(DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.daystate
+        Check(DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Day
             && EnemySpawner.instance.Wavenumber == -1, "first-night Retry returns to preparation");
         Check(PlayerInteraction.instance.Balance == balanceBefore && ExtendedUpgrades.Keep.Level == 1
             && EnemySpawner.instance.NumberOfEnemiesOnTheMap == 0, "first-night Retry preserves purchases without enemies or gold duplication");

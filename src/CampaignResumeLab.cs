@@ -35,7 +35,7 @@ var troops=MapBuilder.KeptBuildings.SelectMany(s=>s.GetComponentsInChildren<Path
 // troops needs at least two units. The first gets group 1 and becomes a follower through
 // OnUnitAdd, the second gets group 2, so the saved orders contain both a grouped follower and a
 // grouped holder.
-troops[0].GetComponent<TaggedObject>().AddUnitGroupTag(TagManager.ETag.player_unit_1);troops[1].GetComponent<TaggedObject>().AddUnitGroupTag(TagManager.ETag.player_unit_2);
+troops[0].GetComponent<TaggedObject>().AddUnitGroupTag(TagManager.ETag.Group1Unit);troops[1].GetComponent<TaggedObject>().AddUnitGroupTag(TagManager.ETag.Group2Unit);
 CommandUnits.instance.OnUnitAdd(troops[0].GetComponent<TaggedObject>(),false);
 for(int i=0;i<5;i++)yield return null;
 // The checkpoint is captured before the night switch below, so a resume has to come back in the
@@ -59,7 +59,7 @@ private static Building Describe(BuildSlot slot){var damage=slot.BuildingParent.
 internal static IEnumerator Verify(){if(!Plugin.Lab||!Plugin.Ready)throw new InvalidOperationException("Resume verification requires isolated lab.");var report=new System.Text.StringBuilder("Native campaign restoration after process relaunch\n");int checks=0,failures=0;void Check(bool value,string label){checks++;if(!value)failures++;report.AppendLine((value?"PASS ":"FAIL ")+label);}
 var expected=CampaignJson.Read<Evidence>(File.ReadAllText(ExpectedPath));
 Check(CampaignResume.ResumedThisScene,"Continue restored this scene");
-Check(DayNightCycle.Instance.CurrentTimestate==DayNightCycle.Timestate.Preparation,"interrupted battle resumes in preparation");
+Check(DayNightCycle.Instance.CurrentTimestate==DayNightCycle.Timestate.Day,"interrupted battle resumes in preparation");
 Check(EnemySpawner.instance.Wavenumber==expected.checkpoint.wave,"night counter (next night 15)");
 Check(PlayerInteraction.instance.Balance==1234,"gold exactly 1234 without starting-gold duplication");
 Check(PlayerInteraction.instance.Networth==4321,"networth exactly 4321");

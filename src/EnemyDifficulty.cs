@@ -73,7 +73,7 @@ namespace Ixlaza
         /// </summary>
         internal static bool Apply(TaggedObject enemy, int night)
         {
-            if (enemy == null || !enemy.gameObject.scene.isLoaded || !enemy.Contains(TagManager.ETag.enemy)
+            if (enemy == null || !enemy.gameObject.scene.isLoaded || !enemy.Contains(TagManager.ETag.Enemy)
                 || enemy.Contains(TagManager.ETag.ally) || !enemy.Hp || enemy.GetComponent<Applied>()) return false;
             var health = enemy.Hp;
             var attacks = enemy.GetComponentsInChildren<AutoAttack>(true);
@@ -153,7 +153,7 @@ namespace Ixlaza
                 // OnEnable runs before native Instantiate sets parent, constraints,
                 // and waypoints. The exact staged clone is mutated by the closure
                 // after Spawn.Update rather than inside this unstable lifecycle.
-                if (current != null && __instance.Contains(TagManager.ETag.enemy) && __instance.Hp && __instance.name.StartsWith(current.Spawn.enemyPrefab.name + "(Clone)", StringComparison.Ordinal))
+                if (current != null && __instance.Contains(TagManager.ETag.Enemy) && __instance.Hp && __instance.name.StartsWith(current.Spawn.enemyPrefab.name + "(Clone)", StringComparison.Ordinal))
                     current.Created.Add(__instance);
             }
         }

@@ -267,12 +267,12 @@ namespace Ixlaza
                 if (!Plugin.ActiveMap || !_target || !_attacker || _attacker.GetComponentInParent<ExtendedBuildingState>() is not { } state || !state || !_target.TaggedObj) return;
                 var tags = _target.TaggedObj.Tags;
                 if (state.Healing && state.Role == TowerRole.Siege && tags.Contains(TagManager.ETag.ally)) _finalDamageMultiplyer *= state.Mastered ? 2.5f : 1.75f;
-                else if (!state.Healing && tags.Contains(TagManager.ETag.enemy))
+                else if (!state.Healing && tags.Contains(TagManager.ETag.Enemy))
                 {
                     // A target tagged both siege and heavy is multiplied only once, because the
                     // two tags are combined with a single or.
                     if (state.Role == TowerRole.Siege && (tags.Contains(TagManager.ETag.siege) || tags.Contains(TagManager.ETag.heavy))) _finalDamageMultiplyer *= state.Mastered ? 4 : 2.5f;
-                    if (state.Role == TowerRole.Beacon && tags.Contains(TagManager.ETag.flying)) _finalDamageMultiplyer *= state.Mastered ? 3 : 2;
+                    if (state.Role == TowerRole.Beacon && tags.Contains(TagManager.ETag.Flying)) _finalDamageMultiplyer *= state.Mastered ? 3 : 2;
                 }
             }
         }
@@ -347,7 +347,7 @@ namespace Ixlaza
                     {
                         ScaleRange(attack, 1.3f);
                         AddTargets(attack, 1);
-                        if (!Healing) Prioritize(attack, false, TagManager.ETag.flying);
+                        if (!Healing) Prioritize(attack, false, TagManager.ETag.Flying);
                     }
                 }
                 // The Siege masterwork adds no targets here; its extra strength comes only from
@@ -377,7 +377,7 @@ namespace Ixlaza
         /// </summary>
         private static void Prioritize(AutoAttackTower attack, bool healing, params TagManager.ETag[] tags)
         {
-            var baseline = ((AutoAttack)attack).targetPriorities.FirstOrDefault(p => p.mustHaveTags.Contains(healing ? TagManager.ETag.ally : TagManager.ETag.enemy));
+            var baseline = ((AutoAttack)attack).targetPriorities.FirstOrDefault(p => p.mustHaveTags.Contains(healing ? TagManager.ETag.ally : TagManager.ETag.Enemy));
             if (baseline == null) return;
             var index = ((AutoAttack)attack).targetPriorities.IndexOf(baseline);
             var parentMust = new List<TagManager.ETag>(baseline.mustHaveTags);

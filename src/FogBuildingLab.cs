@@ -31,9 +31,9 @@ namespace Ixlaza
             // rises.
             int cost = slot.NextUpgradeOrBuildCost;
             PlayerInteraction.instance.AddCoin(cost);
-            // The mill goes through the purchase command instead of the forced upgrade and returns
-            // before spending, so the coins added above stay in the wallet; the refund on the
-            // other path keeps the balance unchanged across an upgrade.
+            // The mill goes through the purchase command instead of the forced upgrade and pays
+            // with the coins added above; the refund on the other path likewise keeps the balance
+            // unchanged across an upgrade.
             if (slot.buildingName == "Mill") { LabCommands.Buy(slot, true); return; }
             // Upgrades are indexed by the current level, so level N picks the entry for tier N+1;
             // branch must be a valid index into that tier's branches.

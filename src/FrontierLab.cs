@@ -48,7 +48,7 @@ static class FrontierLab
         camera.overrideZoom = .45f;
         // At most three role towers are photographed, named by role, so two towers sharing a role
         // overwrite one file.
-        foreach (var slot in MapBuilder.KeptBuildings.Where(s => ExtendedUpgrades.RoleOf(s) != ExtendedUpgrades.Role.None).Take(3))
+        foreach (var slot in MapBuilder.KeptBuildings.Where(s => ExtendedUpgrades.RoleOf(s) != ExtendedUpgrades.TowerRole.None).Take(3))
         {
             target.transform.position = slot.transform.position;
             yield return Capture("tower-" + ExtendedUpgrades.RoleOf(slot).ToString().ToLowerInvariant());

@@ -171,7 +171,8 @@ internal static class LabCommands
         {
             slot.ForceManualUpgradeWithoutFeedbackEffects(slot.upgrades[previousLevel].upgradeBranches[0]);
         }
-        if (slot.Level > previousLevel)
+        // The native purchase pays by itself; only the forced upgrade is paid here.
+        if (!nativeLifecycle && slot.Level > previousLevel)
             PlayerInteraction.instance.SpendCoins(cost);
     }
 
@@ -259,7 +260,7 @@ internal static class LabCommands
             yield return new WaitForSeconds(3f);
             float deadline = Time.realtimeSinceStartup + 90f;
             while (DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Night &&
-                Time.realtimeSinceStartup < deadline && LocalGamestate.Instance.CurrentState == LocalGamestate.State.Running)
+                Time.realtimeSinceStartup < deadline && LocalGamestate.Instance.CurrentState == LocalGamestate.State.InGame)
                 yield return new WaitForSecondsRealtime(1f);
             Status();
             bool finished = DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Day;

@@ -60,7 +60,7 @@ internal static class LabVerification
         float deadline = Time.realtimeSinceStartup + 75f;
         while (DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Night &&
             Time.realtimeSinceStartup < deadline &&
-            LocalGamestate.Instance.CurrentState == LocalGamestate.State.Running)
+            LocalGamestate.Instance.CurrentState == LocalGamestate.State.InGame)
         {
             yield return new WaitForSecondsRealtime(1f);
         }

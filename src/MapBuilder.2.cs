@@ -70,8 +70,9 @@ namespace Ixlaza
 
             AuthoredWaves = CampaignBalance.BuildWaveCampaign(enemyPrefabs, routeSpawns);
             spawner.waves = AuthoredWaves;
-            // Sets the starting gold balance to 12.
-            spawner.goldBalanceAtStart = 12;
+            // Sets the starting gold balance to 12, unless a resumed run already owns its gold.
+            if (!CampaignResume.Restoring)
+                spawner.goldBalanceAtStart = 12;
             AdaptiveSpawns.Install(Root, routeSpawns);
         }
 

@@ -87,6 +87,63 @@ internal static class MapFeedbackLab {
   }
 
   /// <summary>
+  /// Brings the player to each kept site's cost display and away again, letting the display run
+  /// its own update at each stop, and checks that the targets of its show and hide scale feedbacks
+  /// keep finite scales before, while shown and after hiding. Nothing is bought; the report is
+  /// rewritten after each site so a stopped run leaves what it reached.
+  /// </summary>
+  internal static IEnumerator CostDisplays() {
+    if(!Plugin.Lab || !Plugin.Ready || !MapBuilder.Root || BalanceLab.Running)
+      throw new InvalidOperationException("Cost-display test requires a ready, idle lab map.");
+    var path = Path.Combine(Plugin.DataRoot, "cost-display-test.txt");
+    var text = new StringBuilder("Cost-display scale test: the player visits each kept site and leaves it; the displays update natively; no purchases.\n");
+    int checks = 0, failures = 0, displays = 0;
+    bool completed = false;
+    var player = PlayerMovement.instance;
+    var start = player.transform.position;
+    void Check(bool valid, string label) { checks++; if(!valid) failures++; text.AppendLine((valid ? "PASS " : "FAIL ") + label); }
+    // Only scalers with a live target have a scale to judge; a missing target shows in the sample
+    // line instead.
+    void CheckFinite(CostDisplay display, string phase) {
+      var scales = Scalers(display).Select(s => Read(s.Feedback, "AnimateScaleTarget") as Transform).Where(t => t).Select(t => t.localScale).ToArray();
+      Check(scales.All(Finite), $"{Location(display)} {phase}: {scales.Length} scaler targets keep finite scales");
+    }
+    try {
+      foreach(var site in MapBuilder.KeptBuildings.Where(s => s).OrderBy(s => s.name, StringComparer.Ordinal).ToArray()) {
+        foreach(var display in site.GetComponentsInChildren<CostDisplay>(true)) {
+          displays++;
+          text.AppendLine($"DISPLAY {Location(display)} site={site.name} level={site.Level} active={display.gameObject.activeInHierarchy}");
+          DescribeScalers(text, display, "before");
+          CheckFinite(display, "before");
+          // A locked site cannot be visited, so its display is only sampled as it stands.
+          if(!display.gameObject.activeInHierarchy) continue;
+          player.TeleportTo(site.transform.position + Vector3.up);
+          yield return null;
+          display.UpdateDisplay();
+          for(int frame = 0; frame < 5; frame++) yield return null;
+          DescribeScalers(text, display, "shown");
+          CheckFinite(display, "shown");
+          player.TeleportTo(start);
+          yield return null;
+          display.UpdateDisplay();
+          for(int frame = 0; frame < 5; frame++) yield return null;
+          DescribeScalers(text, display, "hidden");
+          CheckFinite(display, "hidden");
+        }
+        File.WriteAllText(path, text.ToString());
+      }
+      completed = true;
+    } finally {
+      // A run cut short records one failure, so a partial report never reads as clean.
+      if(!completed) Check(false, "Test did not reach its end; see the log for the exception or interruption");
+      if(player) player.TeleportTo(start);
+      text.AppendLine($"SUMMARY displays={displays} checks={checks} failures={failures}");
+      File.WriteAllText(path, text.ToString());
+      Plugin.Instance.Log($"Cost-display test: {displays} displays, {checks} checks, {failures} failures.");
+    }
+  }
+
+  /// <summary>
   /// Yields every scale feedback of the show and hide players, initialized or not, skipping a
   /// player that is missing or has no list.
   /// </summary>

@@ -58,7 +58,7 @@ internal static class MapSiteVerification {
 		bool ready = Plugin.Ready && MapBuilder.Root && PlayerInteraction.instance && DayNightCycle.Instance && TagManager.instance;
 		report.Check(ready, "Map and native managers are ready");
 		if (!ready) yield break;
-		bool daytime = DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Daytime;
+		bool daytime = DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Day;
 		report.Check(daytime, "Test begins during daytime");
 		if (!daytime) yield break;
 
@@ -183,7 +183,7 @@ internal static class MapSiteVerification {
 
 		foreach (var slot in MapBuilder.KeptBuildings) CheckLifecycle(slot, report);
 		CheckIdentities(report);
-		report.Check(DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Daytime, "Native lifecycle test leaves daytime unchanged");
+		report.Check(DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Day, "Native lifecycle test leaves daytime unchanged");
 		report.Text.AppendLine("FINAL NATIVE SITE DIAGNOSTICS");
 		report.Text.AppendLine(MapBuilder.BuildingDiagnostics());
 	}

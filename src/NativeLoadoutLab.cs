@@ -86,7 +86,7 @@ namespace Ixlaza {
                 var manager2 = UIFrameManager.instance;
                 report.AppendLine("After open: " + plugin.DescribeNativeLoadout());
                 Check(plugin.NativeSelectionOpen && !Plugin.ActiveMap && manager2 && manager2.ActiveFrame == frame, "native selection opens before custom scene activation");
-                Check(helper && helper.mode == LocalGamestate.GameMode.Adventure && !helper.inMatch, "stock Classic loadout helper active");
+                Check(helper && helper.mode == LocalGamestate.GameMode.Classic && !helper.inMatch, "stock Classic loadout helper active");
                 Check(Plugin.MapInfo && LevelInteractor.lastActiveLevelInfo == Plugin.MapInfo && Plugin.MapInfo.sceneName == "Ixlaza", "selection targets Ixlaza info");
                 if (!plugin.NativeSelectionOpen || !frame || !helper || !Plugin.MapInfo) {
                     Check(false, "native frame and custom map info available for detailed checks");

@@ -1,0 +1,109 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+namespace Ixlaza.Tests;
+
+/// <summary>
+/// Starts the stand-in game from a fresh game root with the built plug-in installed under
+/// BepInEx/plugins, as a player does, and drives it through standard input or the lab's command file.
+/// </summary>
+internal sealed class GameRun : IDisposable
+{
+    internal static readonly string Repo = FindRepo();
+    internal readonly string Root;
+    internal string DataRoot => Path.Combine(Root, "IxlazaData");
+    readonly Process process;
+    readonly StringBuilder output = new();
+    int mark;
+
+    internal GameRun(params string[] flags) : this(null, flags) { }
+
+    /// <summary>A run in an existing game root continues from what an earlier run left there.</summary>
+    internal GameRun(string root, params string[] flags)
+    {
+        Root = root ?? Directory.CreateTempSubdirectory("ixlaza-game-").FullName;
+        string plugins = Path.Combine(Root, "BepInEx", "plugins");
+        Directory.CreateDirectory(plugins);
+        File.Copy(Path.Combine(Repo, "game", "BepInEx", "plugins", "Ixlaza.dll"),
+            Path.Combine(plugins, "Ixlaza.dll"), true);
+        var start = new ProcessStartInfo("dotnet") {
+            WorkingDirectory = Root, RedirectStandardInput = true,
+            RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(Repo, "game", "Game.dll"));
+        foreach (var flag in flags) start.ArgumentList.Add(flag);
+        // The player's profile (local application data) lives inside the game root, so runs
+        // never share or leave one.
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(Root, "LocalData");
+        process = Process.Start(start);
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    internal string Output { get { lock (output) return output.ToString(); } }
+
+    internal void Send(string line) => process.StandardInput.WriteLine(line);
+
+    /// <summary>Waits until the output written since the last wait holds the text.</summary>
+    internal string WaitFor(string text, int seconds = 120)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            string all = Output;
+            int at = all.IndexOf(text, mark, StringComparison.Ordinal);
+            if (at >= 0) { mark = at + text.Length; return all; }
+            if (process.HasExited || DateTime.UtcNow > deadline)
+                throw new TimeoutException($"'{text}' never appeared. Output ends:\n{Tail(all)}");
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Writes a lab command and returns the report it writes once the file is complete.</summary>
+    internal string Lab(string command, string report, int seconds = 300)
+    {
+        string path = Path.Combine(DataRoot, report);
+        if (File.Exists(path)) File.Delete(path);
+        Directory.CreateDirectory(DataRoot);
+        File.WriteAllText(Path.Combine(DataRoot, "command.txt"), command);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        long size = -1;
+        while (true)
+        {
+            Thread.Sleep(200);
+            if (File.Exists(path))
+            {
+                long now = new FileInfo(path).Length;
+                if (now > 0 && now == size) return File.ReadAllText(path);
+                size = now;
+            }
+            if (process.HasExited || DateTime.UtcNow > deadline)
+                throw new TimeoutException($"{command} wrote no {report}. Output ends:\n{Tail(Output)}");
+        }
+    }
+
+    internal bool WaitForExit(int seconds) => process.WaitForExit(seconds * 1000);
+
+    static string Tail(string text) => text.Length > 4000 ? text[^4000..] : text;
+
+    static string FindRepo()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "Game", "Game.csproj"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited)
+        {
+            try { Send("quit"); } catch (IOException) { }
+            if (!process.WaitForExit(10000)) process.Kill(true);
+        }
+        process.Dispose();
+    }
+}
