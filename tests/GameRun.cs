@@ -36,7 +36,7 @@ internal sealed class GameRun : IDisposable
         foreach (var flag in flags) start.ArgumentList.Add(flag);
         // The player's profile (local application data) lives inside the game root, so runs
         // never share or leave one.
-        start.Environment["XDG_DATA_HOME"] = Path.Combine(Root, "LocalData");
+        start.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(Root, "LocalData")).FullName;
         process = Process.Start(start);
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };

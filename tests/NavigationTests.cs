@@ -41,6 +41,7 @@ public class NavigationTests
         cut.radiusExpansionMode = NavmeshCut.RadiusExpansionMode.ExpandByAgentRadius;
         holder.SetActive(true);
         cut.ForceUpdate();
+        AstarPath.active.navmeshUpdates.ForceUpdate();
         return holder;
     }
 
@@ -110,7 +111,7 @@ public class NavigationTests
         cut.center = new Vector3(0f, 2.25f, 0f);
         cut.radiusExpansionMode = NavmeshCut.RadiusExpansionMode.ExpandByAgentRadius;
         trunk.SetActive(true);
-        cut.ForceUpdate();
+        astar.FlushGraphUpdates();
 
         var ground = astar.GetNearest(Vector3.zero, new NNConstraint { graphMask = GraphMask.FromGraphName("Enemy Units S") });
         var flying = astar.GetNearest(Vector3.zero, new NNConstraint { graphMask = GraphMask.FromGraphIndex(air.graphIndex) });

@@ -356,7 +356,8 @@ public partial class UIFrame : MonoBehaviour
 public partial class UIFrameManager : MonoBehaviour
 {
     public static UIFrameManager instance;
-    public UIFrame ActiveFrame { get; private set; }
+    public UIFrame ActiveFrame => activeFrame;
+    UIFrame activeFrame;
     private UIFrame titleFrame;
     private UIFrame levelSelectFrame;
     readonly List<UIFrame> previous = new();
@@ -369,7 +370,7 @@ public partial class UIFrameManager : MonoBehaviour
         titleFrame = title;
         levelSelectFrame = levelSelect;
         previous.Clear();
-        ActiveFrame = null;
+        activeFrame = null;
         ChangeActiveFrame(showLevelSelect ? levelSelect : title);
     }
 
@@ -380,7 +381,7 @@ public partial class UIFrameManager : MonoBehaviour
             Deactivate(ActiveFrame);
             previous.Add(ActiveFrame);
         }
-        ActiveFrame = frame;
+        activeFrame = frame;
         frame.gameObject.SetActive(true);
         frame.onActivate.Invoke();
     }
@@ -389,7 +390,7 @@ public partial class UIFrameManager : MonoBehaviour
     {
         if (ActiveFrame) Deactivate(ActiveFrame);
         previous.RemoveAll(f => !f);
-        ActiveFrame = previous.LastOrDefault();
+        activeFrame = previous.LastOrDefault();
         if (!ActiveFrame) return;
         previous.RemoveAt(previous.Count - 1);
         ActiveFrame.gameObject.SetActive(true);
@@ -400,7 +401,7 @@ public partial class UIFrameManager : MonoBehaviour
     {
         if (ActiveFrame) Deactivate(ActiveFrame);
         previous.Clear();
-        ActiveFrame = null;
+        activeFrame = null;
     }
 
     static void Deactivate(UIFrame frame)

@@ -1,23 +1,14 @@
-// generated skeleton
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the MeshFusion Pro asset (NGS.MeshFusionPro): a plain stand-in, not the real asset. A source
+// hands its renderer to the fusion controller as it starts, after which it counts as static geometry.
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.SceneManagement;
-using UnityEngine.Rendering;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using Pathfinding;
-using MoreMountains.Feedbacks;
-using BepInEx.Logging;
-using TMPro;
 
 namespace NGS.MeshFusionPro
 {
     public partial class MeshFusionSource : MonoBehaviour
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] private void AssignToController() { }
+        private bool fused;
+        void Start() => AssignToController();
+        [MethodImpl(MethodImplOptions.NoInlining)] private void AssignToController() => fused = true;
     }
 }

@@ -99,18 +99,17 @@ namespace Pathfinding
         public Int3 position;
     }
 
-    // One navmesh triangle; links hold the neighbour across each shared edge and that edge's midpoint.
+    // One navmesh triangle; links hold the neighbour across each shared edge.
     internal sealed class TriangleNode : GraphNode
     {
         internal NavMeshGraph graph;
         internal Vector3 a, b, c, centre;
-        internal readonly List<(TriangleNode node, Vector3 portal)> links = new List<(TriangleNode, Vector3)>();
+        internal readonly List<TriangleNode> links = new List<TriangleNode>(3);
         internal bool walkable = true;
         internal int area;
         // A* state, valid while seen/closed equal the current search number.
         internal float cost;
         internal TriangleNode parent;
-        internal Vector3 via;
         internal int seen, closed;
 
         internal TriangleNode(NavMeshGraph graph, Vector3 a, Vector3 b, Vector3 c)
@@ -126,6 +125,17 @@ namespace Pathfinding
             const float e = 1e-6f;
             return !((d1 < -e || d2 < -e || d3 < -e) && (d1 > e || d2 > e || d3 > e));
         }
+
+        // The midpoint of the edge shared with a neighbour (welded vertices are the very same values).
+        internal Vector3 Portal(TriangleNode other)
+        {
+            var sum = Vector3.zero;
+            foreach (var v in new[] { a, b, c })
+                if (Same(v, other.a) || Same(v, other.b) || Same(v, other.c)) sum += v;
+            return sum * 0.5f;
+        }
+
+        private static bool Same(Vector3 p, Vector3 q) => p.x == q.x && p.y == q.y && p.z == q.z;
 
         private static float Cross(Vector3 p, Vector3 q, float x, float z) => (q.x - p.x) * (z - p.z) - (q.z - p.z) * (x - p.x);
 
@@ -225,9 +235,8 @@ namespace Pathfinding
                         var key = p < q ? (p, q) : (q, p);
                         if (edges.TryGetValue(key, out var other))
                         {
-                            var portal = (points[p] + points[q]) * 0.5f;
-                            node.links.Add((other, portal));
-                            other.links.Add((node, portal));
+                            node.links.Add(other);
+                            other.links.Add(node);
                         }
                         else edges[key] = node;
                     }
@@ -236,13 +245,15 @@ namespace Pathfinding
             BuildGrid();
         }
 
+        // The own bin first: repeated vertices land there.
+        private static readonly (int, int)[] Around = { (0, 0), (-1, -1), (-1, 0), (-1, 1), (0, -1), (0, 1), (1, -1), (1, 0), (1, 1) };
+
         // Vertices within a millimetre are one, since a mesh may repeat a vertex per triangle and the
         // chopped pieces of neighbouring triangles meet at points computed apart.
         private static int Weld(List<Vector3> points, Dictionary<(int, int), List<int>> bins, Vector3 p)
         {
             int bx = (int)Math.Floor(p.x * 1000f), bz = (int)Math.Floor(p.z * 1000f);
-            for (var dx = -1; dx <= 1; dx++)
-            for (var dz = -1; dz <= 1; dz++)
+            foreach (var (dx, dz) in Around)
                 if (bins.TryGetValue((bx + dx, bz + dz), out var near))
                     foreach (var i in near)
                         if (Math.Abs(points[i].x - p.x) <= 0.001f && Math.Abs(points[i].y - p.y) <= 0.001f && Math.Abs(points[i].z - p.z) <= 0.001f)
@@ -398,7 +409,7 @@ namespace Pathfinding
                 n.area = ++area;
                 stack.Push(n);
                 while (stack.Count > 0)
-                    foreach (var (m, _) in stack.Pop().links)
+                    foreach (var m in stack.Pop().links)
                         if (m.walkable && m.area == 0) { m.area = area; stack.Push(m); }
             }
         }
@@ -461,19 +472,18 @@ namespace Pathfinding
             {
                 if (n.closed == search) continue;
                 n.closed = search;
-                foreach (var (m, portal) in n.links)
+                foreach (var m in n.links)
                 {
                     var g = n.cost + Vector3.Distance(n.centre, m.centre);
                     if (!m.walkable || m.seen == search && m.cost <= g) continue;
                     m.seen = search;
                     m.cost = g;
                     m.parent = n;
-                    m.via = portal;
                     open.Enqueue(m, g + Vector3.Distance(m.centre, goal.centre));
                 }
             }
             vectorPath.Add(end.position);
-            for (var n = goal; n != from; n = n.parent) vectorPath.Add(n.via);
+            for (var n = goal; n != from; n = n.parent) vectorPath.Add(n.Portal(n.parent));
             vectorPath.Add(start.position);
             vectorPath.Reverse();
             if (funnel)
@@ -533,7 +543,9 @@ namespace Pathfinding
         public NavmeshCut.RadiusExpansionMode radiusExpansionMode;
         public GraphMask graphMask = GraphMask.everything;
 
-        public void ForceUpdate() => AstarPath.ApplyCuts();
+        // As in the asset, a forced cut waits for the next navmesh update: navmeshUpdates.ForceUpdate,
+        // FlushGraphUpdates, a scan or the next frame.
+        public void ForceUpdate() => dirty = true;
 
         private void OnEnable() { enabledCuts.Add(this); dirty = true; }
         private void OnDisable() { enabledCuts.Remove(this); dirty = true; }

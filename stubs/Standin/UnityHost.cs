@@ -150,22 +150,21 @@ namespace UnityEngine
             Send(b, "OnDisable");
         }
 
-        static bool Running(GameObject go) => go.activeInHierarchy && go.scene.isLoaded;
+        internal static bool IsRunning(GameObject go) => go.activeInHierarchy && go.scene.isLoaded;
 
         // Call around a change of activity, parent or scene: sends the messages for the difference.
         internal static void Changed(GameObject go, bool wasRunning)
         {
-            bool now = Running(go);
+            bool now = IsRunning(go);
             if (now && !wasRunning) Activate(go);
             else if (!now && wasRunning) Deactivate(go);
         }
-        internal static bool IsRunning(GameObject go) => Running(go);
 
         static void Activate(GameObject go)
         {
             foreach (Component c in go.components.ToArray()) Wake(c);
             foreach (Transform child in go.transform.children.ToArray())
-                if (child.gameObject.selfActive && Running(child.gameObject)) Activate(child.gameObject);
+                if (child.gameObject.selfActive && IsRunning(child.gameObject)) Activate(child.gameObject);
         }
 
         static void Deactivate(GameObject go)
@@ -185,7 +184,7 @@ namespace UnityEngine
             switch (o)
             {
                 case GameObject go:
-                    if (Running(go)) Deactivate(go);
+                    if (IsRunning(go)) Deactivate(go);
                     SendDestroy(go);
                     Forget(go);
                     go.transform.Detach();
@@ -309,7 +308,7 @@ namespace UnityEngine
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
             if (t.IsArray || IsList(t)) return !element && (!t.IsArray || t.GetArrayRank() == 1) && Serializable(Element(t), true);
             if (t.IsValueType && t.Namespace == "UnityEngine") return true;
-            return typeof(UnityEventBase).IsAssignableFrom(t) || (t.Attributes & TypeAttributes.Serializable) != 0 && !t.IsAbstract && !t.IsInterface
+            return typeof(UnityEventBase).IsAssignableFrom(t) || t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && !t.IsInterface
                 && !typeof(Delegate).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
         }
 
@@ -324,7 +323,7 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(object) && t != typeof(Object) && t != typeof(Component)
                  && t != typeof(Behaviour) && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType) chain.Push(t);
             return fieldCache[type] = chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Where(f => !f.IsInitOnly && (f.Attributes & FieldAttributes.NotSerialized) == 0 && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType))
+                .Where(f => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serializable(f.FieldType))
                 .ToArray();
         }
 
@@ -416,7 +415,7 @@ namespace UnityEngine
             }
             if (position != null) t.position = position.Value;
             if (rotation != null) t.rotation = rotation.Value;
-            if (Running(root)) Activate(root);
+            if (IsRunning(root)) Activate(root);
             return map[original];
         }
 
