@@ -22,7 +22,9 @@ internal sealed class GameRun : IDisposable
     internal GameRun(params string[] flags) : this(null, flags) { }
 
     /// <summary>A run in an existing game root continues from what an earlier run left there.</summary>
-    internal GameRun(string root, params string[] flags)
+    internal static GameRun In(string root, params string[] flags) => new(root, flags);
+
+    GameRun(string root, string[] flags)
     {
         Root = root ?? Directory.CreateTempSubdirectory("ixlaza-game-").FullName;
         string plugins = Path.Combine(Root, "BepInEx", "plugins");

@@ -54,7 +54,7 @@ public class TitleTests
     [Fact]
     public void LauncherOffersTheSavedRun()
     {
-        using var game = new GameRun(SavedRun(), "--ixlaza-lab", "--ixlaza-menu-test");
+        using var game = GameRun.In(SavedRun(), "--ixlaza-lab", "--ixlaza-menu-test");
         game.WaitFor("button: Continue - Night 1");
         game.WaitFor("label: Saves during the day. Interrupted battles restart from preparation.");
         game.Send("click New run");
@@ -67,7 +67,7 @@ public class TitleTests
     [Fact]
     public void LoadErrorReturnsToTitle()
     {
-        using var game = new GameRun(SavedRun(), "--ixlaza-lab", "--ixlaza-menu-test");
+        using var game = GameRun.In(SavedRun(), "--ixlaza-lab", "--ixlaza-menu-test");
         game.Send("click Continue - Night 1");
         game.WaitFor("label: A saved weapon or perk is unavailable in this game version.");
         game.Send("click Return to title");
@@ -101,8 +101,9 @@ public class TitleTests
         using var game = new GameRun("--ixlaza-lab", "--ixlaza-menu-test");
         game.WaitFor("button: Play Ixlaza");
         string report = game.Lab("test-loadout", "native-loadout-test.txt");
-        Assert.Contains("PASS native Play starts only the custom Nordfels-backed run", report);
-        Assert.DoesNotContain("FAIL", report[..report.IndexOf("custom scene built", StringComparison.Ordinal)]);
+        const string Launch = "PASS native Play starts only the custom Nordfels-backed run";
+        Assert.Contains(Launch, report);
+        Assert.DoesNotContain("FAIL", report[..report.IndexOf(Launch, StringComparison.Ordinal)]);
     }
 
     /// <summary>A game root holding a lab checkpoint whose loadout names an item this game lacks.</summary>

@@ -228,9 +228,9 @@ internal static class NordfelsScene
                     new Tier(2, "Plant a field.", ("Field", 0, 1))).gameObject.SetActive(true);
         }
 
-        foreach (string name in new[] { "Gate West", "Gate East", "Wall Stretch" })
+        foreach (string name in new[] { "Gate 1", "Gate 2", "Wall Stretch" })
         {
-            BuildSlot wall = Site(root, name, "Wall", new Vector3(name == "Gate West" ? -50f : name == "Gate East" ? 50f : 0f, 0f, 25f), new Vector3(6f, 3f, 1.5f), 400f, castle, 0,
+            BuildSlot wall = Site(root, name, "Wall", new Vector3(name == "Gate 1" ? -50f : name == "Gate 2" ? 50f : 0f, 0f, 25f), new Vector3(6f, 3f, 1.5f), 400f, castle, 0,
                 new Tier(4, "Build the wall.", ("Palisade", 0, 0)), new Tier(10, "Stone wall: more health.", ("Stone wall", 300, 0)));
             wall.BuildingParent.GetComponent<TaggedObject>().Tags.Add(ETag.defensiveBuilding);
             // The closed wall blocks the enemies' ground graphs, not the player's.

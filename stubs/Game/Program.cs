@@ -24,7 +24,8 @@ internal static partial class Program
             { IsBackground = true }.Start();
 
         var unityLog = new ManualLogSource("Unity Log");
-        Host.Log = text => unityLog.Write("Error", text);
+        Host.Log = text => unityLog.Write(text.StartsWith("Warning: ") ? "Warning"
+            : text.StartsWith("Error: ") || text.StartsWith("Exception") ? "Error" : "Info", text);
         Chainloader.Start(Directory.GetCurrentDirectory());
         Host.Scenes["_StartMenu"] = TitleScene.Build;
         Host.Scenes["_LevelSelect"] = TitleScene.BuildLevelSelect;

@@ -12,7 +12,7 @@ using UnityEngine.Events;
 
 /// <summary>
 /// A building site: tiers are bought in order (each tier one chosen branch); a site whose activator's level
-/// has not passed its activator level stays hidden and unbuyable.
+/// has not passed its activator level stays hidden and unbuyable, and no site rises above the castle's level.
 /// </summary>
 public partial class BuildSlot : MonoBehaviour, DayNightCycle.IDaytimeSensitive, SaveLoadEntity.IData
 {
@@ -50,8 +50,10 @@ public partial class BuildSlot : MonoBehaviour, DayNightCycle.IDaytimeSensitive,
     public BuildSlot.BuildingState State => level > 0 ? BuildingState.Built : BuildingState.Blueprint;
     public int GoldIncome => AppliedUpgrades.Select((choice, tier) => upgrades[tier].upgradeBranches[choice].goldIncomeChange).Sum();
     public int NextUpgradeOrBuildCost => level < upgrades.Count ? upgrades[level].cost : 0;
-    public bool CanBeUpgraded { [MethodImpl(MethodImplOptions.NoInlining)] get => Unlocked && level < upgrades.Count && !upgrades[level].disableInThisMode; }
+    // Open, not complete, and (below the root of its activator chain, the castle) never above the root's level.
+    public bool CanBeUpgraded { [MethodImpl(MethodImplOptions.NoInlining)] get => Unlocked && level < upgrades.Count && !upgrades[level].disableInThisMode && (Root == this || level < Root.Level); }
     bool Unlocked => !activatorBuilding || activatorBuilding.Level > activatorLevel;
+    BuildSlot Root => activatorBuilding ? activatorBuilding.Root : this;
     Hp Health => buildingParent ? buildingParent.GetComponent<Hp>() : null;
 
     internal void Setup(BoxCollider footprint, GameObject building, MeshFilter mesh)

@@ -119,6 +119,7 @@ public partial class Hp : MonoBehaviour
     public UnityEvent OnKillOrKnockout;
     [SerializeField] private float hp;
     private bool invulnerable;
+    private bool deathInView;
     internal Spawn origin;
 
     public float DamageMultiplyer { get; set; } = 1f;
@@ -128,7 +129,12 @@ public partial class Hp : MonoBehaviour
     public bool KnockedOut { get; private set; }
     public TaggedObject TaggedObj => GetComponent<TaggedObject>();
 
-    void Awake() => hp = maxHp;
+    // Health goes with a tagged object (the game requires one beside it).
+    void Awake()
+    {
+        hp = maxHp;
+        if (!GetComponent<TaggedObject>()) gameObject.AddComponent<TaggedObject>();
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] private void Start() => hp = Mathf.Min(hp, maxHp);
 
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetHpTo(float value) => hp = value;
@@ -168,13 +174,13 @@ public partial class Hp : MonoBehaviour
     void Die()
     {
         OnKillOrKnockout.Invoke();
-        bool seen = OnScreen();
+        // The death effect plays only in view; nothing is drawn in the stand-in.
+        deathInView = OnScreen();
         if (enemyToSpawnOnDeath)
         {
             GameObject child = Instantiate(enemyToSpawnOnDeath, transform.position, transform.rotation);
             (origin ?? new Spawn(enemyToSpawnOnDeath, transform, 1, 0f)).AdjustEnemyParametersAfterSpawn(child);
         }
-        if (seen) Debug.Log(name + " falls.");
         gameObject.SetActive(false);
         Destroy(gameObject);
     }
@@ -509,11 +515,18 @@ public partial class SplashDamageArea : MonoBehaviour
     public Vector3 boxSize;
 }
 
+/// <summary>While its perk is equipped, the attack reaches rangeMultiplyer times as far.</summary>
 public partial class PerkRangeModifyer : MonoBehaviour
 {
     public Equippable requiredPerk;
     public AutoAttack autoAttack;
-    public float rangeMultiplyer;
+    public float rangeMultiplyer = 1f;
+
+    void Start()
+    {
+        if (!autoAttack || !requiredPerk || !PerkManager.IsEquipped(requiredPerk)) return;
+        foreach (TargetPriority priority in autoAttack.targetPriorities) priority.range *= rangeMultiplyer;
+    }
 }
 
 public partial class PlayerUpgradeManager : MonoBehaviour

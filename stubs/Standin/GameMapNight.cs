@@ -239,12 +239,14 @@ public partial class Spawn
         Finished = SpawnedUnits >= count;
     }
 
+    // An elite has four times the health and deals three times the damage.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AdjustEnemyParametersAfterSpawn(GameObject enemy)
     {
         if (!elite || enemy.GetComponent<Hp>() is not Hp health) return;
         health.Elite = true;
-        health.ScaleHp(2f);
+        health.ScaleHp(4f);
+        foreach (AutoAttack attack in enemy.GetComponentsInChildren<AutoAttack>(true)) attack.DamageMultiplyer *= 3f;
     }
 }
 
@@ -358,6 +360,7 @@ public partial class EndscreenRetryHelper : MonoBehaviour
 
 public partial class EndOfMatchScoreUIHelper : MonoBehaviour
 {
+    private int experience;
     internal void Show(int xp) => FillUpXPBar(xp);
-    [MethodImpl(MethodImplOptions.NoInlining)] private void FillUpXPBar(int xp) => Debug.Log("Experience gained: " + xp);
+    [MethodImpl(MethodImplOptions.NoInlining)] private void FillUpXPBar(int xp) => experience += xp;
 }

@@ -36,13 +36,14 @@ public partial class PlayerMovement : MonoBehaviour
         Vector2 input = Vector2.zero;
         if (walkTarget is Vector3 target)
         {
-            var away = new Vector2(target.x - transform.position.x, target.z - transform.position.z);
+            var away = new Vector3(target.x - transform.position.x, 0f, target.z - transform.position.z);
             if (away.magnitude < 0.3f) walkTarget = null;
-            else input = away.normalized;
+            else input = new Vector2(Vector3.Dot(away.normalized, Flat(viewTransform.forward)), Vector3.Dot(away.normalized, Flat(viewTransform.right)));
         }
         MoveScript(input);
     }
 
+    // The input is relative to the view: x forward, y to the right.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MoveScript(Vector2 inputVector)
     {
@@ -50,8 +51,10 @@ public partial class PlayerMovement : MonoBehaviour
         if (!Moving) return;
         bool day = !DayNightCycle.Instance || DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Day;
         float pace = sprinting || canAlwaysSprintEquipped ? (day ? sprintSpeedDuringDay : sprintSpeed) : speed;
-        transform.position += new Vector3(inputVector.x, 0f, inputVector.y) * (pace * Time.deltaTime);
+        transform.position += (Flat(viewTransform.forward) * inputVector.x + Flat(viewTransform.right) * inputVector.y) * (pace * Time.deltaTime);
     }
+
+    static Vector3 Flat(Vector3 direction) => new Vector3(direction.x, 0f, direction.z).normalized;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TeleportTo(Vector3 position)
