@@ -178,8 +178,12 @@ internal static class NordfelsScene
         Enemy("E Thing", 200f, 12f, 3f, 1.8f, true, false, ETag.heavy);
         Enemy("E Windboat", 90f, 8f, 10f, 2.5f, false, true, ETag.heavy);
         Enemy("E Dark Warrior", 80f, 12f, 2f, 3f, false, false);
-        Enemy("E Ghost", 30f, 5f, 2f, 3.5f, false, false);
+        Enemy("E Ghost", 30f, 5f, 2f, 3.5f, false, false, ETag.damagedByTowers, ETag.damagedByPlayer);
+        // The spectre makes for the towers first.
+        made["E Ghost"].GetComponent<PathfindMovementEnemy>().targetPriorities.Insert(0, Priority(12f, ETag.tower));
         Enemy("E Flying Wizzard", 25f, 6f, 10f, 3.5f, false, true);
+        // The Afterlife mutation raises a spectre where an enemy falls.
+        PerkManager.instance.godOfAfterlifeEnemy = made["E Ghost"];
         foreach (bool air in new[] { false, true })
         {
             var set = ScriptableObject.CreateInstance<EternalTrialEnemySet>();
