@@ -184,6 +184,21 @@ public class MapTests
     }
 
     [Fact]
+    public void AnOverrunKeepEndsTheMatchWithRetryDayAndNewGame()
+    {
+        using var game = LabMap();
+        game.Send("night");
+        game.WaitFor("frame: Defeat", 300);
+        game.WaitFor("frame button: New Game");
+        game.Send("click Retry Day");
+        game.WaitFor("Retry Day requested; restoring the preparation checkpoint.");
+        game.WaitFor("Scene inspection complete.", 300);
+        string status = Status(game);
+        Assert.Contains("Wave=-1", status);
+        Assert.Contains("Time=Day", status);
+    }
+
+    [Fact]
     public void BuildingTheCastleChargesItsCostAndOpensItsSites()
     {
         using var game = LabMap();

@@ -37,8 +37,9 @@ internal static class NordfelsScene
         new GameObject("Camera Rig").AddComponent<CameraRig>();
 
         Mesh ground = Terrain();
+        // The level ships its graphs unscanned here: the plug-in replaces and scans them, and an unbuilt
+        // (inspected) level is only reported on, so the valley's half-million triangles are not cut twice.
         foreach (NavMeshGraph graph in astar.data.graphs.Cast<NavMeshGraph>()) graph.sourceMesh = ground;
-        astar.Scan();
         var worldToPixels = Matrix4x4.identity;
         worldToPixels.SetRow(0, new Vector4(1f, 0f, 0f, 128f));
         worldToPixels.SetRow(1, new Vector4(0f, 0f, 1f, 128f));

@@ -333,11 +333,15 @@ public partial class EndscreenRetryHelper : MonoBehaviour
 
     internal void Setup(UIFrame frame) => endFrame = frame;
 
+    // The match is lost once the castle is down, or an enemy stands at the keep while it is not built.
     void Update()
     {
-        if (ended || !CastleCenter.instance || !CastleCenter.instance.IsCastleBuilt) return;
-        Hp castle = CastleCenter.instance.GetComponent<BuildSlot>().BuildingParent.GetComponent<Hp>();
-        if (castle && castle.KnockedOut) Show("Defeat");
+        if (ended || !CastleCenter.instance) return;
+        BuildSlot keep = CastleCenter.instance.GetComponent<BuildSlot>();
+        Hp castle = keep.BuildingParent.GetComponent<Hp>();
+        bool breached = keep.Level == 0 && TagManager.instance && TagManager.instance.EnemyUnits
+            .Any(e => e && e.isActiveAndEnabled && Vector3.Distance(e.transform.position, CastleCenter.CastleCenterPosition) < 3f);
+        if (breached || (keep.Level > 0 && castle && castle.KnockedOut)) Show("Defeat");
     }
 
     internal void Victory()

@@ -1,0 +1,133 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Ixlaza.Tests;
+
+/// <summary>
+/// The lab's site, flyer, feedback and building-runtime fixtures (jobs.md 13, second half) and its views
+/// (jobs.md 14: frontier views, visual review, finale capture), run through the lab's command file on the
+/// built map in the stand-in game. Each test shares one game run, ordered so that no command spoils the
+/// starting conditions of the next.
+/// </summary>
+public class ViewLabTests
+{
+    static GameRun LabMap()
+    {
+        var game = new GameRun("--ixlaza-lab");
+        game.WaitFor("Scene inspection complete.", 300);
+        return game;
+    }
+
+    // The command file is renamed into place: the lab polls it every frame, and a file caught
+    // between its creation and its text reads as an empty command, which the lab drops.
+    static void Command(GameRun game, string command)
+    {
+        string path = Path.Combine(Directory.CreateDirectory(game.DataRoot).FullName, "command.txt");
+        File.WriteAllText(path + ".tmp", command);
+        File.Move(path + ".tmp", path, true);
+    }
+
+    // Several fixtures rewrite their report as they go, so it is read once its closing line is there.
+    static string Report(GameRun game, string command, string report, string closing, int seconds = 300)
+    {
+        string path = Path.Combine(game.DataRoot, report);
+        File.Delete(path);
+        Command(game, command);
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; Thread.Sleep(200))
+        {
+            string text = File.Exists(path) ? File.ReadAllText(path) : "";
+            if (text.Contains(closing)) return text;
+        }
+        throw new TimeoutException(command + " never wrote '" + closing + "' to " + report + ". Output ends:\n" + game.Output[^Math.Min(4000, game.Output.Length)..]);
+    }
+
+    static string[] Lines(string report, string start) => report.Split('\n').Where(l => l.StartsWith(start, StringComparison.Ordinal)).ToArray();
+
+    static void AllPass(string report)
+    {
+        Assert.NotEmpty(Lines(report, "PASS "));
+        Assert.Empty(Lines(report, "FAIL "));
+    }
+
+    // A screenshot is a PNG of the screen size at its capture (the stand-in has no renderer).
+    static void Png(GameRun game, string name, int width = 0)
+    {
+        string path = Path.Combine(game.DataRoot, name);
+        Assert.True(File.Exists(path), name + " was not captured");
+        byte[] png = File.ReadAllBytes(path);
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
+        if (width > 0) Assert.Equal(width, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
+    }
+
+    [Fact]
+    public void SiteFeedbackAndBuildingRuntimeFixturesThenFlyersAtNight()
+    {
+        using var game = LabMap();
+        // The read-only snapshots come first, on the untouched map.
+        string feedback = Report(game, "inspect-feedback", "map-feedback.txt", "SUMMARY");
+        Assert.Matches(@"SUMMARY players=[1-9]\d* feedbacks=[1-9]\d* uninitialized=\d+ activeUninitialized=\d+ bindingsOutsideSite=0 foreignOwners=0", feedback);
+        string diagnostics = Report(game, "diagnose-building-runtime", "building-runtime-diagnostics.txt", "SUMMARY");
+        AllPass(diagnostics);
+        Assert.Contains("failures=0 unownedOrDestroyedGlobalSelectors=0", diagnostics);
+        string displays = Report(game, "test-cost-displays", "cost-display-test.txt", "SUMMARY");
+        AllPass(displays);
+        Assert.Matches(@"SUMMARY displays=87 checks=\d+ failures=0", displays);
+
+        // On the fresh map the runtime test buys its Barracks and Archery Range natively.
+        string runtime = Report(game, "test-building-runtime", "building-runtime-test.txt", "SUMMARY");
+        AllPass(runtime);
+        Assert.Contains("PASS Production bars shown without possible training are hidden again", runtime);
+        Assert.Contains("failures=0;", runtime);
+
+        string sites = Report(game, "test-sites", "site-test.txt", "Complete=True");
+        AllPass(sites);
+        Assert.Contains("Failures=0", sites);
+
+        // Last, as it starts the night: two flyers spawned on the air routes keep to the air graph.
+        string flyers = Report(game, "test-flyers", "flyer-geometry.txt", "SAMPLE", 120);
+        Assert.Contains("spawned=2", flyers);
+        Assert.Equal(2, Lines(flyers, "START ").Count(l => l.Contains("flying=True")));
+        Assert.Equal(16, Lines(flyers, "SAMPLE ").Length);
+        Assert.DoesNotContain(Lines(flyers, "SAMPLE "), l => l.Contains("NaN"));
+        Assert.DoesNotContain("Exception", game.Output);
+    }
+
+    [Fact]
+    public void FrontierViewsThenFinaleCaptureWithoutPlanThenVisualReview()
+    {
+        using var game = LabMap();
+        // The balance lab's composition fixture gives three towers their roles, so the views also
+        // photograph one tower of each role.
+        string upgrades = Report(game, "test-upgrades", "upgrade-test.txt", "RESULT");
+        Assert.Matches(@"RESULT checks=\d+ failures=0", upgrades);
+
+        Command(game, "frontier-views");
+        game.WaitFor("Frontier diagnostic views captured", 120);
+        foreach (var name in new[] { "entire-layout", "westwatch", "eastwatch", "pinewatch-farm", "sunstone-farm",
+            "raven-lookout", "crown-lookout", "granite-siegehold", "ashen-trading-post" })
+            Png(game, "frontier-" + name + ".png");
+        foreach (var role in new[] { "volley", "siege", "beacon" }) Png(game, "tower-" + role + ".png");
+
+        // No balance campaign ran in this root, so the finale has no plan: its report says so and the
+        // capture still leaves its frame and finish markers (no night was observed, so no ready marker).
+        string finale = Report(game, "capture-finale", "finale-funded-extended-417.txt", "RESULT");
+        Assert.Contains("FAIL plan file ", finale);
+        Assert.Contains("balance-funded-pilot-extended-417-night30-plan.txt is missing", finale);
+        Assert.Contains("RESULT checks=1 failures=1", finale);
+        string capture = Path.Combine(game.DataRoot, "BattleCapture");
+        for (int i = 0; i < 50 && !File.Exists(Path.Combine(capture, "finished.txt")); i++) Thread.Sleep(100);
+        Assert.Contains("Capture observation ended", File.ReadAllText(Path.Combine(capture, "finished.txt")));
+        Assert.Contains("finished=True frames=0", File.ReadAllText(Path.Combine(capture, "frames.txt")));
+        Assert.False(File.Exists(Path.Combine(capture, "ready.txt")));
+
+        // The review unloads the map, so it runs last.
+        Command(game, "visual-review");
+        game.WaitFor("Desktop visual review captured; map unloaded.", 120);
+        foreach (var name in new[] { "overview-1280", "village-1920", "gate-1920", "outpost-1920", "explored-1920", "menu-1920", "menu-1280" })
+            Png(game, "review-" + name + ".png", int.Parse(name[^4..]));
+        Assert.DoesNotContain("Exception", game.Output);
+    }
+}
