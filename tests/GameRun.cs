@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -65,28 +66,58 @@ internal sealed class GameRun : IDisposable
         }
     }
 
-    /// <summary>Writes a lab command and returns the report it writes once the file is complete.</summary>
-    internal string Lab(string command, string report, int seconds = 300)
+    /// <summary>A lab run, once its launch has built the map and written the scene reports.</summary>
+    internal static GameRun LabMap()
+    {
+        var game = new GameRun("--ixlaza-lab");
+        game.WaitFor("Scene inspection complete.", 300);
+        return game;
+    }
+
+    /// <summary>
+    /// Writes a lab command, renamed into place: the lab polls the file every frame, and a file caught
+    /// between its creation and its text reads as an empty command, which the lab drops.
+    /// </summary>
+    internal void Command(string command)
+    {
+        string file = Path.Combine(Directory.CreateDirectory(DataRoot).FullName, "command.txt");
+        File.WriteAllText(file + ".tmp", command);
+        File.Move(file + ".tmp", file, true);
+    }
+
+    /// <summary>Writes a lab command that leaves no report and waits until the plug-in took it.</summary>
+    internal void Taken(string command)
+    {
+        Command(command);
+        string file = Path.Combine(DataRoot, "command.txt");
+        for (int wait = 0; File.Exists(file) && wait < 600; wait++) Thread.Sleep(100);
+        if (File.Exists(file)) throw new TimeoutException(command + " was never taken");
+    }
+
+    /// <summary>
+    /// Writes a lab command and returns its report: once the report holds its closing line, or, without
+    /// one, once the file stops growing (several fixtures rewrite their report as they go).
+    /// </summary>
+    internal string Lab(string command, string report, string closing = null, int seconds = 300)
     {
         string path = Path.Combine(DataRoot, report);
         if (File.Exists(path)) File.Delete(path);
-        Directory.CreateDirectory(DataRoot);
-        File.WriteAllText(Path.Combine(DataRoot, "command.txt"), command);
+        Command(command);
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        long size = -1;
+        string previous = null;
         while (true)
         {
             Thread.Sleep(200);
-            if (File.Exists(path))
-            {
-                long now = new FileInfo(path).Length;
-                if (now > 0 && now == size) return File.ReadAllText(path);
-                size = now;
-            }
+            string text = File.Exists(path) ? File.ReadAllText(path) : "";
+            if (closing != null ? text.Contains(closing) : text.Length > 0 && text == previous) return text;
+            previous = text;
             if (process.HasExited || DateTime.UtcNow > deadline)
-                throw new TimeoutException($"{command} wrote no {report}. Output ends:\n{Tail(Output)}");
+                throw new TimeoutException($"{command} never completed {report}:\n{text}\nOutput ends:\n{Tail(Output)}");
         }
     }
+
+    internal static string[] Lines(string report, string start) =>
+        report.Split('\n').Where(l => l.StartsWith(start, StringComparison.Ordinal)).ToArray();
 
     internal bool WaitForExit(int seconds) => process.WaitForExit(seconds * 1000);
 

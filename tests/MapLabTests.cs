@@ -13,39 +13,17 @@ namespace Ixlaza.Tests;
 /// </summary>
 public class MapLabTests
 {
-    static GameRun LabMap()
-    {
-        var game = new GameRun("--ixlaza-lab");
-        game.WaitFor("Scene inspection complete.", 300);
-        return game;
-    }
-
-    // A report written as the run goes: read it once its last line is there.
-    static string Finished(GameRun game, string command, string report, string last, int seconds = 900)
-    {
-        game.Lab(command, report, seconds);
-        string path = Path.Combine(game.DataRoot, report);
-        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; Thread.Sleep(500))
-        {
-            string text = File.ReadAllText(path);
-            if (text.Contains(last)) return text;
-        }
-        throw new TimeoutException(command + " never wrote '" + last + "':\n" + File.ReadAllText(path));
-    }
-
-    static string[] Lines(string report, string start) => report.Split('\n').Where(l => l.StartsWith(start)).ToArray();
-
     static void AllPass(string report)
     {
-        Assert.NotEmpty(Lines(report, "PASS "));
-        Assert.Empty(Lines(report, "FAIL "));
+        Assert.NotEmpty(GameRun.Lines(report, "PASS "));
+        Assert.Empty(GameRun.Lines(report, "FAIL "));
         Assert.Matches(@"SUMMARY checks=\d+ failures=0", report);
     }
 
     [Fact]
     public void FogFixtureThenFogViewsAndMinimapOnTheFundedMap()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         AllPass(game.Lab("test-fog", "fog-building-test.txt"));
 
         string views = game.Lab("fog-views", "fog-native-view.txt");
@@ -56,8 +34,8 @@ public class MapLabTests
         // The stand-in has no renderer, so the render texture read back holds no drawn player glyph;
         // every other minimap check is computed from the plug-in's projections.
         string minimap = game.Lab("test-minimap", "minimap-follow-test.txt");
-        Assert.True(Lines(minimap, "PASS ").Length > 40, minimap);
-        Assert.All(Lines(minimap, "FAIL "), l => Assert.Contains("white native player glyph", l));
+        Assert.True(GameRun.Lines(minimap, "PASS ").Length > 40, minimap);
+        Assert.All(GameRun.Lines(minimap, "FAIL "), l => Assert.Contains("white native player glyph", l));
         Assert.Contains("SUMMARY checks=", minimap);
         Assert.DoesNotContain("Exception", game.Output);
     }
@@ -65,12 +43,12 @@ public class MapLabTests
     [Fact]
     public void AdaptiveSpawnFixtureThenFundedWaves()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         AllPass(game.Lab("test-adaptive-spawns", "adaptive-spawn-test.txt"));
 
         // The stand-in's combat is plain: a night may be lost, which ends the fixture with finished=False.
-        string waves = Finished(game, "test-waves", "wave-test.txt", "Final state=");
-        var nights = Lines(waves, "Night ");
+        string waves = game.Lab("test-waves", "wave-test.txt", "Final state=", 900);
+        var nights = GameRun.Lines(waves, "Night ");
         Assert.StartsWith("Night 1 finished=True remainingEnemies=0", nights[0]);
         Assert.All(nights.Where(l => l.Contains("finished=True")), l => Assert.Contains("remainingEnemies=0", l));
         Assert.All(nights.SkipLast(1), l => Assert.Contains("finished=True", l));
@@ -80,7 +58,7 @@ public class MapLabTests
     [Fact]
     public void DifficultyRampThenTheTwelveGoldOpening()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         string ramp = game.Lab("test-difficulty-ramp", "difficulty-ramp-test.txt");
         AllPass(ramp);
         Assert.Contains("completed=True", ramp);
@@ -88,8 +66,8 @@ public class MapLabTests
         game.Lab("test-opening", "opening-test.txt");
         game.WaitFor("Budget opening finished", 300);
         string opening = File.ReadAllText(Path.Combine(game.DataRoot, "opening-test.txt"));
-        Assert.Equal(7, Lines(opening, "PASS ").Length);
-        Assert.Empty(Lines(opening, "FAIL "));
+        Assert.Equal(7, GameRun.Lines(opening, "PASS ").Length);
+        Assert.Empty(GameRun.Lines(opening, "FAIL "));
         Assert.Contains("PASS First night finishes with the castle standing", opening);
         Assert.DoesNotContain("Exception", game.Output);
     }

@@ -17,15 +17,6 @@ public class MapTests
         return game;
     }
 
-    // A lab command that writes no report: waits until the plug-in has taken it.
-    static void Command(GameRun game, string command)
-    {
-        string path = Path.Combine(game.DataRoot, "command.txt");
-        File.WriteAllText(path, command);
-        for (int i = 0; i < 600 && File.Exists(path); i++) Thread.Sleep(100);
-        Assert.False(File.Exists(path), command + " was never taken");
-    }
-
     static string Status(GameRun game) => game.Lab("status", "status.txt");
 
     // The next morning, once the night's wave is beaten.
@@ -112,7 +103,7 @@ public class MapTests
         }
         using var second = GameRun.In(root, "--ixlaza-lab", "--ixlaza-menu-test");
         second.WaitFor("button: Continue - Night 1");
-        Command(second, "continue");
+        second.Taken("continue");
         second.WaitFor("Campaign restored before night 1", 300);
         second.WaitFor("Scene inspection complete.", 300);
         string status = Status(second);
@@ -150,7 +141,7 @@ public class MapTests
     public void TheGamesOwnRunSaveStaysOutWhileNightsPass()
     {
         using var game = LabMap();
-        Command(game, "build-opening");
+        game.Taken("build-opening");
         Assert.Contains("Gold=0", Status(game));
         game.Send("night");
         game.WaitFor("Time: Night");
@@ -170,13 +161,13 @@ public class MapTests
     {
         using var game = LabMap();
         Assert.Contains("Failures=0", game.Lab("validate", "validation.txt"));
-        Command(game, "overview");
-        Command(game, "fog-on");
-        Command(game, "night");
+        game.Taken("overview");
+        game.Taken("fog-on");
+        game.Taken("night");
         Assert.Contains("Time=Night", Status(game));
-        Command(game, "menu");
+        game.Taken("menu");
         game.WaitFor("Scene loaded: _LevelSelect");
-        Command(game, "play");
+        game.Taken("play");
         game.WaitFor("Scene loaded: Nordfels");
         game.WaitFor("Scene inspection complete.", 300);
         Assert.Contains("Wave=-1", Status(game));

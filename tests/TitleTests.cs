@@ -80,18 +80,18 @@ public class TitleTests
     {
         using var game = new GameRun("--ixlaza-lab", "--ixlaza-menu-test");
         game.WaitFor("button: Play Ixlaza");
-        Command(game, "resolution-1920");
+        game.Taken("resolution-1920");
         game.Lab("capture", "capture.png");
         Assert.Equal((1920, 1080), PngSize(Path.Combine(game.DataRoot, "capture.png")));
-        Command(game, "resolution-1280");
+        game.Taken("resolution-1280");
         game.Lab("capture", "capture.png");
         Assert.Equal((1280, 800), PngSize(Path.Combine(game.DataRoot, "capture.png")));
-        Command(game, "open-loadout");
+        game.Taken("open-loadout");
         string state = game.Lab("inspect-loadout", "loadout-inspection.txt");
         Assert.Contains("pending=True", state);
         Assert.Contains("selectedLevel=Ixlaza", state);
         Assert.Contains("playButton.onApply: Loadout Frame.StartLevel", state);
-        Command(game, "quit");
+        game.Taken("quit");
         Assert.True(game.WaitForExit(30));
     }
 
@@ -119,16 +119,6 @@ public class TitleTests
         CampaignStore.Write(Path.Combine(root, "IxlazaData", "campaign-v1.save"), CampaignResume.Compatibility,
             CampaignJson.Write(snapshot));
         return root;
-    }
-
-    /// <summary>Writes a lab command that leaves no report and waits until the plug-in took it.</summary>
-    static void Command(GameRun game, string command)
-    {
-        string path = Path.Combine(game.DataRoot, "command.txt");
-        Directory.CreateDirectory(game.DataRoot);
-        File.WriteAllText(path, command);
-        for (int wait = 0; File.Exists(path) && wait < 600; wait++) Thread.Sleep(100);
-        Assert.False(File.Exists(path), command + " was never taken");
     }
 
     // The width and height of the PNG's IHDR chunk.

@@ -14,42 +14,10 @@ namespace Ixlaza.Tests;
 /// </summary>
 public class ViewLabTests
 {
-    static GameRun LabMap()
-    {
-        var game = new GameRun("--ixlaza-lab");
-        game.WaitFor("Scene inspection complete.", 300);
-        return game;
-    }
-
-    // The command file is renamed into place: the lab polls it every frame, and a file caught
-    // between its creation and its text reads as an empty command, which the lab drops.
-    static void Command(GameRun game, string command)
-    {
-        string path = Path.Combine(Directory.CreateDirectory(game.DataRoot).FullName, "command.txt");
-        File.WriteAllText(path + ".tmp", command);
-        File.Move(path + ".tmp", path, true);
-    }
-
-    // Several fixtures rewrite their report as they go, so it is read once its closing line is there.
-    static string Report(GameRun game, string command, string report, string closing, int seconds = 300)
-    {
-        string path = Path.Combine(game.DataRoot, report);
-        File.Delete(path);
-        Command(game, command);
-        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; Thread.Sleep(200))
-        {
-            string text = File.Exists(path) ? File.ReadAllText(path) : "";
-            if (text.Contains(closing)) return text;
-        }
-        throw new TimeoutException(command + " never wrote '" + closing + "' to " + report + ". Output ends:\n" + game.Output[^Math.Min(4000, game.Output.Length)..]);
-    }
-
-    static string[] Lines(string report, string start) => report.Split('\n').Where(l => l.StartsWith(start, StringComparison.Ordinal)).ToArray();
-
     static void AllPass(string report)
     {
-        Assert.NotEmpty(Lines(report, "PASS "));
-        Assert.Empty(Lines(report, "FAIL "));
+        Assert.NotEmpty(GameRun.Lines(report, "PASS "));
+        Assert.Empty(GameRun.Lines(report, "FAIL "));
     }
 
     // A screenshot is a PNG of the screen size at its capture (the stand-in has no renderer).
@@ -65,52 +33,52 @@ public class ViewLabTests
     [Fact]
     public void FeedbackCostDisplaySiteAndRuntimeFixturesThenFlyersAtNight()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         // The read-only snapshot comes first, on the untouched map.
-        string feedback = Report(game, "inspect-feedback", "map-feedback.txt", "SUMMARY");
+        string feedback = game.Lab("inspect-feedback", "map-feedback.txt", "SUMMARY");
         Assert.Matches(@"SUMMARY players=[1-9]\d* feedbacks=[1-9]\d* uninitialized=\d+ activeUninitialized=\d+ bindingsOutsideSite=0 foreignOwners=0", feedback);
-        string displays = Report(game, "test-cost-displays", "cost-display-test.txt", "SUMMARY");
+        string displays = game.Lab("test-cost-displays", "cost-display-test.txt", "SUMMARY");
         AllPass(displays);
         Assert.Matches(@"SUMMARY displays=87 checks=\d+ failures=0", displays);
 
-        string sites = Report(game, "test-sites", "site-test.txt", "Complete=True");
+        string sites = game.Lab("test-sites", "site-test.txt", "Complete=True");
         AllPass(sites);
         Assert.Contains("Failures=0", sites);
         // After the site test the castle, the clones and the mills stand built, so the runtime
         // diagnostics see built Barracks and Archery Ranges as well as locked ones.
-        string diagnostics = Report(game, "diagnose-building-runtime", "building-runtime-diagnostics.txt", "SUMMARY");
+        string diagnostics = game.Lab("diagnose-building-runtime", "building-runtime-diagnostics.txt", "SUMMARY");
         AllPass(diagnostics);
         Assert.Contains("built=True", diagnostics);
         Assert.Contains("failures=0 unownedOrDestroyedGlobalSelectors=0", diagnostics);
 
         // Last, as it starts the night: two flyers spawned on the air routes keep to the air graph.
-        string flyers = Report(game, "test-flyers", "flyer-geometry.txt", "SAMPLE", 120);
+        string flyers = game.Lab("test-flyers", "flyer-geometry.txt", "SAMPLE", 120);
         Assert.Contains("spawned=2", flyers);
-        Assert.Equal(2, Lines(flyers, "START ").Count(l => l.Contains("flying=True")));
+        Assert.Equal(2, GameRun.Lines(flyers, "START ").Count(l => l.Contains("flying=True")));
         // Towers built by the site test may shoot a flyer down; a fallen flyer is no longer sampled.
-        Assert.True(Lines(flyers, "SAMPLE ").Length >= 2, flyers);
-        Assert.DoesNotContain(Lines(flyers, "SAMPLE "), l => l.Contains("NaN"));
+        Assert.True(GameRun.Lines(flyers, "SAMPLE ").Length >= 2, flyers);
+        Assert.DoesNotContain(GameRun.Lines(flyers, "SAMPLE "), l => l.Contains("NaN"));
         Assert.DoesNotContain("Exception", game.Output);
     }
 
     [Fact]
     public void BuildingRuntimeAndFrontierViewsThenFinaleCaptureWithoutPlanThenVisualReview()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         // The balance lab's composition fixture raises the keep and gives three towers their roles,
         // so the views also photograph one tower of each role.
-        string upgrades = Report(game, "test-upgrades", "upgrade-test.txt", "RESULT");
+        string upgrades = game.Lab("test-upgrades", "upgrade-test.txt", "RESULT");
         Assert.Matches(@"RESULT checks=\d+ failures=0", upgrades);
 
         // The keep tiers opened the Barracks and Archery Range sites, which the runtime test now buys
         // at their native price (on a map without a castle none can be built).
-        string runtime = Report(game, "test-building-runtime", "building-runtime-test.txt", "SUMMARY");
+        string runtime = game.Lab("test-building-runtime", "building-runtime-test.txt", "SUMMARY");
         AllPass(runtime);
         Assert.Matches(@"PASS Barracks .+ is built at level 1\n", runtime);
         Assert.Matches(@"PASS Archery Range .+ is built at level 1\n", runtime);
         Assert.Contains("failures=0;", runtime);
 
-        Command(game, "frontier-views");
+        game.Command("frontier-views");
         game.WaitFor("Frontier diagnostic views captured", 120);
         foreach (var name in new[] { "entire-layout", "westwatch", "eastwatch", "pinewatch-farm", "sunstone-farm",
             "raven-lookout", "crown-lookout", "granite-siegehold", "ashen-trading-post" })
@@ -119,7 +87,7 @@ public class ViewLabTests
 
         // No balance campaign ran in this root, so the finale has no plan: its report says so and the
         // capture still leaves its frame and finish markers (no night was observed, so no ready marker).
-        string finale = Report(game, "capture-finale", "finale-funded-extended-417.txt", "RESULT");
+        string finale = game.Lab("capture-finale", "finale-funded-extended-417.txt", "RESULT");
         Assert.Contains("FAIL plan file ", finale);
         Assert.Contains("balance-funded-pilot-extended-417-night30-plan.txt is missing", finale);
         Assert.Contains("RESULT checks=1 failures=1", finale);
@@ -130,7 +98,7 @@ public class ViewLabTests
         Assert.False(File.Exists(Path.Combine(capture, "ready.txt")));
 
         // The review unloads the map, so it runs last.
-        Command(game, "visual-review");
+        game.Command("visual-review");
         game.WaitFor("Desktop visual review captured; map unloaded.", 120);
         foreach (var name in new[] { "overview-1280", "village-1920", "gate-1920", "outpost-1920", "explored-1920", "menu-1920", "menu-1280" })
             Png(game, "review-" + name + ".png", int.Parse(name[^4..]));
