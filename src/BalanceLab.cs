@@ -449,6 +449,11 @@ internal static class BalanceLab
 	/// (BalancePilot.NativePilotInput).
 	/// </summary>
 	internal static bool QuarantineInput { get; private set; }
+	/// <summary>
+	/// Campaign game speed, as in the wave test, so thirty nights fit a lab session; the
+	/// waits are in real time and so stay as long.
+	/// </summary>
+	internal const float LabSpeed = 4f;
 
 	private static void Check(StringBuilder report, bool pass, string label)
 		=> report.AppendLine((pass ? "PASS " : "FAIL ") + label);
@@ -690,8 +695,9 @@ internal static class BalanceLab
 		finally { Running = false; }
 	}
 
-	// Plays one night from the pilot's post to daybreak, game over or a ten-minute limit, and
-	// reports it. atDusk runs once the pilot is in place, just before the night starts.
+	// Plays one night from the pilot's post to daybreak, game over (the keep's fall included, as
+	// the night can no longer be held) or a ten-minute limit, and reports it. atDusk runs once the
+	// pilot is in place, just before the night starts.
 	private static System.Collections.IEnumerator PlayNight(int night, BalancePilot pilot, StringBuilder report, Action atDusk)
 	{
 		pilot.PrepareForNight(night);
@@ -708,7 +714,7 @@ internal static class BalanceLab
 			yield return null;
 			keepbreakers = Math.Max(keepbreakers, TagManager.instance.EnemyUnits.Count(CampaignBalance.IsKeepAssault));
 		}
-		while (DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Night
+		while (DayNightCycle.Instance.CurrentTimestate == DayNightCycle.Timestate.Night && KeepStands()
 			&& LocalGamestate.Instance.CurrentState == LocalGamestate.State.InGame && Time.realtimeSinceStartup < deadline);
 		Check(report, Held(), "night " + night + " held: prepared=" + prepared + " gold=" + gold + "->" + PlayerInteraction.instance.Balance
 			+ " keepStands=" + KeepStands() + " enemiesLeft=" + EnemySpawner.instance.NumberOfEnemiesOnTheMap
@@ -731,7 +737,7 @@ internal static class BalanceLab
 		string name = "balance-" + (funded ? "funded" : "idle") + "-pilot-" + (extended ? "extended" : "native") + "-" + seed;
 		var report = new StringBuilder("Thirty-night balance run on earned gold: " + (funded ? "purchases by a plan seeded " + seed : "no purchases")
 			+ ", " + (extended ? "extended tiers allowed" : "native tiers only") + "; native scripted pilot" + (funded ? "" : " without combat")
-			+ ".\n" + CampaignBalance.Revision + "\n");
+			+ ", speed " + LabSpeed + ".\n" + CampaignBalance.Revision + "\n");
 		return Guarded(name + ".txt", report, Campaign(funded, extended, seed, name, report));
 	}
 
@@ -752,7 +758,9 @@ internal static class BalanceLab
 			}
 			File.WriteAllText(Path.Combine(Plugin.DataRoot, name + "-night30-plan.txt"), plan.ToString());
 		}
+		float scale = Time.timeScale;
 		Running = QuarantineInput = true;
+		Time.timeScale = LabSpeed;
 		var pilot = MapBuilder.Root.AddComponent<BalancePilot>();
 		// Set before the pilot's Start, which keeps the attacks inert when combat is off.
 		pilot.CombatEnabled = funded;
@@ -783,6 +791,7 @@ internal static class BalanceLab
 		}
 		finally
 		{
+			Time.timeScale = scale;
 			Running = QuarantineInput = false;
 			UnityEngine.Object.Destroy(pilot);
 		}
