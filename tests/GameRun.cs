@@ -119,6 +119,13 @@ internal sealed class GameRun : IDisposable
     internal static string[] Lines(string report, string start) =>
         report.Split('\n').Where(l => l.StartsWith(start, StringComparison.Ordinal)).ToArray();
 
+    /// <summary>The report passed checks and failed none.</summary>
+    internal static void AllPass(string report)
+    {
+        Xunit.Assert.NotEmpty(Lines(report, "PASS "));
+        Xunit.Assert.Empty(Lines(report, "FAIL "));
+    }
+
     internal bool WaitForExit(int seconds) => process.WaitForExit(seconds * 1000);
 
     static string Tail(string text) => text.Length > 4000 ? text[^4000..] : text;

@@ -15,8 +15,7 @@ public class MapLabTests
 {
     static void AllPass(string report)
     {
-        Assert.NotEmpty(GameRun.Lines(report, "PASS "));
-        Assert.Empty(GameRun.Lines(report, "FAIL "));
+        GameRun.AllPass(report);
         Assert.Matches(@"SUMMARY checks=\d+ failures=0", report);
     }
 

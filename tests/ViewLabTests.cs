@@ -14,12 +14,6 @@ namespace Ixlaza.Tests;
 /// </summary>
 public class ViewLabTests
 {
-    static void AllPass(string report)
-    {
-        Assert.NotEmpty(GameRun.Lines(report, "PASS "));
-        Assert.Empty(GameRun.Lines(report, "FAIL "));
-    }
-
     // A screenshot is a PNG of the screen size at its capture (the stand-in has no renderer).
     static void Png(GameRun game, string name, int width = 0)
     {
@@ -38,16 +32,16 @@ public class ViewLabTests
         string feedback = game.Lab("inspect-feedback", "map-feedback.txt", "SUMMARY");
         Assert.Matches(@"SUMMARY players=[1-9]\d* feedbacks=[1-9]\d* uninitialized=\d+ activeUninitialized=\d+ bindingsOutsideSite=0 foreignOwners=0", feedback);
         string displays = game.Lab("test-cost-displays", "cost-display-test.txt", "SUMMARY");
-        AllPass(displays);
+        GameRun.AllPass(displays);
         Assert.Matches(@"SUMMARY displays=87 checks=\d+ failures=0", displays);
 
         string sites = game.Lab("test-sites", "site-test.txt", "Complete=True");
-        AllPass(sites);
+        GameRun.AllPass(sites);
         Assert.Contains("Failures=0", sites);
         // After the site test the castle, the clones and the mills stand built, so the runtime
         // diagnostics see built Barracks and Archery Ranges as well as locked ones.
         string diagnostics = game.Lab("diagnose-building-runtime", "building-runtime-diagnostics.txt", "SUMMARY");
-        AllPass(diagnostics);
+        GameRun.AllPass(diagnostics);
         Assert.Contains("built=True", diagnostics);
         Assert.Contains("failures=0 unownedOrDestroyedGlobalSelectors=0", diagnostics);
 
@@ -73,7 +67,7 @@ public class ViewLabTests
         // The keep tiers opened the Barracks and Archery Range sites, which the runtime test now buys
         // at their native price (on a map without a castle none can be built).
         string runtime = game.Lab("test-building-runtime", "building-runtime-test.txt", "SUMMARY");
-        AllPass(runtime);
+        GameRun.AllPass(runtime);
         Assert.Matches(@"PASS Barracks .+ is built at level 1\n", runtime);
         Assert.Matches(@"PASS Archery Range .+ is built at level 1\n", runtime);
         Assert.Contains("failures=0;", runtime);
