@@ -100,10 +100,9 @@ public class TitleTests
     {
         using var game = new GameRun("--ixlaza-lab", "--ixlaza-menu-test");
         game.WaitFor("button: Play Ixlaza");
-        string report = game.Lab("test-loadout", "native-loadout-test.txt");
-        const string Launch = "PASS native Play starts only the custom Nordfels-backed run";
-        Assert.Contains(Launch, report);
-        Assert.DoesNotContain("FAIL", report[..report.IndexOf(Launch, StringComparison.Ordinal)]);
+        string report = game.Lab("test-loadout", "native-loadout-test.txt", "RESULT ");
+        Assert.DoesNotContain("FAIL", report);
+        Assert.Contains("RESULT passes=27 failures=0", report);
     }
 
     /// <summary>A game root holding a lab checkpoint whose loadout names an item this game lacks.</summary>

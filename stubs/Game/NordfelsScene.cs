@@ -113,7 +113,7 @@ internal static class NordfelsScene
         return mesh;
     }
 
-    /// <summary>The hero: movement, treasury (saved with its entity), health and its stab.</summary>
+    /// <summary>The hero: movement, treasury (saved with its entity), health, its stab and its passive attack.</summary>
     static void Player()
     {
         GameObject hero = Make("Player", null, new Vector3(0f, 0f, -17f), false);
@@ -123,6 +123,7 @@ internal static class NordfelsScene
         hero.AddComponent<PlayerMovement>();
         hero.AddComponent<PlayerInteraction>();
         hero.AddComponent<StabMA>().targetPriorities.Add(Priority(3f, ETag.Enemy));
+        hero.AddComponent<ManualAttack>().targetPriorities.Add(Priority(3f, ETag.Enemy));
         Model(hero.transform, "Hero", Material("Hero"), Vector3.zero, new Vector3(.8f, 1.8f, .8f));
         hero.SetActive(true);
     }
