@@ -18,10 +18,9 @@ public class CampaignLabTests
     public void CampaignFixturesResumeRestartAndProgress()
     {
         string root;
-        using (var first = new GameRun("--ixlaza-lab"))
+        using (var first = GameRun.LabMap())
         {
             root = first.Root;
-            first.WaitFor("Scene inspection complete", 300);
             first.Lab("prepare-resume", "resume-prepare.txt", "READY saved night=15 sites=87");
             Assert.True(File.Exists(Path.Combine(first.DataRoot, "resume-expected.json")));
         }

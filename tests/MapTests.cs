@@ -9,14 +9,6 @@ namespace Ixlaza.Tests;
 /// <summary>The plug-in's map in the stand-in game's Nordfels scene: launch, fog, upgrades, checkpoints, restarts, the game's own saves, the lab's map commands.</summary>
 public class MapTests
 {
-    // A lab run launches by itself; its scene reports are written once the map is ready.
-    static GameRun LabMap(string root = null)
-    {
-        var game = GameRun.In(root, "--ixlaza-lab");
-        game.WaitFor("Scene inspection complete.", 300);
-        return game;
-    }
-
     static string Status(GameRun game) => game.Lab("status", "status.txt");
 
     // The next morning, once the night's wave is beaten.
@@ -36,7 +28,7 @@ public class MapTests
     [Fact]
     public void LabLaunchRebuildsNordfelsWithTheAuthoredSitesAndReportsIt()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         Assert.Contains("Building layout verified: 87 slots, 60 independent native clones, 87 unique save identities.", game.Output);
         Assert.Contains("Native enemy catalogue: 16 prefabs; Air=E Flyer, E Flying Wizzard", game.Output);
         Assert.Contains("Ixlaza - mountain pass", File.ReadAllText(Path.Combine(game.DataRoot, "scene-inspection.txt")));
@@ -67,7 +59,7 @@ public class MapTests
     [Fact]
     public void FogHidesAnEnemyOutsideBuildingVision()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         game.Send("night");
         game.WaitFor("Time: Night");
         string fog = game.Lab("inspect-map", "fog-inspection.txt");
@@ -82,7 +74,7 @@ public class MapTests
     [Fact]
     public void ExtendedKeepTiersAreBoughtAfterTheNativeOnes()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         string report = game.Lab("test-upgrades", "upgrade-test.txt");
         Assert.Contains("PASS Charter bought at its quoted cost", report);
         Assert.Contains("PASS Citadel bought at its quoted cost and completes the keep", report);
@@ -93,7 +85,7 @@ public class MapTests
     public void ACheckpointContinuesIntoTheSameNightWithTheSameGold()
     {
         string root;
-        using (var first = LabMap())
+        using (var first = GameRun.LabMap())
         {
             root = first.Root;
             first.Send("build Castle Center");
@@ -115,7 +107,7 @@ public class MapTests
     [Fact]
     public void RetryDayAndNewGameRestartInsideTheMap()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         game.Send("build Castle Center");
         game.WaitFor("gold 9");
         game.Send("night");
@@ -140,7 +132,7 @@ public class MapTests
     [Fact]
     public void TheGamesOwnRunSaveStaysOutWhileNightsPass()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         game.Taken("build-opening");
         Assert.Contains("Gold=0", Status(game));
         game.Send("night");
@@ -159,7 +151,7 @@ public class MapTests
     [Fact]
     public void LabMapCommandsRunAndReport()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         Assert.Contains("Failures=0", game.Lab("validate", "validation.txt"));
         game.Taken("overview");
         game.Taken("fog-on");
@@ -177,7 +169,7 @@ public class MapTests
     [Fact]
     public void AnOverrunKeepEndsTheMatchWithRetryDayAndNewGame()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         game.Send("night");
         game.WaitFor("frame: Defeat", 300);
         game.WaitFor("frame button: New Game");
@@ -192,7 +184,7 @@ public class MapTests
     [Fact]
     public void BuildingTheCastleChargesItsCostAndOpensItsSites()
     {
-        using var game = LabMap();
+        using var game = GameRun.LabMap();
         string Sites()
         {
             int from = game.Output.Length;
