@@ -112,6 +112,8 @@ public class BalanceLabTests : IClassFixture<BalanceMapReports>
         Assert.Contains("; native scripted pilot, speed 4.", report);
         PaidOnlyWhenAffordable(report);
         Assert.NotEmpty(Purchases(report));
+        // The hero's passive attack fires by itself while the pilot holds at its range.
+        Assert.Matches(@"passiveUses=[1-9]", report);
         // Nights are played in order from the first; the run stops at the first night not held.
         var nights = report.Split('\n').Where(l => l.StartsWith("PASS night ") || l.StartsWith("FAIL night ")).ToArray();
         Assert.NotEmpty(nights);

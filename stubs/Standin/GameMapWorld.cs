@@ -64,7 +64,7 @@ public partial class PlayerMovement : MonoBehaviour
     }
 }
 
-/// <summary>The treasury, and the building site the hero stands at (focused).</summary>
+/// <summary>The treasury, the building site the hero stands at (focused), and the hero's passive attack, asked for each frame.</summary>
 public partial class PlayerInteraction : MonoBehaviour, SaveLoadEntity.IData
 {
     public static PlayerInteraction instance;
@@ -81,7 +81,7 @@ public partial class PlayerInteraction : MonoBehaviour, SaveLoadEntity.IData
     public int Networth => networth;
 
     void Awake() => instance = this;
-    void Update() => FetchInteractors();
+    void Update() { FetchInteractors(); if (AutoAttack) AutoAttack.TryToAttack(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddCoin(int amount)
