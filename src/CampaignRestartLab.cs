@@ -19,8 +19,10 @@ internal static class CampaignRestartLab
         if (!Plugin.Lab || !Plugin.Ready || Ixlaza.MapBuilder.KeptBuildings.Any(s => s.Level > 0))
             throw new InvalidOperationException("Restart fixture requires a fresh isolated map.");
         Running = true;
-        // The finally clears Running even if the coroutine is stopped or throws.
-        try { yield return RunIsolated(plugin); }
+        // The isolated run is stepped here rather than nested, so the finally clears Running even
+        // if it throws.
+        var run = RunIsolated(plugin);
+        try { while (run.MoveNext()) yield return run.Current; }
         finally { Running = false; }
     }
 

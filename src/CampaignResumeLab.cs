@@ -122,9 +122,11 @@ if(!Plugin.Ready)yield break;
 Check(EnemySpawner.instance.Wavenumber==wave&&PlayerInteraction.instance.Balance==balance,"Continue preserves night and treasury");
 // OverwriteCurrentSave is turned off before Retry, so the level restart resumes from the stored
 // checkpoint in the same process.
-MatchSaveLoadHandler.OverwriteCurrentSave=false;SceneTransitionManager.instance.RestartCurrentLevel();deadline=Time.realtimeSinceStartup+45;while(!Plugin.Ready&&Time.realtimeSinceStartup<deadline)yield return null;
-Check(Plugin.Ready&&CampaignResume.ResumedThisScene,"native Retry restores checkpoint in same process");
-if(!Plugin.Ready)yield break;
+// The resumed scene stays loaded and ready until the restart replaces it, so the wait is for a
+// new map root.
+var root=MapBuilder.Root;MatchSaveLoadHandler.OverwriteCurrentSave=false;SceneTransitionManager.instance.RestartCurrentLevel();deadline=Time.realtimeSinceStartup+45;while((!Plugin.Ready||MapBuilder.Root==root)&&Time.realtimeSinceStartup<deadline)yield return null;
+Check(Plugin.Ready&&MapBuilder.Root!=root&&CampaignResume.ResumedThisScene,"native Retry restores checkpoint in same process");
+if(!Plugin.Ready||MapBuilder.Root==root)yield break;
 Check(EnemySpawner.instance.Wavenumber==wave&&PlayerInteraction.instance.Balance==balance,"Retry preserves night and treasury");
 // After MarkComplete, the title screen still has a save to show, but Continue must be refused.
 CampaignResume.MarkComplete();

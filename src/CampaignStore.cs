@@ -39,13 +39,15 @@ namespace Ixlaza
                 if(first!=Magic && first!=null && first.StartsWith("IXLAZA-CAMPAIGN-",StringComparison.Ordinal))
                     throw new NotSupportedException("This checkpoint needs a different Ixlaza save version. Start a new run to replace it.");
                 if(first!=Magic)throw new InvalidDataException("Unknown campaign checkpoint format.");
-                if(reader.ReadLine()!=compatibility)
-                    throw new NotSupportedException("This checkpoint needs its original game/mod campaign version. Start a new run to replace it.");
+                string version=reader.ReadLine();
                 string expected=reader.ReadLine();
                 // The checksum covers only the text after the third line; the header lines are
-                // checked separately.
+                // checked separately. It is checked first, so a truncated or damaged file reads as
+                // damage and not as another campaign version.
                 string payload=reader.ReadToEnd();
                 if(expected!=Digest(payload))throw new InvalidDataException("Campaign checkpoint checksum does not match.");
+                if(version!=compatibility)
+                    throw new NotSupportedException("This checkpoint needs its original game/mod campaign version. Start a new run to replace it.");
                 return payload;
             }
         }

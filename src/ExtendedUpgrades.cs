@@ -32,8 +32,13 @@ namespace Ixlaza
             foreach (var building in buildings)
             {
                 // Buildings already given state are skipped, so calling this again does not add
-                // the tiers twice.
-                if (building.GetComponent<ExtendedBuildingState>()) continue;
+                // the tiers twice; the texts of their added tiers go back into the cleared table.
+                if (building.GetComponent<ExtendedBuildingState>() is { } installed)
+                {
+                    foreach (var choice in building.upgrades.Skip(installed.NativeTierCount).SelectMany(u => u.upgradeBranches).Select(b => b.choiceDetails))
+                    { text[choice.name] = choice.name.Substring("Ixlaza/".Length); text[choice.name + "/Description"] = choice.tooltip; }
+                    continue;
+                }
                 if (building.buildingName != "Defense Tower" && building != Keep) continue;
                 var state = building.gameObject.AddComponent<ExtendedBuildingState>();
                 state.Slot = building;

@@ -186,7 +186,7 @@ internal static class MapFeedbackLab {
   /// <summary>
   /// Invariant culture keeps numbers formatted the same on every locale.
   /// </summary>
-  private static string Value(object? value) => value is Component c ? Location(c) : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "null";
+  private static string Value(object? value) => value is Component c ? Location(c) : value is null ? "null" : Convert.ToString(value, CultureInfo.InvariantCulture);
 
   /// <summary>
   /// Builds a slash path from the component up to the map root, e.g. "map:Site/Display/Amount"; a

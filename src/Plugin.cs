@@ -373,6 +373,7 @@ public class Plugin : BaseUnityPlugin {
             LocalGamestate.SelectedGameMode = LocalGamestate.GameMode.Classic;
             SceneTransitionManager.instance.TransitionFromNullToLevel("Nordfels");
         } catch (System.Exception exception) {
+            ActiveMap = false;
             LoadError = exception.Message;
             Logger.LogError($"Ixlaza Continue failed: {exception}");
         }
@@ -452,9 +453,9 @@ public class Plugin : BaseUnityPlugin {
             }
             yield return new WaitForSecondsRealtime(3f);
         }
-        // Reports and screenshots are written only in lab or inspect runs, since Lab also covers
-        // inspect through DataRoot.
-        if (!Lab || !ActiveMap || !scene.IsValid() || !scene.isLoaded) yield break;
+        // Reports and screenshots are written only in lab or inspect runs, whose DataRoot is under
+        // the game root.
+        if (!(Lab || Inspect) || !ActiveMap || !scene.IsValid() || !scene.isLoaded) yield break;
         var output = new StringBuilder();
         output.AppendLine("ROOTS");
         foreach (var root in scene.GetRootGameObjects()) output.AppendLine(root.name);

@@ -40,6 +40,21 @@ public class MapTests
     }
 
     [Fact]
+    public void InspectRunReportsNordfelsUnbuilt()
+    {
+        using var game = new GameRun("--ixlaza-inspect");
+        game.WaitFor("button: Play Ixlaza");
+        game.Send("click Play Ixlaza");
+        game.WaitFor("frame: Loadout Frame (level Ixlaza)");
+        game.Send("click Play");
+        game.WaitFor("Scene inspection complete.", 300);
+        string scene = File.ReadAllText(Path.Combine(game.DataRoot, "scene-inspection.txt"));
+        Assert.Contains("BUILDINGS", scene);
+        Assert.DoesNotContain("Ixlaza - mountain pass", scene);
+        Assert.True(File.Exists(Path.Combine(game.DataRoot, "inspection.png")));
+    }
+
+    [Fact]
     public void ConfirmedLoadoutOpensTheMapWithItsHud()
     {
         using var game = new GameRun();
@@ -134,6 +149,8 @@ public class MapTests
     {
         using var game = GameRun.LabMap();
         game.Taken("build-opening");
+        // The twelve starting gold pay the castle, the tower and three houses once each.
+        game.WaitFor("label: 5 buildings", 30);
         Assert.Contains("Gold=0", Status(game));
         game.Send("night");
         game.WaitFor("Time: Night");

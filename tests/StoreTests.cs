@@ -24,6 +24,11 @@ public sealed class StoreTests : IDisposable
         File.AppendAllText(SavePath, "tampered");
         Assert.Equal("{\"wave\":3}", CampaignStore.Read(SavePath, "v1", out recovered));
         Assert.True(recovered);
+
+        // Cut off after its first line, the checkpoint is damaged, not another version.
+        File.WriteAllText(SavePath, "IXLAZA-CAMPAIGN-1\n");
+        Assert.Equal("{\"wave\":3}", CampaignStore.Read(SavePath, "v1", out recovered));
+        Assert.True(recovered);
     }
 
     [Fact]
