@@ -225,7 +225,7 @@ internal sealed class AdaptiveSpawns : MonoBehaviour
 
     internal static float Project(MapLayout.Route route, Vector2 position)
     {
-        float running = 0, best = 0, bestDistance = float.PositiveInfinity;
+        float running = 0, best = 0, bestSquaredDistance = float.PositiveInfinity;
         for (int i = 0; i < route.Points.Length - 1; i++) {
             var segment = route.Points[i + 1] - route.Points[i];
             float length = segment.magnitude;
@@ -233,9 +233,9 @@ internal sealed class AdaptiveSpawns : MonoBehaviour
             // route start.
             float t = Mathf.Clamp01(Vector2.Dot(
                 position - route.Points[i], segment) / segment.sqrMagnitude);
-            float distance = (position - (route.Points[i] + segment * t))
+            float squaredDistance = (position - (route.Points[i] + segment * t))
                 .sqrMagnitude;
-            if (distance < bestDistance) { bestDistance = distance; best = running + length * t; }
+            if (squaredDistance < bestSquaredDistance) { bestSquaredDistance = squaredDistance; best = running + length * t; }
             running += length;
         }
         return best;

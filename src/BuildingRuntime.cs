@@ -29,9 +29,9 @@ namespace Ixlaza
 			// Clears all registries so a reinstall starts from only the given buildings; the UI
 			// cache is cleared too, since it may hold selectors from the old set.
 			selectors.Clear();selectorUis.Clear();respawners.Clear();Sites.Clear();allProductionBars.Clear();
-			var cloned=buildings.Where(s=>s).ToArray();
-			foreach(var slot in cloned.Where(s=>MapBuilder.ClonedBuildings.Contains(s)&&(s.buildingName=="House"||s.buildingName=="Defense Tower")))RepairCollisionCache(slot);
-			foreach(var slot in cloned.Where(s=>s.buildingName=="Barracks"||s.buildingName=="Archery Range"))
+			var slots=buildings.Where(s=>s).ToArray();
+			foreach(var slot in slots.Where(s=>MapBuilder.ClonedBuildings.Contains(s)&&(s.buildingName=="House"||s.buildingName=="Defense Tower")))RepairCollisionCache(slot);
+			foreach(var slot in slots.Where(s=>s.buildingName=="Barracks"||s.buildingName=="Archery Range"))
 			{
 				Sites.Add(slot);RepairCollisionCache(slot);
 				foreach(var selector in slot.GetComponentsInChildren<UnitProductionSelector>(true))selectors.Add(selector,slot);
@@ -185,9 +185,9 @@ namespace Ixlaza
 		static List<Collider> Suspended(SuspendPlayerCollisionUntilNoOverlap suspension)=>suspendedColliders.GetValue(suspension) as List<Collider>;
 		static IEnumerable<(BuildSlot Slot,BoxCollider Footprint,SuspendPlayerCollisionUntilNoOverlap Suspension)> CloneSuspensions()=>
 			MapBuilder.ClonedBuildings.Where(s=>s&&(s.buildingName=="House"||s.buildingName=="Defense Tower"||s.buildingName=="Barracks"||s.buildingName=="Archery Range"))
-			.SelectMany(s=>s.GetComponentsInChildren<SuspendPlayerCollisionUntilNoOverlap>(true).Select(x=>(s,mainCollider.GetValue(s) as BoxCollider,x)))
+			.SelectMany(s=>s.GetComponentsInChildren<SuspendPlayerCollisionUntilNoOverlap>(true).Select(x=>(Slot:s,Footprint:mainCollider.GetValue(s) as BoxCollider,Suspension:x)))
 			// Only suspensions on or above the footprint are repaired, as RepairCollisionCache does.
-			.Where(e=>e.Item2&&e.Item2.transform.IsChildOf(e.Item3.transform));
+			.Where(e=>e.Footprint&&e.Footprint.transform.IsChildOf(e.Suspension.transform));
 		/// <summary>
 		/// Checks the runtime's standing rules on every owned site and repaired clone: a selector is
 		/// listed once when its site is built and it is enabled, otherwise not at all and with an
@@ -210,10 +210,10 @@ namespace Ixlaza
 				}
 				// Respawners sharing a bar are judged together, as the runtime keeps a shared bar while
 				// any of them can train.
-				foreach(var bar in slot.GetComponentsInChildren<UnitRespawnerForBuildings>(true).Where(r=>r.productionBar).GroupBy(r=>r.productionBar))
+				foreach(var barGroup in slot.GetComponentsInChildren<UnitRespawnerForBuildings>(true).Where(r=>r.productionBar).GroupBy(r=>r.productionBar))
 				{
-					var canvas=BuildingRuntime.ProductionCanvas(bar.Key);bool trainable=bar.Any(BuildingRuntime.CanTrain);
-					check(!canvas||!canvas.activeSelf||trainable,$"{slot.name} production bar {bar.Key.name} shown={canvas&&canvas.activeSelf} canTrain={trainable}");
+					var canvas=BuildingRuntime.ProductionCanvas(barGroup.Key);bool trainable=barGroup.Any(BuildingRuntime.CanTrain);
+					check(!canvas||!canvas.activeSelf||trainable,$"{slot.name} production bar {barGroup.Key.name} shown={canvas&&canvas.activeSelf} canTrain={trainable}");
 				}
 			}
 			foreach(var (slot,footprint,suspension) in CloneSuspensions())

@@ -553,7 +553,7 @@ namespace Ixlaza
             {
                 // Keep-assault groups keep their authored delay. Siege engines start at once. Late
                 // groups (delay at least 50) form a second push at 40, 48 or 44 seconds. Ranged
-                // units use StartingGold, which is 12, as a delay in seconds.
+                // units start at 12 seconds.
                 float delay = group.KeepAssault ? group.Delay
                     : group.Enemy == "E Catapult" || group.Enemy == "E Ram" ? 0f
                     : group.Enemy == "E Thing" ? 16f
@@ -562,7 +562,7 @@ namespace Ixlaza
                         ? (group.Enemy == "E Fury" ? (number == 30 ? 64 : 48) : 8)
                     : group.Delay >= 50f ? (number == 27 ? 40 : number == 28 ? 48 : 44)
                     : (group.Elite || group.Enemy == "E Dark Warrior") ? 20f
-                    : group.Enemy == "E Archer" || group.Enemy == "E Crossbow" ? StartingGold : 4;
+                    : group.Enemy == "E Archer" || group.Enemy == "E Crossbow" ? 12f : 4;
                 return new Group(group.Enemy, group.Count, group.Route, delay,
                     group.Interval, group.Elite, group.KeepAssault);
             }).ToList();
@@ -577,8 +577,8 @@ namespace Ixlaza
                 groups.Add(F(g.Count / 2, AS, 8, g.Interval));
             }
             // Number of units taken for each route column, and the start time shared by all six
-            // escort columns. StartingGold means 12 here.
-            int escorts = number == 27 ? 10 : number == 28 ? StartingGold : number == 29 ? 14 : 8;
+            // escort columns.
+            int escorts = number == 27 ? 10 : number == 28 ? 12 : number == 29 ? 14 : 8;
             float engineDelay = number == 27 || number == 29 ? 4f : number == 28 ? 24f : 64f;
             // Only groups from before the escorts are eligible donors, so columns added earlier
             // are never shrunk.

@@ -16,7 +16,7 @@ internal static class CampaignRestartLab
     {
         // Any built level would make the castle and reset checks ambiguous, so only a fresh lab
         // map is accepted.
-        if (!Plugin.Lab || !Plugin.Ready || Ixlaza.MapBuilder.KeptBuildings.Any(s => s.Level > 0))
+        if (!Plugin.Lab || !Plugin.Ready || MapBuilder.KeptBuildings.Any(s => s.Level > 0))
             throw new InvalidOperationException("Restart fixture requires a fresh isolated map.");
         Running = true;
         // The isolated run is stepped here rather than nested, so the finally clears Running even
@@ -37,7 +37,7 @@ internal static class CampaignRestartLab
             report.AppendLine((value ? "PASS " : "FAIL ") + label);
             // The report is rewritten after each check, so a hang or crash still leaves the
             // results so far.
-            File.WriteAllText(Path.Combine(Ixlaza.Plugin.DataRoot, "restart-test.txt"), report.ToString());
+            File.WriteAllText(Path.Combine(Plugin.DataRoot, "restart-test.txt"), report.ToString());
         }
         IEnumerator WaitForMap()
         {
@@ -73,7 +73,7 @@ internal static class CampaignRestartLab
         }
         // Digest of the checkpoint file, compared after the wait to prove tentative picks were
         // never saved.
-        var checkpoint = CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath));
+        var checkpointDigest = CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath));
         var priorOverwrite = MatchSaveLoadHandler.OverwriteCurrentSave;
 
         retry.FreshStart();
@@ -84,7 +84,7 @@ internal static class CampaignRestartLab
         // interval while the selection is open.
         yield return new WaitForSecondsRealtime(12);
         Check(CampaignRestart.SelectingNewRun, "New Game intent survives an autosave interval");
-        Check(CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath)) == checkpoint,
+        Check(CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath)) == checkpointDigest,
             "tentative loadout does not alter checkpoint");
         UIFrameManager.instance.CloseAllFrames();
         for (int i = 0; i < 5; i++) { yield return null; }
@@ -132,7 +132,7 @@ internal static class CampaignRestartLab
 
         var mainBytes = File.ReadAllBytes(CampaignResume.SavePath);
         var backupBytes = File.ReadAllBytes(CampaignResume.SavePath + ".bak");
-        var scene = MapBuilder.Root;
+        var mapRoot = MapBuilder.Root;
         // Both copies unreadable: Retry must refuse and stay in the current scene.
         File.WriteAllText(CampaignResume.SavePath, "invalid main fixture");
         File.WriteAllText(CampaignResume.SavePath + ".bak", "invalid backup fixture");
@@ -140,7 +140,7 @@ internal static class CampaignRestartLab
         {
             // Not awaited: a refused retry must leave the scene as it was right away.
             retry.RestartLastDay();
-            Check(Plugin.Ready && MapBuilder.Root == scene && !SceneTransitionManager.instance.SceneTransitionIsRunning,
+            Check(Plugin.Ready && MapBuilder.Root == mapRoot && !SceneTransitionManager.instance.SceneTransitionIsRunning,
                 "unreadable Retry stays in the current scene");
             Check(!string.IsNullOrEmpty(plugin.LoadError), "unreadable Retry gives a recovery message");
             Check(File.ReadAllText(CampaignResume.SavePath) == "invalid main fixture",
@@ -154,7 +154,7 @@ internal static class CampaignRestartLab
             CampaignStore.Write(CampaignResume.SavePath, CampaignResume.Compatibility,
                 CampaignJson.Write(incompatible));
             retry.RestartLastDay();
-            Check(Plugin.Ready && MapBuilder.Root == scene && !SceneTransitionManager.instance.SceneTransitionIsRunning,
+            Check(Plugin.Ready && MapBuilder.Root == mapRoot && !SceneTransitionManager.instance.SceneTransitionIsRunning,
                 "checksummed incompatible layout is refused before unloading the current scene");
             Check(PerkManager.instance.CurrentlyEquipped.SequenceEqual(originalLoadout)
                 && CampaignResume.Pending == null, "layout refusal preserves the live loadout and pending session state");
@@ -169,7 +169,7 @@ internal static class CampaignRestartLab
             CampaignStore.Write(CampaignResume.SavePath, CampaignResume.Compatibility,
                 CampaignJson.Write(mismatchedLoadout));
             retry.RestartLastDay();
-            Check(Plugin.Ready && MapBuilder.Root == scene
+            Check(Plugin.Ready && MapBuilder.Root == mapRoot
                 && PerkManager.instance.CurrentlyEquipped.SequenceEqual(originalLoadout),
                 "mismatched saved loadout is refused without applying tentative perks");
         }
@@ -194,9 +194,8 @@ internal static class CampaignRestartLab
         if (!Plugin.Ready) yield break;
         Check(!CampaignResume.ResumedThisScene && CampaignResume.Read(out _).runId != before.runId,
             "delayed New Game confirmation creates a new campaign");
-        Check(Ixlaza.MapBuilder.KeptBuildings.All(s => s.Level == 0), "New Game resets every building");
-        // 12 is the treasury a fresh campaign is expected to start with.
-        Check(PlayerInteraction.instance.Balance == 12 && EnemySpawner.instance.Wavenumber == -1, "New Game resets treasury and next night");
+        Check(MapBuilder.KeptBuildings.All(s => s.Level == 0), "New Game resets every building");
+        Check(PlayerInteraction.instance.Balance == CampaignBalance.StartingGold && EnemySpawner.instance.Wavenumber == -1, "New Game resets treasury and next night");
         Check(PerkManager.instance.CurrentlyEquipped.Count == 1 && PerkManager.instance.CurrentlyEquipped.Contains(weapon), "New Game retains the confirmed replacement weapon");
         Check(!CampaignRestart.SelectingNewRun && plugin.LoadError == null, "completed restart releases pending state");
 
@@ -205,11 +204,11 @@ internal static class CampaignRestartLab
         retry.FreshStart();
         Loadout().playButton.onApply.Invoke();
         yield return WaitForMap();
-        Check(Plugin.Ready && !CampaignResume.ResumedThisScene && Ixlaza.MapBuilder.KeptBuildings.All(s => s.Level == 0),
+        Check(Plugin.Ready && !CampaignResume.ResumedThisScene && MapBuilder.KeptBuildings.All(s => s.Level == 0),
             "second immediate New Game also resets correctly in the same process");
 
         report.AppendLine($"RESULT checks={checks} failures={failures}");
-        File.WriteAllText(Path.Combine(Ixlaza.Plugin.DataRoot, "restart-test.txt"), report.ToString());
+        File.WriteAllText(Path.Combine(Plugin.DataRoot, "restart-test.txt"), report.ToString());
         plugin.Log($"Native restart fixture: {checks} checks, {failures} failures.");
     }
 }

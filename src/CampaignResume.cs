@@ -119,7 +119,7 @@ internal static class CampaignResume
         // Wave must lie in -1..29; missing arrays or strings mean a truncated or foreign file and
         // are reported as incomplete.
         if (snapshot == null || snapshot.schema != 1 || string.IsNullOrEmpty(snapshot.runId) ||
-            string.IsNullOrEmpty(snapshot.native) || snapshot.wave < -1 || snapshot.wave >= 30 ||
+            string.IsNullOrEmpty(snapshot.native) || snapshot.wave < -1 || snapshot.wave >= CampaignBalance.NightCount ||
             snapshot.sites == null || snapshot.troops == null || snapshot.loadout == null || snapshot.progress == null ||
             string.IsNullOrEmpty(snapshot.layout))
             throw new InvalidDataException("The campaign checkpoint is incomplete. Start a new run to replace it.");
@@ -218,9 +218,9 @@ internal static class CampaignResume
         // The sentinels lie outside valid ranges, so a field the load leaves untouched fails the
         // checks below.
         int wave = -2, balance = -1;
-        string gameId = EnemySpawner.instance.GetComponent<SaveLoadEntity>().GUID;
+        string spawnerId = EnemySpawner.instance.GetComponent<SaveLoadEntity>().GUID;
         string playerId = PlayerInteraction.instance.GetComponentInParent<SaveLoadEntity>().GUID;
-        if (!TryLoad(gameId, "wavenumber", ref wave) ||
+        if (!TryLoad(spawnerId, "wavenumber", ref wave) ||
             wave != snapshot.wave ||
             !TryLoad(playerId, "balance", ref balance) ||
             balance < 0)
@@ -272,7 +272,7 @@ internal static class CampaignResume
                 }
                 slot.GetComponent<ExtendedBuildingState>()?.Refresh();
             }
-            var native = Troops().ToDictionary(pair => pair.Key, pair => pair.Value);
+            var troopsById = Troops().ToDictionary(pair => pair.Key, pair => pair.Value);
             if (CommandUnits.instance)
             {
                 // Existing command state is cleared so only troops saved as following end up
@@ -286,7 +286,7 @@ internal static class CampaignResume
             {
                 // A saved troop with no active counterpart means the scene no longer matches the
                 // checkpoint, so restoration stops.
-                if (!native.TryGetValue(saved.id, out var unit) || !unit.gameObject.activeInHierarchy)
+                if (!troopsById.TryGetValue(saved.id, out var unit) || !unit.gameObject.activeInHierarchy)
                     throw new InvalidDataException("A saved troop could not be restored.");
                 unit.transform.position = saved.position;
                 unit.HomePosition = saved.home;
@@ -328,7 +328,7 @@ internal static class CampaignResume
             // Wave is zero-based and the saved wave has already ended, so the upcoming night is
             // wave + 2; -1 gives night 1.
             Plugin.Instance.Log($"Campaign restored before night {Pending.wave + 2}; sites={Pending.sites.Length}, troops={Pending.troops.Length}");
-            Plugin.Instance.Log($"Restored troop orders: held={native.Values.Count(t => t.gameObject.activeInHierarchy && t.HoldPosition)}, following={(CommandUnits.instance ? CommandUnits.instance.PlayerUnitsCommanding.Count : 0)}");
+            Plugin.Instance.Log($"Restored troop orders: held={troopsById.Values.Count(t => t.gameObject.activeInHierarchy && t.HoldPosition)}, following={(CommandUnits.instance ? CommandUnits.instance.PlayerUnitsCommanding.Count : 0)}");
         }
         Pending = null;
         Restoring = false;

@@ -27,7 +27,7 @@ for(int i=0;i<8;i++)yield return null;
 // These private fields are written by reflection after all purchases so that the bought upgrades
 // cannot change them. Verify checks for exactly 1234 gold and 4321 networth, which would catch
 // starting gold being added again on resume.
-var wave=AccessTools.Field(typeof(EnemySpawner),"wavenumber");wave.SetValue(EnemySpawner.instance,13);AccessTools.Field(typeof(ScoreManager),"currentScore").SetValue(ScoreManager.Instance,9876);AccessTools.Field(typeof(PlayerInteraction),"balance").SetValue(PlayerInteraction.instance,1234);AccessTools.Field(typeof(PlayerInteraction),"networth").SetValue(PlayerInteraction.instance,4321);
+var waveField=AccessTools.Field(typeof(EnemySpawner),"wavenumber");waveField.SetValue(EnemySpawner.instance,13);AccessTools.Field(typeof(ScoreManager),"currentScore").SetValue(ScoreManager.Instance,9876);AccessTools.Field(typeof(PlayerInteraction),"balance").SetValue(PlayerInteraction.instance,1234);AccessTools.Field(typeof(PlayerInteraction),"networth").SetValue(PlayerInteraction.instance,4321);
 Plugin.MapProgress.dayToDayScore=new List<int>{0,40,80,123,9876};Plugin.MapProgress.dayToDayNetworth=new List<int>{90,120,250,4321};
 foreach(var s in MapBuilder.KeptBuildings)foreach(var u in s.GetComponentsInChildren<PathfindMovementPlayerunit>()){u.FollowPlayer(false);u.HomePosition=u.transform.position;u.HoldPosition=true;}
 PlayerMovement.instance.TeleportTo(new Vector3(0,1,-17));
@@ -55,7 +55,7 @@ File.WriteAllText(Path.Combine(Plugin.DataRoot,"resume-prepare.txt"),report.ToSt
 /// value first, so a change in tag order alone does not fail a check.
 /// </summary>
 private static Value[] NativeValues(){var save=MatchSaveLoadHandler.CurrentSave;return((Dictionary<string,object>)AccessTools.Field(typeof(MatchSave),"savedEntities").GetValue(save)).OrderBy(p=>p.Key,StringComparer.Ordinal).Select(p=>new Value{key=p.Key,value=p.Value is TagManager.ETag[]tags?string.Join(",",tags.OrderBy(t=>(int)t)):p.Value is Array array?string.Join(",",array.Cast<object>()):Convert.ToString(p.Value,CultureInfo.InvariantCulture)}).ToArray();}
-private static Building Describe(BuildSlot slot){var damage=slot.BuildingParent.GetComponent<Hp>();var tower=slot.GetComponentInChildren<AutoAttackTower>();return new Building{id=slot.GetComponent<SaveLoadEntity>().GUID,level=slot.Level,income=slot.GoldIncome,role=(int)ExtendedUpgrades.RoleOf(slot),active=slot.gameObject.activeInHierarchy,mastered=ExtendedUpgrades.IsMastered(slot),branches=slot.AppliedUpgrades.ToArray(),hp=damage?damage.HpValue:0,maxHp=damage?damage.maxHp:0,projectiles=tower?tower.simultaneousProjectiles:0,cooldown=tower?tower.cooldownDuration:0};}
+private static Building Describe(BuildSlot slot){var health=slot.BuildingParent.GetComponent<Hp>();var tower=slot.GetComponentInChildren<AutoAttackTower>();return new Building{id=slot.GetComponent<SaveLoadEntity>().GUID,level=slot.Level,income=slot.GoldIncome,role=(int)ExtendedUpgrades.RoleOf(slot),active=slot.gameObject.activeInHierarchy,mastered=ExtendedUpgrades.IsMastered(slot),branches=slot.AppliedUpgrades.ToArray(),hp=health?health.HpValue:0,maxHp=health?health.maxHp:0,projectiles=tower?tower.simultaneousProjectiles:0,cooldown=tower?tower.cooldownDuration:0};}
 internal static IEnumerator Verify(){if(!Plugin.Lab||!Plugin.Ready)throw new InvalidOperationException("Resume verification requires isolated lab.");var report=new System.Text.StringBuilder("Native campaign restoration after process relaunch\n");int checks=0,failures=0;void Check(bool value,string label){checks++;if(!value)failures++;report.AppendLine((value?"PASS ":"FAIL ")+label);}
 var expected=CampaignJson.Read<Evidence>(File.ReadAllText(ExpectedPath));
 Check(CampaignResume.ResumedThisScene,"Continue restored this scene");
@@ -95,7 +95,7 @@ Plugin.Instance.Log("Campaign resume fixture: "+checks+" checks, "+failures+" fa
 internal static IEnumerator Lifecycle(Plugin plugin){if(!Plugin.Lab||!Plugin.Ready)throw new InvalidOperationException("Lifecycle fixture requires isolated resumed lab.");
 // The report is written again after every check, so the file is still there if a later wait gives
 // up or the scene change ends the coroutine.
-var report=new System.Text.StringBuilder("Campaign menu, cancellation, retry and completion lifecycle\n");int checks=0,fail=0;void Check(bool value,string label){checks++;if(!value)fail++;report.AppendLine((value?"PASS ":"FAIL ")+label);File.WriteAllText(Path.Combine(Plugin.DataRoot,"resume-lifecycle-test.txt"),report.ToString());}
+var report=new System.Text.StringBuilder("Campaign menu, cancellation, retry and completion lifecycle\n");int checks=0,failures=0;void Check(bool value,string label){checks++;if(!value)failures++;report.AppendLine((value?"PASS ":"FAIL ")+label);File.WriteAllText(Path.Combine(Plugin.DataRoot,"resume-lifecycle-test.txt"),report.ToString());}
 int wave=EnemySpawner.instance.Wavenumber;int balance=PlayerInteraction.instance.Balance;
 plugin.ReturnToTitle();
 // Each wait is capped at 45 real seconds so that a stuck scene load still reports a FAIL and ends.
@@ -106,15 +106,15 @@ CampaignResume.RefreshMenu(true);Check(CampaignResume.CanContinue&&CampaignResum
 // The checkpoint digest, the loadout and the selected native save are taken before any
 // cancellation, to show that opening and closing the loadout leaves all three unchanged. The
 // selected save is later compared by reference.
-var digest0=CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath));var loadout0=PerkManager.instance.CurrentlyEquipped.ToArray();var selected0=MatchSaveLoadHandler.CurrentSave;
+var digestBefore=CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath));var loadoutBefore=PerkManager.instance.CurrentlyEquipped.ToArray();var selectedBefore=MatchSaveLoadHandler.CurrentSave;
 // Two cycles are run so that a second cancel after a first one is also covered.
 for(int cycle=0;cycle<2;cycle++){
 plugin.OpenNativeLoadout();for(int i=0;i<5;i++)yield return null;Check(plugin.NativeSelectionOpen,"new-run loadout opens, cycle "+cycle);
 UIFrameManager.instance.CloseAllFrames();
 for(int i=0;i<5;i++)yield return null;
 Check(!plugin.NativeSelectionOpen&&!Plugin.ActiveMap,"loadout cancellation does not launch, cycle "+cycle);
-Check(CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath))==digest0,"cancel preserves checkpoint byte-for-byte, cycle "+cycle);
-Check(PerkManager.instance.CurrentlyEquipped.SequenceEqual(loadout0)&&(object)MatchSaveLoadHandler.CurrentSave==(object)selected0,"cancel restores prior loadout/native-save selection, cycle "+cycle);
+Check(CampaignStore.Digest(File.ReadAllText(CampaignResume.SavePath))==digestBefore,"cancel preserves checkpoint byte-for-byte, cycle "+cycle);
+Check(PerkManager.instance.CurrentlyEquipped.SequenceEqual(loadoutBefore)&&(object)MatchSaveLoadHandler.CurrentSave==(object)selectedBefore,"cancel restores prior loadout/native-save selection, cycle "+cycle);
 }
 plugin.ContinueCampaign();deadline=Time.realtimeSinceStartup+45;while(!Plugin.Ready&&Time.realtimeSinceStartup<deadline)yield return null;
 Check(Plugin.Ready&&CampaignResume.ResumedThisScene,"Continue after repeated cancellation");
@@ -136,7 +136,7 @@ deadline=Time.realtimeSinceStartup+45;while(!IxlazaUI.MenuIsAvailable()&&Time.re
 CampaignResume.RefreshMenu(true);
 var available=CampaignResume.Available;
 Check(!CampaignResume.CanContinue&&available!=null&&available.complete,"completed run is not offered as Continue");
-report.AppendLine("RESULT checks="+checks+" failures="+fail);
+report.AppendLine("RESULT checks="+checks+" failures="+failures);
 File.WriteAllText(Path.Combine(Plugin.DataRoot,"resume-lifecycle-test.txt"),report.ToString());
 }
 }

@@ -64,7 +64,7 @@ internal static class KeepAuthoredWaves
         // A resumed run already owns its gold, so opening the scene must not
         // restock it.
         if (!CampaignResume.Restoring)
-            __instance.goldBalanceAtStart = 12;
+            __instance.goldBalanceAtStart = CampaignBalance.StartingGold;
     }
 }
 

@@ -49,7 +49,7 @@ namespace Ixlaza
         /// </summary>
         internal static int Percent(int night)
         {
-            if (night is < 1 or > 30) throw new ArgumentOutOfRangeException(nameof(night));
+            if (night is < 1 or > CampaignBalance.NightCount) throw new ArgumentOutOfRangeException(nameof(night));
             return night <= 5 ? 120 : night <= 10 ? 135 : night <= 15 ? 150 : night <= 20 ? 170 : night <= 25 ? 200 : 250;
         }
 

@@ -31,7 +31,7 @@ internal static class LabVerification
     {
         var text = new StringBuilder("Fresh-run opening with the actual twelve-gold budget; no added gold or upgraded test defenses\n");
         var castle = MapBuilder.KeptBuildings.First(b => b.buildingName == "Castle Center");
-        if (castle.Level != 0 || PlayerInteraction.instance.Balance != 12)
+        if (castle.Level != 0 || PlayerInteraction.instance.Balance != CampaignBalance.StartingGold)
             throw new InvalidOperationException("Opening test requires a fresh twelve-gold map.");
         var plan = new[]
         {

@@ -72,7 +72,7 @@ namespace Ixlaza
             spawner.waves = AuthoredWaves;
             // Sets the starting gold balance to 12, unless a resumed run already owns its gold.
             if (!CampaignResume.Restoring)
-                spawner.goldBalanceAtStart = 12;
+                spawner.goldBalanceAtStart = CampaignBalance.StartingGold;
             AdaptiveSpawns.Install(Root, routeSpawns);
         }
 

@@ -116,7 +116,7 @@ namespace Ixlaza
             BuildNavigation();
             BuildWaves();
             Plugin.Instance.Log("Mountain frontier: " + (-MapTopology.SignedArea(Boundary)).ToString("F1") + " square units, " + MapLayout.Routes.Length
-                + " winding ground routes, " + Outposts.Length + " territories, " + KeptBuildings.Count + " building sites, and " + 30 + " authored nights.");
+                + " winding ground routes, " + Outposts.Length + " territories, " + KeptBuildings.Count + " building sites, and " + CampaignBalance.NightCount + " authored nights.");
         }
 
         /// <summary>
@@ -950,11 +950,11 @@ namespace Ixlaza
             for (int i = 0; i < slots.Count; i++)
             {
                 if (i < positions.Length) Move(slots[i], positions[i]);
-                else slotDisable(slots[i]);
+                else DisableSlot(slots[i]);
             }
         }
 
-        private static void slotDisable(BuildSlot slot)
+        private static void DisableSlot(BuildSlot slot)
         {
             slot.gameObject.SetActive(false);
             // An activator level of 1000 is set so the disabled slot never unlocks.

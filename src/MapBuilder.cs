@@ -73,8 +73,8 @@ namespace Ixlaza
 
             // Keep the first two gate wall slots; all other wall slots are disabled.
             BuildSlot[] gates = Slots("Wall").Where(s => s.name.StartsWith("Gate", StringComparison.Ordinal)).Take(2).ToArray();
-            // slotDisable also raises the activator level so the hidden walls can never unlock.
-            foreach (BuildSlot wall in Slots("Wall")) if (!gates.Contains(wall)) slotDisable(wall);
+            // DisableSlot also raises the activator level so the hidden walls can never unlock.
+            foreach (BuildSlot wall in Slots("Wall")) if (!gates.Contains(wall)) DisableSlot(wall);
             for (int i = 0; i < gates.Length; i++)
             {
                 Move(gates[i], GateCenters[i]);
