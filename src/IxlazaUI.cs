@@ -212,13 +212,13 @@ namespace Ixlaza
                             : "Scout the paths. Buildings keep watch.";
                         nextCaptionRefresh = Time.realtimeSinceStartup + 0.30f;
                     }
-                    Rect obj = new((width - 318f) / 2f, 16f, 318f, 66f);
-                    Panel(obj);
-                    GUI.Label(new Rect(obj.x + 14f, obj.y + 7f, 290f, 32f), "Ixlaza", hudTitle);
+                    Rect panel = new((width - 318f) / 2f, 16f, 318f, 66f);
+                    Panel(panel);
+                    GUI.Label(new Rect(panel.x + 14f, panel.y + 7f, 290f, 32f), "Ixlaza", hudTitle);
                     // The caption style is shared, so its alignment is changed only around this
                     // label and then restored for the other uses.
                     var old = caption.alignment; caption.alignment = TextAnchor.MiddleCenter;
-                    GUI.Label(new Rect(obj.x + 14f, obj.y + 36f, 290f, 24f), fogCaption, caption);
+                    GUI.Label(new Rect(panel.x + 14f, panel.y + 36f, 290f, 24f), fogCaption, caption);
                     caption.alignment = old;
 
                     // A negative wave number is treated as the pre-night setup phase, so build
@@ -285,20 +285,20 @@ namespace Ixlaza
 
                 if (!string.IsNullOrEmpty(plugin.LoadError))
                 {
-                    Rect obj = new((width - 440f) / 2f, (height - 170f) / 2f, 440f, 170f);
-                    Panel(obj);
-                    GUI.Label(new Rect(obj.x + 24f, obj.y + 16f, 392f, 70f), plugin.LoadError, body);
+                    Rect panel = new((width - 440f) / 2f, (height - 170f) / 2f, 440f, 170f);
+                    Panel(panel);
+                    GUI.Label(new Rect(panel.x + 24f, panel.y + 16f, 392f, 70f), plugin.LoadError, body);
                     // The button is disabled during a transition so a second return cannot be
                     // queued on top of one already running.
                     GUI.enabled = !SceneTransitionManager.instance.SceneTransitionIsRunning;
                     // The draw returns right after ReturnToTitle, so no further UI is drawn for
                     // state that is being torn down. The finally block still restores GUI state.
-                    if (GUI.Button(new Rect(obj.x + 24f, obj.y + 105f, 392f, 42f), "Return to title", button)) { plugin.ReturnToTitle(); return; }
+                    if (GUI.Button(new Rect(panel.x + 24f, panel.y + 105f, 392f, 42f), "Return to title", button)) { plugin.ReturnToTitle(); return; }
                 }
                 else if (Plugin.ActiveMap && !string.IsNullOrEmpty(CampaignResume.Notice))
                 {
-                    Rect obj = new(28f, 106f, 360f, 72f); Panel(obj);
-                    GUI.Label(new Rect(obj.x + 16f, obj.y + 10f, 328f, 54f), CampaignResume.Notice, caption);
+                    Rect panel = new(28f, 106f, 360f, 72f); Panel(panel);
+                    GUI.Label(new Rect(panel.x + 16f, panel.y + 10f, 328f, 54f), CampaignResume.Notice, caption);
                 }
             }
             finally { GUI.matrix = oldMatrix; GUI.enabled = oldEnabled; GUI.color = oldColor; }

@@ -186,8 +186,8 @@ internal static class LabCommands
             foreach (var route in MapBuilder.RouteSpawns.Where(r => r.Key.StartsWith("air-") == air))
             {
                 var start = route.Value.position;
-                var player = graph.name.Contains("Player");
-                var target = (player || air)
+                var playerGraph = graph.name.Contains("Player");
+                var target = (playerGraph || air)
                     ? CastleCenter.CastleCenterPosition
                     : new Vector3(route.Key.StartsWith("west-")
                         ? MapBuilder.GateCenters[0].x - 12f : MapBuilder.GateCenters[1].x + 12f,
@@ -198,7 +198,7 @@ internal static class LabCommands
                 var targetNode = AstarPath.active.GetNearest(target, constraint).node;
                 bool connected = startNode != null && targetNode != null &&
                     PathUtilities.IsPathPossible(startNode, targetNode);
-                report.AppendLine($"{graph.name} | {route.Key} {start} -> {(player || air ? "castle" : "outer gate")} | connected={connected}");
+                report.AppendLine($"{graph.name} | {route.Key} {start} -> {(playerGraph || air ? "castle" : "outer gate")} | connected={connected}");
                 if (!connected) failures++;
             }
         }
@@ -252,7 +252,7 @@ internal static class LabCommands
                 yield return null;
             }
         }
-        Time.timeScale = 4f;
+        Time.timeScale = BalanceLab.LabSpeed;
         for (int i = 0; i < EnemySpawner.instance.WaveCount; i++)
         {
             while (DayNightCycle.Instance.CurrentTimestate != DayNightCycle.Timestate.Day) yield return null;

@@ -100,8 +100,8 @@ internal static class LabVerification
         foreach (var line in built.Split('\n').Where(l => l.Contains("shoulderLeaks=")))
         {
             Check(text, line.Contains("shoulderLeaks=0/"), "No shoulder bypass: " + line);
-            bool enemyCapsule = line.Contains("Player Units");
-            Check(text, line.Contains("centerLineBlocked=" + (!enemyCapsule)),
+            bool playerUnitsGraph = line.Contains("Player Units");
+            Check(text, line.Contains("centerLineBlocked=" + (!playerUnitsGraph)),
                 "Native closed-gate mask: " + line);
         }
         Check(text, !defense.Describe().Contains("FAIL"),

@@ -169,8 +169,8 @@ internal sealed class MinimapFollow : MonoBehaviour
             GL.Clear(true, true, BackgroundColor(native));
             // The shadow offset is scaled like the terrain, so it keeps the same look relative to
             // the map at any atlas scale.
-            float mapEdge = native.renderTexture.width * 0.01f * atlasScale;
-            RenderMesh.Invoke(native, new object[] { mesh, ShadowMaterial(native), terrainAtlas, mapEdge, mapEdge });
+            float shadowOffset = native.renderTexture.width * 0.01f * atlasScale;
+            RenderMesh.Invoke(native, new object[] { mesh, ShadowMaterial(native), terrainAtlas, shadowOffset, shadowOffset });
             RenderMesh.Invoke(native, new object[] { mesh, TerrainMaterial(native), terrainAtlas, 0f, 0f });
         }
         finally

@@ -44,7 +44,7 @@ namespace Ixlaza
                         .Select(p => p.Value.position + Vector3.up))
                     .ToArray();
                 Vector2 centerPixel = new(native.renderTexture.width * 0.5f, native.renderTexture.height * 0.5f);
-                Matrix4x4 routeTerrain = default;
+                Matrix4x4 startProjection = default;
                 for (int station = 0; station < stops.Length; station++)
                 {
                     player.TeleportTo(stops[station]);
@@ -55,13 +55,13 @@ namespace Ixlaza
                     Check(follower.DrawFrame(native),
                         "Complete native minimap frame rendered at location " + station + " " + player.transform.position);
 
-                    Matrix4x4 native_ = MinimapFollow.NativeMatrix(native);
-                    Vector4 player_ = native_ * new Vector4(player.transform.position.x,
+                    Matrix4x4 projection = MinimapFollow.NativeMatrix(native);
+                    Vector4 projectedPlayer = projection * new Vector4(player.transform.position.x,
                         player.transform.position.y, player.transform.position.z, 1f);
-                    Check(Vector2.Distance(new Vector2(player_.x, player_.y), centerPixel) < 0.01f
+                    Check(Vector2.Distance(new Vector2(projectedPlayer.x, projectedPlayer.y), centerPixel) < 0.01f
                         && Vector2.Distance(follower.LastNativePlayerPixel, centerPixel) < 0.01f,
                         "Actual native player draw is centered at location " + station);
-                    Check(Close(native_, follower.LastFrameMatrix) && Close(native_, fog.LastMinimapMatrix),
+                    Check(Close(projection, follower.LastFrameMatrix) && Close(projection, fog.LastMinimapMatrix),
                         "Player, native allies and fog/enemy pass share one projection at location " + station);
                     Check(Vector2.Distance(follower.LastTerrainPlayerPixel, centerPixel) < 0.01f,
                         "Terrain atlas crop follows the same player center at location " + station);
@@ -78,9 +78,9 @@ namespace Ixlaza
                     // Location 0 is the start position and sets the baseline matrix; every other
                     // stop is a distant spawn and must produce a different projection.
                     if (station == 0)
-                        routeTerrain = native_;
+                        startProjection = projection;
                     else
-                        Check(!Close(routeTerrain, native_), "Distant travel moves terrain projection, location " + station);
+                        Check(!Close(startProjection, projection), "Distant travel moves terrain projection, location " + station);
                 }
                 player.TeleportTo(playerStart);
                 yield return new WaitForSecondsRealtime(0.08f);

@@ -51,11 +51,11 @@ namespace Ixlaza {
             }
             Check(true, "native title or level-selection menu ready before opening");
 
-            var manager = PerkManager.instance;
+            var perkManager = PerkManager.instance;
             // The level, equipment and active frame are captured before any change. Cancel is
             // checked against them and the finally block restores the level.
-            int originalLevel = manager.level;
-            var originalEquipment = new System.Collections.Generic.List<Equippable>(manager.CurrentlyEquipped);
+            int originalLevel = perkManager.level;
+            var originalEquipment = new System.Collections.Generic.List<Equippable>(perkManager.CurrentlyEquipped);
             var originalFrame = UIFrameManager.instance ? UIFrameManager.instance.ActiveFrame : null;
             try {
                 // If no perk or mutation is unlocked, this raises the level just past the cheapest
@@ -63,19 +63,19 @@ namespace Ixlaza {
                 // becomes at least 4. Math.Max keeps a higher existing level, and the loop may
                 // raise it once per category.
                 foreach (Type type in new[] { typeof(EquippablePerk), typeof(EquippableMutation) }) {
-                    if (!manager.allEquippables.Any(e => e && type.IsInstanceOfType(e) && e.IsUnlocked)) {
-                        Equippable prerequisite = manager.allEquippables
+                    if (!perkManager.allEquippables.Any(e => e && type.IsInstanceOfType(e) && e.IsUnlocked)) {
+                        Equippable prerequisite = perkManager.allEquippables
                             .Where(e => e && type.IsInstanceOfType(e) && e.unlockRequirement == Equippable.UnlockRequirement.BuyWithMetaLevel
-                                        && manager.metaLevelByPerk.ContainsKey(e))
-                            .OrderBy(e => manager.metaLevelByPerk[e])
+                                        && perkManager.metaLevelByPerk.ContainsKey(e))
+                            .OrderBy(e => perkManager.metaLevelByPerk[e])
                             .FirstOrDefault();
                         // If nothing qualifies, prerequisite stays null and the level is left
                         // unchanged. The category then fails the "unlocked choices" check further
                         // down.
-                        if (prerequisite) manager.level = Math.Max(manager.level, manager.metaLevelByPerk[prerequisite] + 1);
+                        if (prerequisite) perkManager.level = Math.Max(perkManager.level, perkManager.metaLevelByPerk[prerequisite] + 1);
                     }
                 }
-                report.AppendLine("Lab level: " + originalLevel + " -> " + manager.level + " (temporary)");
+                report.AppendLine("Lab level: " + originalLevel + " -> " + perkManager.level + " (temporary)");
 
                 plugin.OpenNativeLoadout();
                 // The frame and helper are only read after one frame, giving the opened menu time
@@ -83,9 +83,9 @@ namespace Ixlaza {
                 yield return null;
                 var frame = plugin.SelectionFrame;
                 var helper = plugin.SelectionHelper;
-                var manager2 = UIFrameManager.instance;
+                var frameManager = UIFrameManager.instance;
                 report.AppendLine("After open: " + plugin.DescribeNativeLoadout());
-                Check(plugin.NativeSelectionOpen && !Plugin.ActiveMap && manager2 && manager2.ActiveFrame == frame, "native selection opens before custom scene activation");
+                Check(plugin.NativeSelectionOpen && !Plugin.ActiveMap && frameManager && frameManager.ActiveFrame == frame, "native selection opens before custom scene activation");
                 Check(helper && helper.mode == LocalGamestate.GameMode.Classic && !helper.inMatch, "stock Classic loadout helper active");
                 Check(Plugin.MapInfo && LevelInteractor.lastActiveLevelInfo == Plugin.MapInfo && Plugin.MapInfo.sceneName == "Ixlaza", "selection targets Ixlaza info");
                 if (!plugin.NativeSelectionOpen || !frame || !helper || !Plugin.MapInfo) {
@@ -100,9 +100,9 @@ namespace Ixlaza {
                 var weapons = GroupChildren(helper.weaponsParent);
                 var perks = GroupChildren(helper.perksParent);
                 var mutations = GroupChildren(helper.mutatorsParent);
-                Check(weapons.Length == manager.allEquippables.Count(e => e is EquippableWeapon) && weapons.All(b => b.Locked == !b.Data.IsUnlocked), "native weapon grid reflects ordinary unlocks");
-                Check(perks.Length == manager.allEquippables.Count(e => e is EquippablePerk) && perks.All(b => b.Locked == !b.Data.IsUnlocked), "native perk grid reflects ordinary unlocks");
-                Check(mutations.Length == manager.allEquippables.Count(e => e is EquippableMutation) && mutations.All(b => b.Locked == !b.Data.IsUnlocked), "native mutation grid reflects ordinary unlocks");
+                Check(weapons.Length == perkManager.allEquippables.Count(e => e is EquippableWeapon) && weapons.All(b => b.Locked == !b.Data.IsUnlocked), "native weapon grid reflects ordinary unlocks");
+                Check(perks.Length == perkManager.allEquippables.Count(e => e is EquippablePerk) && perks.All(b => b.Locked == !b.Data.IsUnlocked), "native perk grid reflects ordinary unlocks");
+                Check(mutations.Length == perkManager.allEquippables.Count(e => e is EquippableMutation) && mutations.All(b => b.Locked == !b.Data.IsUnlocked), "native mutation grid reflects ordinary unlocks");
                 // Only the weapon may fall back to an item that is already equipped, since a
                 // weapon is apparently always worn. Perk and mutation must be unequipped so that
                 // equipping them shows a real change.
@@ -112,18 +112,18 @@ namespace Ixlaza {
                 Check(weapon && perk && mutation, "unlocked choices available in all three categories");
                 // Bailing out here closes the menu and restores the level before reporting. The
                 // finally block repeats the restore.
-                if (!weapon || !perk || !mutation) { manager2.CloseActiveFrame(); yield return null; manager.level = originalLevel; Finish(); yield break; }
+                if (!weapon || !perk || !mutation) { frameManager.CloseActiveFrame(); yield return null; perkManager.level = originalLevel; Finish(); yield break; }
                 report.AppendLine("Choices: " + weapon.Data.name + ", " + perk.Data.name + ", " + mutation.Data.name);
 
                 frame.Select(weapon); frame.Apply(); yield return null;
                 frame.Select(perk); frame.Apply(); yield return null;
                 frame.Select(mutation); frame.Apply(); yield return null;
                 Check(PerkManager.IsEquipped(weapon.Data) && PerkManager.IsEquipped(perk.Data) && PerkManager.IsEquipped(mutation.Data), "native selection events equip chosen weapon, perk and mutation");
-                manager2.CloseActiveFrame(); yield return null;
+                frameManager.CloseActiveFrame(); yield return null;
                 // Closing the frame is the Cancel path. Cancel must undo the three equips, so the
                 // order of CurrentlyEquipped has to match the snapshot.
-                Check(!plugin.NativeSelectionOpen && !Plugin.ActiveMap && manager2.ActiveFrame == originalFrame, "Cancel returns to the previous menu without starting a scene");
-                Check(manager.CurrentlyEquipped.SequenceEqual(originalEquipment), "Cancel restores the prior loadout");
+                Check(!plugin.NativeSelectionOpen && !Plugin.ActiveMap && frameManager.ActiveFrame == originalFrame, "Cancel returns to the previous menu without starting a scene");
+                Check(perkManager.CurrentlyEquipped.SequenceEqual(originalEquipment), "Cancel restores the prior loadout");
 
                 plugin.OpenNativeLoadout(); yield return null;
                 // Reopening creates new frame and helper objects, so the old buttons are stale.
@@ -131,7 +131,7 @@ namespace Ixlaza {
                 // has vanished; the finally block then records an interrupted run.
                 frame = plugin.SelectionFrame; helper = plugin.SelectionHelper;
                 Check(plugin.NativeSelectionOpen && helper, "selection reopens cleanly after Cancel");
-                if (!helper) { manager.level = originalLevel; Finish(); yield break; }
+                if (!helper) { perkManager.level = originalLevel; Finish(); yield break; }
                 weapon = GroupChildren(helper.weaponsParent).First(b => b.Data == weapon.Data);
                 perk = GroupChildren(helper.perksParent).First(b => b.Data == perk.Data);
                 mutation = GroupChildren(helper.mutatorsParent).First(b => b.Data == mutation.Data);
@@ -141,7 +141,7 @@ namespace Ixlaza {
                 var chosen = new Equippable[] { weapon.Data, perk.Data, mutation.Data };
                 // The temporary level is dropped before Play, so the run shows whether equipped
                 // items stay equipped once their unlock level is gone.
-                manager.level = originalLevel;
+                perkManager.level = originalLevel;
                 Check(chosen.All(PerkManager.IsEquipped), "chosen loadout survives lab unlock restoration");
 
                 frame.Select(helper.playButton);
@@ -211,7 +211,7 @@ namespace Ixlaza {
                 // This runs on every exit, including when the coroutine is stopped while yielding.
                 // The level is restored first, and only the fixture's own selection frame is
                 // closed, so another menu is never dismissed.
-                manager.level = originalLevel;
+                perkManager.level = originalLevel;
                 if (plugin.NativeSelectionOpen && UIFrameManager.instance && UIFrameManager.instance.ActiveFrame == plugin.SelectionFrame)
                     UIFrameManager.instance.CloseActiveFrame();
                 // An exception or a stopped coroutine leaves finished false. A failure is recorded

@@ -191,10 +191,10 @@ public class Plugin : BaseUnityPlugin {
             $"{(PerkManager.instance ? Names(PerkManager.instance.CurrentlyEquipped) : "<none>")} " +
             $"loadError={LoadError ?? "<none>"}");
         inventory.Append("\nloadedScenes=");
-        for (int scene = 0; scene < SceneManager.sceneCount; scene++) {
-            var loaded = SceneManager.GetSceneAt(scene);
-            inventory.Append(scene == 0 ? "" : ",").Append(loaded.name)
-                .Append(loaded.isLoaded ? "[loaded]" : "[loading]");
+        for (int index = 0; index < SceneManager.sceneCount; index++) {
+            var scene = SceneManager.GetSceneAt(index);
+            inventory.Append(index == 0 ? "" : ",").Append(scene.name)
+                .Append(scene.isLoaded ? "[loaded]" : "[loading]");
         }
         inventory.AppendLine().AppendLine("UIFrameManager frame fields:");
         if (manager) {

@@ -27,15 +27,15 @@ internal static class ProgressionLab
             || MapBuilder.KeptBuildings.Any(s => s.Level > 0)) {
             throw new InvalidOperationException("Progression fixture needs a fresh lab map without free-building perks.");
         }
-        var r = new StringBuilder("Native progression fixture: explicit funding; scripted movement/focus, not a human playthrough.\n");
-        r.AppendLine("Loadout=" + string.Join(",", PerkManager.instance.CurrentlyEquipped.Select(p => p.name)));
+        var report = new StringBuilder("Native progression fixture: explicit funding; scripted movement/focus, not a human playthrough.\n");
+        report.AppendLine("Loadout=" + string.Join(",", PerkManager.instance.CurrentlyEquipped.Select(p => p.name)));
         int checks = 0, failures = 0;
         bool complete = false;
         // Every assertion goes through here so the summary counts match the report lines; a
         // failure is recorded and the run goes on.
         System.Action<bool, string> check = (ok, label) => {
             ++checks; if (!ok) ++failures;
-            r.AppendLine((ok ? "PASS " : "FAIL ") + label);
+            report.AppendLine((ok ? "PASS " : "FAIL ") + label);
         };
         // Buys one level through the lab command and passes only if the level rose by exactly one,
         // the balance fell by exactly the quoted cost and OnUpgrade fired once.
@@ -57,7 +57,7 @@ internal static class ProgressionLab
                 // never see a stale count.
                 slot.OnUpgrade.RemoveListener(count);
             }
-            r.AppendLine("PURCHASE " + slot.name + " level=" + before + "->" + slot.Level + " bank=" + bank + "->"
+            report.AppendLine("PURCHASE " + slot.name + " level=" + before + "->" + slot.Level + " bank=" + bank + "->"
                 + PlayerInteraction.instance.Balance + " cost=" + cost + " upgradeEvents=" + upgrades
                 + " active=" + slot.gameObject.activeInHierarchy + " eligible=" + slot.CanBeUpgraded);
             check(slot.Level == before + 1 && PlayerInteraction.instance.Balance == bank - cost && upgrades == 1,
@@ -102,7 +102,7 @@ internal static class ProgressionLab
                 check(slot.gameObject.activeInHierarchy == active, "mill1 native field activation: " + slot.name);
                 if (!active) continue;
                 check(slot.CanBeUpgraded && slot.Interactor && slot.Interactor.CanBeInteractedWith, "mill1 field has actual native upgrade interaction: " + slot.name);
-                CheckGeometry(slot, mill, r, check);
+                CheckGeometry(slot, mill, report, check);
                 // WalkTo throws if no path resolves, which aborts the whole fixture through the
                 // outer finally.
                 yield return WalkTo(slot.Interactor.transform.position); // real movement
@@ -114,23 +114,23 @@ internal static class ProgressionLab
                 check(focus == slot.Interactor, "native walking and physics overlap focuses mill1 field: " + slot.name);
                 check(FogOfWar.Instance.IsCurrentlyVisible(slot.transform.position) && FogOfWar.Instance.CanPreview(slot),
                       "mill1 field is rendered and its native preview is allowed at ruler position: " + slot.name);
-                int own = slot.Level, bank = PlayerInteraction.instance.Balance;
+                int levelBefore = slot.Level, bank = PlayerInteraction.instance.Balance;
                 int nativeCost = slot.NextUpgradeOrBuildCost;
                 int spent = 0, gained = 0;
                 // Spend and gain events are summed separately so the balance equation holds even
                 // if a gain lands during the hold: final = bank - spent + gained.
-                UnityAction<int> isolateCost = v => spent += v;
-                UnityAction<int> isolateGain = v => gained += v;
-                PlayerInteraction.instance.onBalanceSpend.AddListener(isolateCost);
-                PlayerInteraction.instance.onBalanceGain.AddListener(isolateGain);
+                UnityAction<int> recordSpend = v => spent += v;
+                UnityAction<int> recordGain = v => gained += v;
+                PlayerInteraction.instance.onBalanceSpend.AddListener(recordSpend);
+                PlayerInteraction.instance.onBalanceGain.AddListener(recordGain);
                 try {
                     slot.Interactor.Focus(PlayerInteraction.instance);
                     slot.Interactor.InteractionBegin(PlayerInteraction.instance);
                     // The hold is limited by real time, not game time, so the test cannot hang if
                     // the level never rises; a timeout shows up as a failed check, not an
                     // exception.
-                    float seamLimit = Time.realtimeSinceStartup + 4f;
-                    while (slot.Level == own && Time.realtimeSinceStartup < seamLimit) {
+                    float holdDeadline = Time.realtimeSinceStartup + 4f;
+                    while (slot.Level == levelBefore && Time.realtimeSinceStartup < holdDeadline) {
                         slot.Interactor.InteractionHold(PlayerInteraction.instance);
                         yield return null;
                     }
@@ -139,13 +139,13 @@ internal static class ProgressionLab
                     slot.Interactor.InteractionEnd(PlayerInteraction.instance);
                     slot.Interactor.Unfocus(PlayerInteraction.instance);
                 } finally {
-                    PlayerInteraction.instance.onBalanceSpend.RemoveListener(isolateCost);
-                    PlayerInteraction.instance.onBalanceGain.RemoveListener(isolateGain);
+                    PlayerInteraction.instance.onBalanceSpend.RemoveListener(recordSpend);
+                    PlayerInteraction.instance.onBalanceGain.RemoveListener(recordGain);
                 }
-                r.AppendLine("FIELD HOLD " + slot.name + " castle=" + castle.Level + " mill=" + mill.Level + " own=" + own + "->"
+                report.AppendLine("FIELD HOLD " + slot.name + " castle=" + castle.Level + " mill=" + mill.Level + " own=" + levelBefore + "->"
                     + slot.Level + " bank=" + bank + "->" + PlayerInteraction.instance.Balance + " cost=" + nativeCost
                     + " spentEvents=" + spent + " gainEvents=" + gained);
-                check(slot.Level == own + 1 && spent == nativeCost && PlayerInteraction.instance.Balance == bank - spent + gained && mill.Level == 1,
+                check(slot.Level == levelBefore + 1 && spent == nativeCost && PlayerInteraction.instance.Balance == bank - spent + gained && mill.Level == 1,
                       "native focus/coin-fill builds field independently at true castle1 mill1: " + slot.name);
             }
             // After the mill1 fields, the mill must not be upgradable while the castle is at level
@@ -164,16 +164,16 @@ internal static class ProgressionLab
             // Damage is skipped when the building has no Hp component, so no check is recorded for
             // it.
             BuildSlot fieldWithDamage = fields.First();
-            Hp damage = fieldWithDamage.BuildingParent.GetComponent<Hp>();
-            if (damage) {
-                damage.MakeInvulerable(false);
+            Hp fieldHp = fieldWithDamage.BuildingParent.GetComponent<Hp>();
+            if (fieldHp) {
+                fieldHp.MakeInvulerable(false);
                 // float.MaxValue is used so destruction does not depend on the building's max HP.
-                damage.TakeDamage(float.MaxValue);
+                fieldHp.TakeDamage(float.MaxValue);
                 yield return null;
-                check(damage.HpValue <= 0f, "native field destruction is real");
-                damage.Revive(true);
+                check(fieldHp.HpValue <= 0f, "native field destruction is real");
+                fieldHp.Revive(true);
                 yield return null;
-                check(damage.HpValue > 0f && fieldWithDamage.Level > 0, "native field repair preserves its own construction level");
+                check(fieldHp.HpValue > 0f && fieldWithDamage.Level > 0, "native field repair preserves its own construction level");
             }
             BuildSlot outerMill = MapBuilder.KeptBuildings.First(s => s.buildingName == "Mill" && s != mill);
             buy(outerMill);
@@ -186,7 +186,7 @@ internal static class ProgressionLab
             // The outer mill's activator-level-0 fields get the footprint checks once they are
             // active.
             foreach (BuildSlot lockedField in MapBuilder.KeptBuildings.Where(outerLocked)) {
-                CheckGeometry(lockedField, outerMill, r, check);
+                CheckGeometry(lockedField, outerMill, report, check);
             }
             buy(castle);
             yield return null;
@@ -199,9 +199,9 @@ internal static class ProgressionLab
             if (!complete) {
                 check(false, "fixture aborted before completing all native progression stages");
             }
-            r.AppendLine("SUMMARY complete=" + complete + " checks=" + checks + " failures=" + failures);
+            report.AppendLine("SUMMARY complete=" + complete + " checks=" + checks + " failures=" + failures);
             // The report is written on success and on abort, overwriting any earlier file.
-            File.WriteAllText(Path.Combine(Plugin.DataRoot, "progression-test.txt"), r.ToString());
+            File.WriteAllText(Path.Combine(Plugin.DataRoot, "progression-test.txt"), report.ToString());
             Plugin.Instance.Log("Progression fixture: " + checks + " checks, " + failures + " failures.");
         }
     }
@@ -210,11 +210,11 @@ internal static class ProgressionLab
     /// Footprint checks use the private mainCollider of each slot. Overlap counts only when
     /// penetration depth is at least 0.01, so touching faces pass.
     /// </summary>
-    private static void CheckGeometry(BuildSlot field, BuildSlot mill, StringBuilder r, Action<bool, string> check)
+    private static void CheckGeometry(BuildSlot field, BuildSlot mill, StringBuilder report, Action<bool, string> check)
     {
-        FieldInfo geometry = AccessTools.Field(typeof(BuildSlot), "mainCollider");
-        var fieldCollider = geometry.GetValue(field) as BoxCollider;
-        var millCollider = geometry.GetValue(mill) as BoxCollider;
+        FieldInfo mainColliderField = AccessTools.Field(typeof(BuildSlot), "mainCollider");
+        var fieldCollider = mainColliderField.GetValue(field) as BoxCollider;
+        var millCollider = mainColliderField.GetValue(mill) as BoxCollider;
         // A missing collider is recorded as one failure, and the other geometry checks are skipped
         // for that field.
         if (!fieldCollider || !millCollider) {
@@ -224,7 +224,7 @@ internal static class ProgressionLab
         float depth;
         bool overlapsMill = Physics.ComputePenetration(fieldCollider, fieldCollider.transform.position, fieldCollider.transform.rotation,
             millCollider, millCollider.transform.position, millCollider.transform.rotation, out _, out depth);
-        r.AppendLine("FOOTPRINT " + field.name + " localSize=" + fieldCollider.size + " lossyScale=" + fieldCollider.transform.lossyScale
+        report.AppendLine("FOOTPRINT " + field.name + " localSize=" + fieldCollider.size + " lossyScale=" + fieldCollider.transform.lossyScale
                      + " millSize=" + millCollider.size + " parentScale=" + millCollider.transform.lossyScale
                      + " overlap=" + overlapsMill + " depth=" + depth);
         check(!overlapsMill || depth < 0.01f, "native field footprint does not overlap mill collider: " + field.name);
@@ -239,7 +239,7 @@ internal static class ProgressionLab
                     MapBuilder.RoadClearance(new Vector2(sample.x, sample.z)));
             }
         }
-        r.AppendLine("ROAD SAMPLE " + field.name + " minimumFootprintClearance=" + minimumRoadClearance);
+        report.AppendLine("ROAD SAMPLE " + field.name + " minimumFootprintClearance=" + minimumRoadClearance);
         check(minimumRoadClearance >= 0f, "sampled native field footprint clears authored road: " + field.name);
         foreach (BuildSlot neighbor in MapBuilder.KeptBuildings.Where(s => s != field && s != mill)) {
             // Only neighbours within 20 units are tested, which keeps the pairwise penetration
@@ -247,7 +247,7 @@ internal static class ProgressionLab
             if (Vector3.Distance(neighbor.transform.position, field.transform.position) > 20f) {
                 continue;
             }
-            var neighborCollider = geometry.GetValue(neighbor) as BoxCollider;
+            var neighborCollider = mainColliderField.GetValue(neighbor) as BoxCollider;
             if (neighborCollider is null) {
                 continue;
             }

@@ -164,8 +164,8 @@ namespace Ixlaza
                 shape.Box(new Vector3(0, .62f, 0), new Vector3(.38f, .8f, .38f), 1);
                 shape.Diamond(new Vector3(0, 1.7f, 0), mastered ? .6f : .46f, mastered ? 1.45f : 1.1f, 3);
                 foreach (var x in new[] { -.6f, .6f }) foreach (var z in new[] { -.5f, .5f }) shape.Box(new Vector3(x, 1.05f, z), new Vector3(.1f, 1.45f, .1f), 1);
-                foreach (var z in new[] { -.72f, .72f }) shape.Box(new Vector3(z, 1.85f, 0), new Vector3(.12f, .13f, 1.3f), 1);
-                foreach (var x in new[] { -.64f, .64f }) shape.Box(new Vector3(0, 1.85f, x), new Vector3(1.5f, .13f, .12f), 1);
+                foreach (var x in new[] { -.72f, .72f }) shape.Box(new Vector3(x, 1.85f, 0), new Vector3(.12f, .13f, 1.3f), 1);
+                foreach (var z in new[] { -.64f, .64f }) shape.Box(new Vector3(0, 1.85f, z), new Vector3(1.5f, .13f, .12f), 1);
             }
             if (mastered)
             {
