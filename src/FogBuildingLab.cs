@@ -53,7 +53,7 @@ namespace Ixlaza
             var report = new StringBuilder("Live building sight fixture: funded deterministic native upgrades, native destruction/repair and one extra enemy. Not campaign balance or human play evidence.\n");
             int checks = 0, failures = 0;
             FogOfWar fog = FogOfWar.Instance;
-            var keep = MapBuilder.KeptBuildings;
+            var kept = MapBuilder.KeptBuildings;
             bool completed = false;
             BuildSlot castle = null, mill = null, tower = null;
             GameObject opponent = null;
@@ -76,8 +76,8 @@ namespace Ixlaza
                 // Needs a house that is currently out of sight so the blueprint checks test
                 // masking rather than ordinary visibility; First throws if every house is already
                 // visible.
-                BuildSlot house = keep.First(s => s.buildingName == "House" && !fog.IsCurrentlyVisible(s.transform.position));
-                float housePreviewStrength = fog.MistOpacityAt(house.transform.position);
+                BuildSlot house = kept.First(s => s.buildingName == "House" && !fog.IsCurrentlyVisible(s.transform.position));
+                float houseMistOpacity = fog.MistOpacityAt(house.transform.position);
                 bool originalHeld = BuildingInteractor.displayAllBuildPreviews;
                 // The held-blueprint flag is static and shared with the game, so it is restored in
                 // finally even when a check path throws.
@@ -88,7 +88,7 @@ namespace Ixlaza
                     BuildingInteractor.displayAllBuildPreviews = true;
                     Check(fog.BlueprintsHeld && fog.CanPreview(house), "The native held blueprint action allows its silhouette through fog");
                     Check(!fog.IsCurrentlyVisible(house.transform.position) &&
-                          fog.MistOpacityAt(house.transform.position) == housePreviewStrength &&
+                          fog.MistOpacityAt(house.transform.position) == houseMistOpacity &&
                           house.Level == 0,
                           "Blueprint hold changes neither terrain sight, opacity nor construction");
                     BuildingInteractor.displayAllBuildPreviews = false;
@@ -100,7 +100,7 @@ namespace Ixlaza
                     "Native blueprint shader is queued after mist for silhouettes");
                 report.AppendLine("Blueprint material shader=" + interactor.previewMaterial.shader.name +
                                   " queue=" + interactor.previewMaterial.renderQueue);
-                castle = keep.First(b => b.buildingName == "Castle Center");
+                castle = kept.First(b => b.buildingName == "Castle Center");
                 float previousRadius = 0;
                 // Drives the castle through every tier; the expected radius is 12 at level 1 and
                 // grows by 3 per level, for example level 3 gives 12 + 2 * 3 = 18.
@@ -128,21 +128,21 @@ namespace Ixlaza
 
                 // Chooses the mill farthest from the player so the player's own scout circle does
                 // not overlap the building being measured.
-                mill = keep.Where(b => b.buildingName == "Mill")
+                mill = kept.Where(b => b.buildingName == "Mill")
                     .OrderByDescending(b => (b.transform.position - originalPlayer).sqrMagnitude).First();
-                var minimums = new[]{("House",7.5f),("Mill",7.5f),("Barracks",9.375f),("Archery Range",9.375f),
+                (string Building, float Radius)[] expectedRadii = {("House",7.5f),("Mill",7.5f),("Barracks",9.375f),("Archery Range",9.375f),
                                      ("Field",5f),("Wall",0f)};
-                foreach (var entry in minimums)
+                foreach (var entry in expectedRadii)
                 {
                     // The field is tested against the mill's own fields, and the mill is raised to
                     // level 2 first so one of them becomes active.
-                    if (entry.Item1 == "Field")
+                    if (entry.Building == "Field")
                         while (mill.Level < 2) { Upgrade(mill); yield return null; }
-                    BuildSlot target = entry.Item1 == "Field"
-                        ? keep.First(b => b.buildingName == "Field" && b.ActivatorBuilding == mill &&
+                    BuildSlot target = entry.Building == "Field"
+                        ? kept.First(b => b.buildingName == "Field" && b.ActivatorBuilding == mill &&
                                           b.gameObject.activeInHierarchy)
-                        : entry.Item1 == "Mill" ? mill
-                        : keep.Where(b => b.buildingName == entry.Item1)
+                        : entry.Building == "Mill" ? mill
+                        : kept.Where(b => b.buildingName == entry.Building)
                               .OrderByDescending(b => (b.transform.position - originalPlayer).sqrMagnitude).First();
                     // Builds the target only if it is not yet standing; a mill already upgraded
                     // above keeps its level.
@@ -150,19 +150,19 @@ namespace Ixlaza
                     yield return null;
                     fog.ForceRefresh();
                     Check(fog.IsLivingBuilding(target) && fog.BuildingReveals(target, target.transform.position),
-                        entry.Item1 + " built native site supplies its own live sight");
-                    // A minimum of 0 marks the wall, which is checked against its gate span shape
+                        entry.Building + " built native site supplies its own live sight");
+                    // A radius of 0 marks the wall, which is checked against its gate span shape
                     // instead of a circle.
-                    if (entry.Item2 > 0)
+                    if (entry.Radius > 0)
                     {
                         float radius = fog.BuildingVisionRadius(target);
-                        Check(Mathf.Abs(radius - entry.Item2) < 0.001f, entry.Item1 + " sight radius=" + radius +
+                        Check(Mathf.Abs(radius - entry.Radius) < 0.001f, entry.Building + " sight radius=" + radius +
                             " matches requested civilian scale");
                         // Probes 0.1 m inside and outside the reported radius to confirm the edge
                         // is sharp; with a 7.5 m radius the points are at 7.4 m and 7.6 m.
                         Check(fog.BuildingReveals(target, target.transform.position + Vector3.right * (radius - .1f)) &&
                               !fog.BuildingReveals(target, target.transform.position + Vector3.right * (radius + .1f)),
-                            entry.Item1 + " circle has the expected precise outer limit");
+                            entry.Building + " circle has the expected precise outer limit");
                     }
                     else
                     {
@@ -175,7 +175,7 @@ namespace Ixlaza
                               "Gate sight follows its long masonry footprint and stays narrow across the approach");
                     }
                     var health = target.BuildingParent.GetComponent<Hp>();
-                    Check(health, entry.Item1 + " has native destructible health");
+                    Check(health, entry.Building + " has native destructible health");
                     if (health)
                     {
                         // Invulnerability is cleared first, otherwise float.MaxValue damage could
@@ -185,16 +185,16 @@ namespace Ixlaza
                         yield return null;
                         fog.ForceRefresh();
                         Check(health.HpValue <= 0f && !fog.IsLivingBuilding(target) && !fog.BuildingReveals(target, target.transform.position),
-                            entry.Item1 + " native destruction removes its source");
+                            entry.Building + " native destruction removes its source");
                         health.Revive(true, 1f);
                         yield return null;
                         fog.ForceRefresh();
                         Check(health.HpValue > 0f && fog.IsLivingBuilding(target) && fog.BuildingReveals(target, target.transform.position),
-                            entry.Item1 + " native repair restores its source");
+                            entry.Building + " native repair restores its source");
                     }
                 }
 
-                BuildSlot[] towers = keep.Where(b => b.buildingName == "Defense Tower").ToArray();
+                BuildSlot[] towers = kept.Where(b => b.buildingName == "Defense Tower").ToArray();
                 // Range tiers come from the extended state of the first tower; the last native
                 // tier's branch count decides how many towers are needed so each branch is
                 // covered.
@@ -350,9 +350,9 @@ namespace Ixlaza
 
                 var mistedScree = MapBuilder.Root.GetComponentsInChildren<MeshRenderer>(true)
                     .Where(r => r.name.IndexOf("scree", StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
-                // The 0.45 m limit is the height every renderer named scree must stay under to
-                // count as covered by ground mist.
-                Check(mistedScree.Length > 0 && mistedScree.All(r => r.bounds.max.y < .45f),
+                // MistHeight is the height every renderer named scree must stay under to count as
+                // covered by ground mist.
+                Check(mistedScree.Length > 0 && mistedScree.All(r => r.bounds.max.y < FogOfWar.MistHeight),
                       "Ground mist covers authored small scree without hiding native trees or ridges");
 
                 report.AppendLine(fog.Describe());

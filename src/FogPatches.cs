@@ -26,9 +26,9 @@ static class FogNativeGpuDraws
 [HarmonyPatch(typeof(GPUInstanced), "OnMeshOrMaterialUpdate")]
 static class FogHiddenGpuMaterialChanges
 {
-    static readonly AccessTools.FieldRef<GPUInstanced, Mesh> Mesh =
+    static readonly AccessTools.FieldRef<GPUInstanced, Mesh> MeshField =
         AccessTools.FieldRefAccess<GPUInstanced, Mesh>("mesh");
-    static readonly AccessTools.FieldRef<GPUInstanced, Material> Material =
+    static readonly AccessTools.FieldRef<GPUInstanced, Material> MaterialField =
         AccessTools.FieldRefAccess<GPUInstanced, Material>("mat");
 
     static bool Prefix(GPUInstanced __instance, Mesh newMesh, Material newMat)
@@ -37,7 +37,7 @@ static class FogHiddenGpuMaterialChanges
             return true;
         // Record the new mesh and material on the instance but skip the original body, so a masked
         // instance stays out of GPU draws yet keeps the current assets for when it is unmasked.
-        Mesh(__instance) = newMesh; Material(__instance) = newMat; return false;
+        MeshField(__instance) = newMesh; MaterialField(__instance) = newMat; return false;
     }
 }
 

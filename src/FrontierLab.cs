@@ -72,10 +72,10 @@ static class FrontierLab
         // The snapshot of existing movers is subtracted after the spawn frame, so only the two
         // fixture flyers are sampled.
         var existing = UnityEngine.Object.FindObjectsOfType<PathfindMovementEnemy>();
-        foreach (var item in new[] { ("E Flyer", "air-north"), ("E Flying Wizzard", "air-south") })
+        foreach (var (prefab, route) in new[] { ("E Flyer", "air-north"), ("E Flying Wizzard", "air-south") })
         {
-            var spawn = new Spawn(MapBuilder.EnemyPrefabs[item.Item1],
-                MapBuilder.RouteSpawns[item.Item2], 1, .5f);
+            var spawn = new Spawn(MapBuilder.EnemyPrefabs[prefab],
+                MapBuilder.RouteSpawns[route], 1, .5f);
             spawn.Reset(true);
             spawn.Update(1f);
         }

@@ -202,7 +202,7 @@ namespace Ixlaza
 
             var vertices = new List<Vector3>();
             var triangles = new List<int>();
-            AddBox(vertices, triangles, new Vector3(0f, CliffOverlap, 0f), new Vector3(length, wallHeight, thickness));
+            AddBox(vertices, triangles, new Vector3(0f, wallHeight / 2f, 0f), new Vector3(length, wallHeight, thickness));
             AddBox(vertices, triangles, new Vector3(0f, 0.3f, 0f), new Vector3(length, 0.6f, 2.05f));
             // This places one merlon per roughly 1.65 units of wall, with at least one. For
             // example, a 6.05 wall gets 4 caps about 1.05 wide.
@@ -226,7 +226,7 @@ namespace Ixlaza
             renderer.sharedMaterial = material;
 
             var collider = holder.AddComponent<BoxCollider>();
-            collider.center = new Vector3(0f, CliffOverlap, 0f);
+            collider.center = new Vector3(0f, wallHeight / 2f, 0f);
             collider.size = new Vector3(length, wallHeight, 2.05f);
             colliders.Add(collider);
 
@@ -412,7 +412,7 @@ namespace Ixlaza
             {
                 foreach (var graph in AstarPath.active.data.graphs)
                 {
-                    if (!(graph is NavMeshGraph navmesh) || !navmesh.enableNavmeshCutting) continue;
+                    if (graph is not NavMeshGraph navmesh || !navmesh.enableNavmeshCutting) continue;
                     var constraint = NearestNodeConstraint.Walkable;
                     constraint.graphMask = GraphMask.FromGraphIndex(graph.graphIndex);
                     // Points 5 units either side of the gate along Normal are tested for

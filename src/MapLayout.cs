@@ -30,7 +30,7 @@ namespace Ixlaza
             /// Sums the segment lengths. A single-point route gives 0, and an empty Points array
             /// makes Range get a negative count, which throws.
             /// </summary>
-            internal float Length => Enumerable.Sum(Enumerable.Range(0, Points.Length - 1), (int i) => Vector2.Distance(Points[i], Points[i + 1]));
+            internal float Length => Enumerable.Range(0, Points.Length - 1).Sum(i => Vector2.Distance(Points[i], Points[i + 1]));
             internal Route(string key, params Vector2[] points) { Key = key; Points = points; HalfWidth = 6f; }
         }
         internal static readonly Vector2 Keep = new Vector2(0, -10);
