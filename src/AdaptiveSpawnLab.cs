@@ -23,12 +23,12 @@ internal static class AdaptiveSpawnLab
             MapBuilder.KeptBuildings.Any(s => s.Level > 0))
             throw new InvalidOperationException(
                 "Adaptive fixture requires a fresh, idle lab map.");
-        var text = new StringBuilder(
+        var report = new StringBuilder(
             "Adaptive ground-spawn fixture: explicit native purchases and " +
             "two extra spawns; not balance or human play evidence.\n");
         int failures = 0, checks = 0;
         void Check(bool valid, string label) {
-            checks++; if (!valid) failures++; text.AppendLine((valid ? "PASS " : "FAIL ") + label);
+            checks++; if (!valid) failures++; report.AppendLine((valid ? "PASS " : "FAIL ") + label);
         }
         var adaptive = AdaptiveSpawns.Instance;
         adaptive.BeginDay();
@@ -53,7 +53,7 @@ internal static class AdaptiveSpawnLab
         // Enemy counts are recorded per marker object so replanning can be shown to move markers
         // rather than recreate them.
         var numbers = beforeMarkers.ToDictionary(
-            m => m, m => ((ScreenMarker)(object)m).Number);
+            m => m, m => ((ScreenMarker)m).Number);
         Func<Component, bool> atBaseline = m =>
             (m.transform.position - baseline["west-low"]).sqrMagnitude < 0.01f;
         Check(beforeMarkers.Any(atBaseline),
@@ -95,7 +95,7 @@ internal static class AdaptiveSpawnLab
         var current = (System.Collections.IEnumerable)field.GetValue(
             EnemySpawner.instance);
         Check(beforeMarkers.Length == current.Cast<object>().Count() &&
-            numbers.All(p => p.Key && ((ScreenMarker)(object)p.Key).Number == p.Value),
+            numbers.All(p => p.Key && ((ScreenMarker)p.Key).Number == p.Value),
             "replanning preserves marker identity, count and enemy numbers without duplicates");
         Check(beforeMarkers.Any(m => (m.transform.position - advanced).sqrMagnitude < 0.01f),
             "existing native forecast moves to the actual advanced spawn midpoint");
@@ -122,13 +122,13 @@ internal static class AdaptiveSpawnLab
         var existing = UnityEngine.Object.FindObjectsOfType<PathfindMovementEnemy>();
         var melee = MapBuilder.EnemyPrefabs["E Melee"];
         // The large prefab is found by its seeker's graph mask rather than by name.
-        var large_unit = MapBuilder.EnemyPrefabs.Values.First(p => {
+        var largePrefab = MapBuilder.EnemyPrefabs.Values.First(p => {
             var movement = p.GetComponentInChildren<PathfindMovementEnemy>(true);
             return movement is not null && movement.GetComponent<Seeker>().graphMask.Equals(
                 GraphMask.FromGraphName("Enemy Units L"));
         });
         var cases = new[] {
-            (melee, "Enemy Units S"), (large_unit, "Enemy Units L") };
+            (Prefab: melee, Graph: "Enemy Units S"), (Prefab: largePrefab, Graph: "Enemy Units L") };
         foreach (var (prefab, _) in cases) {
             var spawn = new Spawn(prefab, MapBuilder.RouteSpawns["west-low"],
                 1, 0.5f, 0, 0f, false);
@@ -141,7 +141,7 @@ internal static class AdaptiveSpawnLab
         Check(spawned.Length == 2, "two extra native S/L enemies actually spawned");
         foreach (var enemy in spawned) {
             // Spawned clones are matched to their case by prefab name prefix.
-            string graph = cases.First(c => enemy.name.StartsWith(c.Item1.name, StringComparison.Ordinal)).Item2;
+            string graph = cases.First(c => enemy.name.StartsWith(c.Prefab.name, StringComparison.Ordinal)).Graph;
             Check(enemy.GetComponent<Seeker>().graphMask.Equals(
                 GraphMask.FromGraphName(graph)),
                 enemy.name + " uses expected native " + graph + " graph");
@@ -185,9 +185,9 @@ internal static class AdaptiveSpawnLab
         foreach (var flying in new[] { "air-north", "air-south" })
             Check((MapBuilder.RouteSpawns[flying].position - baseline[flying])
                 .sqrMagnitude < 0.001f, flying + " flying approach remains original");
-        text.AppendLine("SUMMARY checks=" + checks + " failures=" + failures +
+        report.AppendLine("SUMMARY checks=" + checks + " failures=" + failures +
             "; funded buildings remain for this disposable fixture.");
-        File.WriteAllText(Path.Combine(Plugin.DataRoot, "adaptive-spawn-test.txt"), text.ToString());
+        File.WriteAllText(Path.Combine(Plugin.DataRoot, "adaptive-spawn-test.txt"), report.ToString());
         Plugin.Instance.Log("Adaptive spawn fixture: " + checks + " checks, " +
             failures + " failures.");
     }

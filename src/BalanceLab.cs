@@ -420,7 +420,7 @@ internal sealed class BattleFrameObserver : MonoBehaviour
 		float[] sorted = milliseconds.OrderBy(x => x).ToArray();
 		// Nearest-rank percentile on the sorted frame times; with 101 frames p95 picks index 95.
 		// An empty list reports 0.
-		float percentile(float p) => sorted.Length == 0 ? 0f : sorted[(int)((sorted.Length - 1) * p)];
+		float Percentile(float p) => sorted.Length == 0 ? 0f : sorted[(int)((sorted.Length - 1) * p)];
 		float elapsed = started ? Time.realtimeSinceStartup - beginning : 0f;
 		File.WriteAllText(Path.Combine(Folder, "frames.txt"),
 			"Native 0.3.0 finale capture, 1x simulation, 1920x1080 requested, 60 FPS target.\n"
@@ -428,9 +428,9 @@ internal sealed class BattleFrameObserver : MonoBehaviour
 			+ "finished=" + finished + " frames=" + sorted.Length
 			+ " elapsed=" + elapsed.ToString("F2", CultureInfo.InvariantCulture)
 			+ " peakEnemies=" + peakEnemies
-			+ "\nmedianMilliseconds=" + percentile(.5f).ToString("F2", CultureInfo.InvariantCulture)
-			+ " p95Milliseconds=" + percentile(.95f).ToString("F2", CultureInfo.InvariantCulture)
-			+ " p99Milliseconds=" + percentile(.99f).ToString("F2", CultureInfo.InvariantCulture)
+			+ "\nmedianMilliseconds=" + Percentile(.5f).ToString("F2", CultureInfo.InvariantCulture)
+			+ " p95Milliseconds=" + Percentile(.95f).ToString("F2", CultureInfo.InvariantCulture)
+			+ " p99Milliseconds=" + Percentile(.99f).ToString("F2", CultureInfo.InvariantCulture)
 			+ " maxMilliseconds=" + (sorted.Length == 0 ? 0f : sorted[^1]).ToString("F2", CultureInfo.InvariantCulture)
 			+ " managedBytes=" + GC.GetTotalMemory(false)
 			+ "\n");

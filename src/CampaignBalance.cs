@@ -472,39 +472,38 @@ namespace Ixlaza
                 for (int n = 0; n < missing; n++)
                 {
                     string side = n % 2 == 0 ? "west-" : "east-";
-                    var select = groups.Select((g, i) => new { g, i })
+                    var choice = groups.Select((g, i) => new { g, i })
                         .Where(p => !p.g.Elite && !p.g.KeepAssault && p.g.Count > 2 &&
                             p.g.Route.StartsWith(side, StringComparison.Ordinal) &&
                             (p.g.Enemy == "E Melee" || p.g.Enemy == "E Archer" ||
                              p.g.Enemy == "E BarrelKnight" || p.g.Enemy == "E Crossbow" ||
                              p.g.Enemy == "E Racer" || p.g.Enemy == "E Hunterling"))
                         .OrderByDescending(p => p.g.Count).ThenBy(p => p.i).First();
-                    Group g0 = groups[select.i];
+                    Group donor = groups[choice.i];
                     // Stretches the interval so the group's last spawn stays at the same time. For
                     // example, 10 units at 1.0 seconds become 9 at 9 * 1.0 / 8 = 1.125 seconds,
                     // and the last spawn is still at Delay + 9.
-                    groups[select.i] = new Group(g0.Enemy, g0.Count - 1, g0.Route,
-                        g0.Delay, g0.Interval * (g0.Count - 1) / (g0.Count - 2),
+                    groups[choice.i] = new Group(donor.Enemy, donor.Count - 1, donor.Route,
+                        donor.Delay, donor.Interval * (donor.Count - 1) / (donor.Count - 2),
                         false, false);
                 }
-                // Authored non-elite tentacles are removed and counted again inside newElite.
+                // Authored non-elite tentacles are removed and counted again inside newTentacles.
                 // Authored elite ones stay and count toward the target.
                 int existingElite = groups.Where(g => g.Enemy == "E Thing" && g.Elite)
                     .Sum(g => g.Count);
                 groups.RemoveAll(g => g.Enemy == "E Thing" && !g.Elite);
-                int newElite = totals[index] - existingElite;
+                int newTentacles = totals[index] - existingElite;
                 // New tentacles are split between the two high roads, with the odd one going west.
-                // For example, 3 gives 2 on west-high and 1 on east-high. They are not elite
-                // despite the variable's name.
-                if (newElite > 0) groups.Add(T((newElite + 1) / 2, WH, 16f, 3f));
-                if (newElite > 1) groups.Add(T(newElite / 2, EH, 18f, 3f));
-                Night c = new Night(night.Warning, night.Reward, groups.ToArray());
+                // For example, 3 gives 2 on west-high and 1 on east-high. They are not elite.
+                if (newTentacles > 0) groups.Add(T((newTentacles + 1) / 2, WH, 16f, 3f));
+                if (newTentacles > 1) groups.Add(T(newTentacles / 2, EH, 18f, 3f));
+                Night substituted = new Night(night.Warning, night.Reward, groups.ToArray());
                 // Guards that substitution never changes the night's unit total or pushes its last
                 // spawn later. The 0.01 allows for float rounding.
-                if (c.Count != night.Count || c.LastSpawn > night.LastSpawn + .01f) throw
+                if (substituted.Count != night.Count || substituted.LastSpawn > night.LastSpawn + .01f) throw
                     new InvalidOperationException(
                         "Tentacle substitution changed the wave budget or encounter window.");
-                return c;
+                return substituted;
             }).ToArray();
         }
 
@@ -747,7 +746,7 @@ namespace Ixlaza
                     throw new InvalidOperationException(
                         "Cannot bind authored keepbreaker objective to exactly one newly spawned native enemy.");
                 PathfindMovementEnemy pathEnemy = created[0].GetComponent<PathfindMovementEnemy>();
-                PathfindMovementEnemy source = __instance.enemyPrefab.GetComponent(typeof(PathfindMovementEnemy)) as PathfindMovementEnemy;
+                PathfindMovementEnemy source = __instance.enemyPrefab.GetComponent<PathfindMovementEnemy>();
                 string sourceBefore = PrioritySignature(source.targetPriorities);
                 var objectives = new List<TargetPriority>();
                 // Inserts a top-priority target that matches static enemy buildings at any range.

@@ -171,7 +171,7 @@ internal static class DifficultyRampLab {
 
         // Tolerance is the larger of 0.02 absolute and 0.1% of b. Example: b = 5000 allows 5; b =
         // 10 allows 0.02.
-        static bool Ix(float a, float b) {
+        static bool Close(float a, float b) {
             return Mathf.Abs(a - b) <= Mathf.Max(0.02f, Mathf.Abs(b) * 0.001f);
         }
 
@@ -192,7 +192,7 @@ internal static class DifficultyRampLab {
 
         // Fires one real attack at the target and reports the HP lost through record. On an abort
         // it reports 0 and writes a partial report first.
-        IEnumerator ProduceNative(AutoAttack attack, Hp target, Action<float> record) {
+        IEnumerator MeasureNativeHit(AutoAttack attack, Hp target, Action<float> record) {
             var collider = target.GetComponent<BoxCollider>();
             bool splashOnly = attack.weapon.directDamage.Count == 0 && attack.weapon.splashDamage.Count > 0;
             // The target collider is on only for splash-only weapons, which find targets by
@@ -345,13 +345,13 @@ internal static class DifficultyRampLab {
                 Check(wave.spawns.Count == composition.Groups.Length && scaled.Groups.Select((g, j) =>
                     g.Enemy == composition.Groups[j].Enemy && g.Route == composition.Groups[j].Route &&
                     g.Elite == composition.Groups[j].Elite && g.KeepAssault == composition.Groups[j].KeepAssault &&
-                    Ix(g.Delay, composition.Groups[j].Delay) &&
-                    Ix(g.Delay + (g.Count - 1) * g.Interval, composition.Groups[j].Delay +
+                    Close(g.Delay, composition.Groups[j].Delay) &&
+                    Close(g.Delay + (g.Count - 1) * g.Interval, composition.Groups[j].Delay +
                         (composition.Groups[j].Count - 1) * composition.Groups[j].Interval *
                         (number >= 27 ? 0.65f : number >= 20 ? 0.75f : 1f))).All(p => p),
                     "night " + number + " routes, elites, objectives and requested dense nominal group windows exact");
                 if (number >= 20) {
-                    Check(Ix(CampaignBalance.DensityFactor(number), number >= 27 ? 0.65f : 0.75f) &&
+                    Check(Close(CampaignBalance.DensityFactor(number), number >= 27 ? 0.65f : 0.75f) &&
                         scaled.Groups.Select((g, j) => g.Interval <= composition.Groups[j].Interval).All(p => p),
                         "night " + number + " additional post-count density factor=" + Num(CampaignBalance.DensityFactor(number)));
                 }
@@ -359,16 +359,16 @@ internal static class DifficultyRampLab {
                     // Pulse delay: 4 s on nights 27 and 29, 24 s on night 28, 64 s on night 30.
                     float pulse = number == 27 || number == 29 ? 4f : number == 28 ? 24f : 64f;
                     var wideRoads = new[] { "west-low", "west-high", "west-ridge", "east-low", "east-high", "east-ridge" };
-                    Check(wideRoads.All(r => scaled.Groups.Any(g => g.Route == r && g.Enemy == "E Melee" && Ix(g.Delay, pulse)) &&
-                        scaled.Groups.Any(g => g.Route == r && g.Enemy == "E Ghost" && Ix(g.Delay, pulse))),
+                    Check(wideRoads.All(r => scaled.Groups.Any(g => g.Route == r && g.Enemy == "E Melee" && Close(g.Delay, pulse)) &&
+                        scaled.Groups.Any(g => g.Route == r && g.Enemy == "E Ghost" && Close(g.Delay, pulse))),
                         "night " + number + " synchronized infantry/ghost pulse covers all six ground roads at " + Num(pulse) + "s");
                     Check(scaled.Groups.Any(g => g.Enemy == "E Thing" && g.Route == "west-high") &&
                         scaled.Groups.Any(g => g.Enemy == "E Thing" && g.Route == "east-high"),
                         "night " + number + " both high roads retain tentacle anchors");
                     if (number >= 29) {
                         Check(new[] { "air-north", "air-south" }.All(r => scaled.Groups.Any(g => g.Route == r &&
-                            g.Enemy == "E Windboat" && Ix(g.Delay, 8f)) && scaled.Groups.Any(g => g.Route == r &&
-                            g.Enemy == "E Flyer" && Ix(g.Delay, 8f))),
+                            g.Enemy == "E Windboat" && Close(g.Delay, 8f)) && scaled.Groups.Any(g => g.Route == r &&
+                            g.Enemy == "E Flyer" && Close(g.Delay, 8f))),
                             "night " + number + " Windboats and flyer screens open together in both skies");
                     }
                 }
@@ -445,8 +445,7 @@ internal static class DifficultyRampLab {
                     yield return null;
                     Engage(control, target);
                     var controlAttack = control.GetComponentsInChildren<AutoAttack>(true).First(a => a.weapon);
-                    controlDamage = 0f;
-                    yield return ProduceNative(controlAttack, target, d => controlDamage = d);
+                    yield return MeasureNativeHit(controlAttack, target, d => controlDamage = d);
                     Check(!control.GetComponent<EnemyDifficulty.Applied>(), name + " unregistered native control stays unscaled");
                     if (!elite) {
                         regularHp = control.Hp.maxHp;
@@ -454,8 +453,8 @@ internal static class DifficultyRampLab {
                     } else {
                         // Unscaled elite controls must have four times the HP and three times the
                         // damage of the regular control.
-                        Check(regularDamage > 0f && controlDamage > 0f && Ix(control.Hp.maxHp, regularHp * 4f) &&
-                            Ix(controlDamage, regularDamage * 3f),
+                        Check(regularDamage > 0f && controlDamage > 0f && Close(control.Hp.maxHp, regularHp * 4f) &&
+                            Close(controlDamage, regularDamage * 3f),
                             name + " native elite control retains four-times HP and three-times delivered damage");
                     }
 
@@ -470,24 +469,23 @@ internal static class DifficultyRampLab {
                         // Night 1 maps to 120%, night 26 to 250%.
                         float factor = percent[(night - 1) / 5] / 100f;
                         string label = name + " night=" + night + " elite=" + elite;
-                        Check(applied && applied.Night == night && Ix(applied.NativeMaxHealth, control.Hp.maxHp) &&
-                            Ix(scaledEnemy.Hp.maxHp, control.Hp.maxHp * factor) &&
-                            Ix(scaledEnemy.Hp.HpValue, scaledEnemy.Hp.maxHp) && Ix(spawnedHp, scaledEnemy.Hp.maxHp),
+                        Check(applied && applied.Night == night && Close(applied.NativeMaxHealth, control.Hp.maxHp) &&
+                            Close(scaledEnemy.Hp.maxHp, control.Hp.maxHp * factor) &&
+                            Close(scaledEnemy.Hp.HpValue, scaledEnemy.Hp.maxHp) && Close(spawnedHp, scaledEnemy.Hp.maxHp),
                             label + " band follows native elite/mutations and survives Hp.Start once; hp=" + Num(scaledEnemy.Hp.maxHp));
                         Check(attack.weapon == controlAttack.weapon &&
-                            Ix(attack.cooldownDuration, controlAttack.cooldownDuration) &&
-                            Ix(attack.DamageMultiplyer, controlAttack.DamageMultiplyer * factor),
+                            Close(attack.cooldownDuration, controlAttack.cooldownDuration) &&
+                            Close(attack.DamageMultiplyer, controlAttack.DamageMultiplyer * factor),
                             label + " native weapon/cooldown preserved and attack multiplier exact");
-                        damage = 0f;
-                        yield return ProduceNative(attack, target, d => damage = d);
-                        Check(controlDamage > 0f && damage > 0f && Ix(damage, controlDamage * factor),
+                        yield return MeasureNativeHit(attack, target, d => damage = d);
+                        Check(controlDamage > 0f && damage > 0f && Close(damage, controlDamage * factor),
                             label + " delivered HP delta=" + Num(damage) + " expected=" + Num(controlDamage * factor));
                         float scaledHp = scaledEnemy.Hp.maxHp;
                         float multiplier = attack.DamageMultiplyer;
                         // Apply returns false for a unit that is already scaled, and HP and
                         // multiplier stay as they were.
-                        Check(!EnemyDifficulty.Apply(scaledEnemy, night) && Ix(scaledHp, scaledEnemy.Hp.maxHp) &&
-                            Ix(multiplier, attack.DamageMultiplyer), label + " duplicate application does not compound");
+                        Check(!EnemyDifficulty.Apply(scaledEnemy, night) && Close(scaledHp, scaledEnemy.Hp.maxHp) &&
+                            Close(multiplier, attack.DamageMultiplyer), label + " duplicate application does not compound");
                         if (night == 26) {
                             // Disabling and re-enabling runs the OnDisable/OnEnable path a pooled
                             // unit goes through; scaling must not apply twice.
@@ -495,9 +493,9 @@ internal static class DifficultyRampLab {
                             scaledEnemy.gameObject.SetActive(true);
                             yield return null;
                             Engage(scaledEnemy, target);
-                            yield return ProduceNative(attack, target, d => damage = d);
-                            Check(controlDamage > 0f && damage > 0f && Ix(damage, controlDamage * factor) &&
-                                Ix(scaledEnemy.Hp.maxHp, scaledHp), label + " reactivation and second pooled shot do not compound");
+                            yield return MeasureNativeHit(attack, target, d => damage = d);
+                            Check(controlDamage > 0f && damage > 0f && Close(damage, controlDamage * factor) &&
+                                Close(scaledEnemy.Hp.maxHp, scaledHp), label + " reactivation and second pooled shot do not compound");
                         }
                         UnityEngine.Object.Destroy(scaledEnemy.gameObject);
                         yield return null;
@@ -514,15 +512,13 @@ internal static class DifficultyRampLab {
             yield return null;
             Engage(baseCatapult, target);
             Engage(finalCatapult, target);
-            mutationBaseDamage = 0f;
-            mutationFinalDamage = 0f;
-            yield return ProduceNative(baseCatapult.GetComponent<AutoAttack>(), target, d => mutationBaseDamage = d);
-            yield return ProduceNative(finalCatapult.GetComponent<AutoAttack>(), target, d => mutationFinalDamage = d);
+            yield return MeasureNativeHit(baseCatapult.GetComponent<AutoAttack>(), target, d => mutationBaseDamage = d);
+            yield return MeasureNativeHit(finalCatapult.GetComponent<AutoAttack>(), target, d => mutationFinalDamage = d);
             // The night-26 band is 250%, applied after elite and mutation modifiers; both units
             // carry those modifiers.
             Check(mutationBaseDamage > 0f && mutationFinalDamage > 0f &&
-                Ix(finalCatapult.Hp.maxHp, baseCatapult.Hp.maxHp * 2.5f) &&
-                Ix(mutationFinalDamage, mutationBaseDamage * 2.5f),
+                Close(finalCatapult.Hp.maxHp, baseCatapult.Hp.maxHp * 2.5f) &&
+                Close(mutationFinalDamage, mutationBaseDamage * 2.5f),
                 "native turtle/tiger/war-gods plus elite compose before final band; delivered=" +
                 Num(mutationFinalDamage) + " control=" + Num(mutationBaseDamage));
             UnityEngine.Object.Destroy(baseCatapult.gameObject);
@@ -537,12 +533,10 @@ internal static class DifficultyRampLab {
                 yield return null;
                 Engage(control, target);
                 Engage(finale, target);
-                baseDamage = 0f;
-                finalDamage = 0f;
-                yield return ProduceNative(control.GetComponent<AutoAttack>(), target, d => baseDamage = d);
-                yield return ProduceNative(finale.GetComponent<AutoAttack>(), target, d => finalDamage = d);
-                Check(baseDamage > 0f && finalDamage > 0f && Ix(finale.Hp.maxHp, control.Hp.maxHp * 2.5f) &&
-                    Ix(finalDamage, baseDamage * 2.5f),
+                yield return MeasureNativeHit(control.GetComponent<AutoAttack>(), target, d => baseDamage = d);
+                yield return MeasureNativeHit(finale.GetComponent<AutoAttack>(), target, d => finalDamage = d);
+                Check(baseDamage > 0f && finalDamage > 0f && Close(finale.Hp.maxHp, control.Hp.maxHp * 2.5f) &&
+                    Close(finalDamage, baseDamage * 2.5f),
                     enemy + " finale role preserves native elite=" + elite + " with exact final HP=" + Num(finale.Hp.maxHp) +
                     " and actual delivered damage=" + Num(finalDamage) + " nativeControlDamage=" + Num(baseDamage));
                 if (enemy == "E Ghost") {
@@ -572,7 +566,7 @@ internal static class DifficultyRampLab {
             created.Add(child.gameObject);
             var childApplied = child.GetComponent<EnemyDifficulty.Applied>();
             Check(childApplied && childApplied.Night == 26 && child.Hp.Elite &&
-                Ix(child.Hp.maxHp, childApplied.NativeMaxHealth * 2.5f),
+                Close(child.Hp.maxHp, childApplied.NativeMaxHealth * 2.5f),
                 "native Afterlife death child inherits parent night twenty-six despite current wave five; own native elite pass precedes scaling");
             UnityEngine.Object.Destroy(child.gameObject);
             yield return null;
@@ -591,7 +585,7 @@ internal static class DifficultyRampLab {
             // Night 11 is in the 150% band, so the summoned unit must have 1.5 times its native
             // HP.
             Check(summonedApplied && summonedApplied.Night == 11 &&
-                Ix(summoned.Hp.maxHp, summonedApplied.NativeMaxHealth * 1.5f),
+                Close(summoned.Hp.maxHp, summonedApplied.NativeMaxHealth * 1.5f),
                 "native nested summoner wave inherits marked parent night rather than current wave");
             UnityEngine.Object.Destroy(summoned.gameObject);
             UnityEngine.Object.Destroy(summoner.gameObject);
@@ -599,10 +593,10 @@ internal static class DifficultyRampLab {
             yield return null;
 
             foreach (var pair in MapBuilder.EnemyPrefabs) {
-                Check(Ix(pair.Value.GetComponent<Hp>().maxHp, prefabHp[pair.Key]) &&
+                Check(Close(pair.Value.GetComponent<Hp>().maxHp, prefabHp[pair.Key]) &&
                     !pair.Value.GetComponent<EnemyDifficulty.Applied>() &&
                     prefabAttacks[pair.Key].All(p => p.Attack.weapon == p.Weapon &&
-                        Ix(p.Attack.DamageMultiplyer, p.Multiplier) && Ix(p.Attack.cooldownDuration, p.Cooldown)),
+                        Close(p.Attack.DamageMultiplyer, p.Multiplier) && Close(p.Attack.cooldownDuration, p.Cooldown)),
                     pair.Key + " source prefab and shared weapons remain unchanged");
                 // Only prefabs used in some night must avoid attack and spawn paths the scaling
                 // does not cover.
@@ -612,7 +606,7 @@ internal static class DifficultyRampLab {
                         pair.Key + " authored prefab uses supported native auto-attack/spawn paths");
                 }
             }
-            Check(Ix(hero.maxHp, heroHp) && Ix(PlayerUpgradeManager.instance.PlayerDamageMultiplyer, heroMultiplier),
+            Check(Close(hero.maxHp, heroHp) && Close(PlayerUpgradeManager.instance.PlayerDamageMultiplyer, heroMultiplier),
                 "hero max HP and damage unchanged");
             Check(new[] { blacksmith.meleeDamage, blacksmith.rangedDamage, blacksmith.meleeResistance,
                 blacksmith.rangedResistance }.SequenceEqual(originalBlacksmith),
