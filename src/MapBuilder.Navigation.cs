@@ -18,12 +18,12 @@ namespace Ixlaza
         /// </summary>
         private static void BuildNavigation()
         {
-            AstarPath path = AstarPath.active;
-            string[] names = path.data.graphs.Select(g => g.name).ToArray();
-            foreach (NavGraph old in path.data.graphs.ToArray()) path.data.RemoveGraph(old);
+            AstarPath astar = AstarPath.active;
+            string[] names = astar.data.graphs.Select(g => g.name).ToArray();
+            foreach (NavGraph old in astar.data.graphs.ToArray()) astar.data.RemoveGraph(old);
             foreach (string name in names)
             {
-                NavMeshGraph graph = path.data.AddGraph<NavMeshGraph>();
+                NavMeshGraph graph = astar.data.AddGraph<NavMeshGraph>();
                 graph.name = name;
                 // Air claims the whole relief; every ground band
                 // uses the same grounded basin footprint.
@@ -40,9 +40,9 @@ namespace Ixlaza
             }
             // The scan must follow all graph settings; SyncTransforms pushes moved transforms to
             // physics straight after it.
-            path.Scan();
+            astar.Scan();
             Physics.SyncTransforms();
-            Plugin.Instance.Log("New navigation scanned: " + string.Join(", ", path.data.graphs.Select(g => g.name + "=" + g.CountNodes())));
+            Plugin.Instance.Log("New navigation scanned: " + string.Join(", ", astar.data.graphs.Select(g => g.name + "=" + g.CountNodes())));
         }
 
         /// <summary>

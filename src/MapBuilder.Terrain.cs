@@ -217,7 +217,7 @@ namespace Ixlaza
             // polygon as the walkable basin. A rectangular bounding skirt
             // would paint its own granite over a reachable notch.
             List<Vector3> vertices = new List<Vector3>();
-            List<int> base_triangles = new List<int>();
+            List<int> skirtTriangles = new List<int>();
             for (int i = 0; i < Boundary.Length; i++)
             {
                 Vector2 point = Boundary[i];
@@ -238,11 +238,11 @@ namespace Ixlaza
                 int lower = i * 2, upper = ((i + 1) % Boundary.Length) * 2;
                 int lowerOutside = lower + 1;
                 int upperOutside = upper + 1;
-                base_triangles.AddRange(new[] { lower, lowerOutside, upper, upper, lowerOutside, upperOutside });
+                skirtTriangles.AddRange(new[] { lower, lowerOutside, upper, upper, lowerOutside, upperOutside });
             }
             List<Vector3> all = new List<Vector3>();
-            for (int i = 0; i < base_triangles.Count; i += 3)
-                AppendExteriorTriangle(all, vertices[base_triangles[i]], vertices[base_triangles[i + 1]], vertices[base_triangles[i + 2]], false);
+            for (int i = 0; i < skirtTriangles.Count; i += 3)
+                AppendExteriorTriangle(all, vertices[skirtTriangles[i]], vertices[skirtTriangles[i + 1]], vertices[skirtTriangles[i + 2]], false);
             Mesh foot = new Mesh { name = "Granite foot matching the walkable boundary" };
             foot.SetVertices(all);
             foot.SetTriangles(Enumerable.Range(0, all.Count).ToArray(), 0);
@@ -261,23 +261,23 @@ namespace Ixlaza
             List<List<Vector3>> pieces = new List<List<Vector3>> { new List<Vector3> { a, b, c } };
             float minX = Mathf.Min(a.x, Mathf.Min(b.x, c.x)), maxX = Mathf.Max(a.x, Mathf.Max(b.x, c.x));
             float minZ = Mathf.Min(a.z, Mathf.Min(b.z, c.z)), maxZ = Mathf.Max(a.z, Mathf.Max(b.z, c.z));
-            foreach (int enclosed in basinLookup.Query(minX, minZ, maxX, maxZ))
+            foreach (int basinTriangle in basinLookup.Query(minX, minZ, maxX, maxZ))
             {
                 if (pieces.Count == 0) break;
-                Vector2 e0 = Boundary[basinTriangles[enclosed]], e1 = Boundary[basinTriangles[enclosed + 1]], e2 = Boundary[basinTriangles[enclosed + 2]];
+                Vector2 e0 = Boundary[basinTriangles[basinTriangle]], e1 = Boundary[basinTriangles[basinTriangle + 1]], e2 = Boundary[basinTriangles[basinTriangle + 2]];
                 if (maxX < Mathf.Min(e0.x, Mathf.Min(e1.x, e2.x)) || minX > Mathf.Max(e0.x, Mathf.Max(e1.x, e2.x))
                     || maxZ < Mathf.Min(e0.y, Mathf.Min(e1.y, e2.y)) || minZ > Mathf.Max(e0.y, Mathf.Max(e1.y, e2.y))) continue;
                 List<List<Vector3>> remaining = new List<List<Vector3>>();
                 foreach (List<Vector3> polygon in pieces)
                 {
                     List<Vector3> current = polygon;
-                    Vector2[] edge = { e0, e1, e2 };
+                    Vector2[] corners = { e0, e1, e2 };
                     // Each side peels off its outside half; the inside part goes on to the next
                     // side and is dropped after the third, since it lies within the basin
                     // triangle.
                     for (int side = 0; side < 3 && current.Count >= 3; side++)
                     {
-                        SplitPolygon(current, edge[side], edge[(side + 1) % 3], out List<Vector3> inside, out List<Vector3> outside);
+                        SplitPolygon(current, corners[side], corners[(side + 1) % 3], out List<Vector3> inside, out List<Vector3> outside);
                         if (outside.Count >= 3) remaining.Add(outside);
                         current = inside;
                     }
@@ -369,7 +369,7 @@ namespace Ixlaza
         private static void DressTerrain()
         {
             var rng = new System.Random(417);
-            Material wood = (Material)AccessTools.Field(typeof(ColorAndLightManager), "treeMaterial").GetValue(ColorAndLightManager.Instance);
+            Material foliage = (Material)AccessTools.Field(typeof(ColorAndLightManager), "treeMaterial").GetValue(ColorAndLightManager.Instance);
             Material patches = (Material)AccessTools.Field(typeof(ColorAndLightManager), "groundPatches").GetValue(ColorAndLightManager.Instance);
             Material earth = (Material)AccessTools.Field(typeof(ColorAndLightManager), "earthMaterial").GetValue(ColorAndLightManager.Instance);
             var pines = new List<CombineInstance>();
@@ -387,18 +387,18 @@ namespace Ixlaza
                 // Exterior massifs are kept to a ring 4 to 34 units outside the basin.
                 if (Contains(point) || boundaryDistance < 4f || boundaryDistance > 34f) continue;
                 // About every fifth exterior massif is a rugged rock shoulder.
-                bool ridge = i % 5 != 0 && Mathf.PerlinNoise(point.x * 0.035f + 52f, point.y * 0.035f + 16f) > 0.32f;
-                float radius = ridge ? 1.4f + (float)rng.NextDouble() * 1.2f : 1.8f + (float)rng.NextDouble() * 3f;
+                bool pine = i % 5 != 0 && Mathf.PerlinNoise(point.x * 0.035f + 52f, point.y * 0.035f + 16f) > 0.32f;
+                float radius = pine ? 1.4f + (float)rng.NextDouble() * 1.2f : 1.8f + (float)rng.NextDouble() * 3f;
                 // Radius is capped so an object cannot reach back over the rim: (distance - 0.6) /
                 // 1.17.
                 radius = Mathf.Min(radius, (boundaryDistance - 0.6f) / 1.17f);
-                float height = ridge ? 6f + (float)rng.NextDouble() * 5f : 2.5f + (float)rng.NextDouble() * 4f;
-                Mesh mesh = ridge ? PineMesh(radius, height) : FacetedForm(radius, height, false, rng);
+                float height = pine ? 6f + (float)rng.NextDouble() * 5f : 2.5f + (float)rng.NextDouble() * 4f;
+                Mesh mesh = pine ? PineMesh(radius, height) : FacetedForm(radius, height, false, rng);
                 // Sunk 0.7 below the ridge surface so no gap shows at the base.
                 Vector3 position = new Vector3(point.x, RidgeHeight(point.x, point.y, boundaryDistance) - 0.7f, point.y);
-                (ridge ? pines : peaks).Add(new CombineInstance { mesh = mesh, transform = Matrix4x4.TRS(position,
+                (pine ? pines : peaks).Add(new CombineInstance { mesh = mesh, transform = Matrix4x4.TRS(position,
                     Quaternion.Euler(0f, (float)rng.NextDouble() * 360f, 0f), Vector3.one) });
-                if (ridge) ExteriorTreeCount++;
+                if (pine) ExteriorTreeCount++;
             }
             // Dedicated irregular peaks around the frontier.
             foreach (Vector2 point in new[] { new Vector2(-74f, 45f), new Vector2(-60f, 91f), new Vector2(-5f, 88f), new Vector2(71f, 90f), new Vector2(92f, 48f),
@@ -445,15 +445,15 @@ namespace Ixlaza
                         transform = Matrix4x4.TRS(new Vector3(point.x, 0f, point.y), Quaternion.Euler(0f, (float)rng.NextDouble() * 360f, 0f), Vector3.one) });
                     continue;
                 }
-                float meadow = 0.8f + (float)rng.NextDouble() * 1.6f;
+                float clearingRadius = 0.8f + (float)rng.NextDouble() * 1.6f;
                 // A shore band keeps every clearing inside the basin.
-                if (DistanceToBoundary(point) > meadow + 1f) patchParts.Add(new CombineInstance { mesh = GroundPatch(point, meadow, 0.012f, rng), transform = Matrix4x4.identity });
+                if (DistanceToBoundary(point) > clearingRadius + 1f) patchParts.Add(new CombineInstance { mesh = GroundPatch(point, clearingRadius, 0.012f, rng), transform = Matrix4x4.identity });
             }
 
             foreach (Outpost outpost in Outposts)
                 patchParts.Add(new CombineInstance { mesh = GroundPatch(outpost.Position, 4.7f, 0.018f, rng), transform = Matrix4x4.identity });
-            DressTerritories(rng, earth, wood);
-            CombineScenery("Alpine pine groves", pines, wood);
+            DressTerritories(rng, earth, foliage);
+            CombineScenery("Alpine pine groves", pines, foliage);
             CombineScenery("Alpine pine trunks", trunks, earth);
             CombineScenery("Granite shoulders and summits", peaks, rock);
             CombineScenery("Meadow scree", scree, rock);
@@ -474,12 +474,12 @@ namespace Ixlaza
             TerritorySceneryCount = 0;
             foreach (MapLayout.Territory territory in MapLayout.Territories)
             {
-                float orientation = territory.Role == "farm" ? 0.7f : territory.Role == "lookout" ? 1f : 1.45f;
+                float clearance = territory.Role == "farm" ? 0.7f : territory.Role == "lookout" ? 1f : 1.45f;
                 Vector2 preferred = territory.Role == "farm"
                     ? territory.Center.x < 0f ? new Vector2(7.3f, 5.3f) : new Vector2(-2.8f, -8.6f)
                     : territory.Role == "lookout" ? new Vector2(11f, -8f)
                     : territory.Role == "trading" ? new Vector2(0f, -9f) : new Vector2(0f, 14f);
-                if (!TryPlaceLandmark(territory, orientation, preferred, out Vector2 position))
+                if (!TryPlaceLandmark(territory, clearance, preferred, out Vector2 position))
                 {
                     Plugin.Instance.Log("No safe scenic landmark position in " + territory.Name);
                     continue;
@@ -927,7 +927,7 @@ namespace Ixlaza
                 clone.name = "Ixlaza " + name + " expansion " + (slots.Count + 1);
                 BuildSlot slot = clone.GetComponent<BuildSlot>();
                 ValidateClone(template, slot);
-                int child = 0;
+                int componentIndex = 0;
                 // Give each saved component of the clone a deterministic
                 // identity derived from the clone name and the template's GUID.
                 foreach (SaveLoadEntity entity in clone.GetComponentsInChildren<SaveLoadEntity>(true))
@@ -936,10 +936,10 @@ namespace Ixlaza
                     // clone; the clone name makes it unique per clone. The first 16 bytes of the
                     // SHA-256 hash form the GUID, so the same clone gets the same identity on
                     // every load and saves keep matching.
-                    string basis = "Ixlaza|" + clone.name + "|" + child++ + "|" + entity.GUID;
-                    using (SHA256 digest = SHA256.Create())
+                    string basis = "Ixlaza|" + clone.name + "|" + componentIndex++ + "|" + entity.GUID;
+                    using (SHA256 sha256 = SHA256.Create())
                     {
-                        byte[] bytes = digest.ComputeHash(System.Text.Encoding.UTF8.GetBytes(basis)).Take(16).ToArray();
+                        byte[] bytes = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(basis)).Take(16).ToArray();
                         AccessTools.Field(typeof(SaveLoadEntity), "guid").SetValue(entity, new Guid(bytes).ToString());
                     }
                 }

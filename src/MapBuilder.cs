@@ -50,11 +50,11 @@ namespace Ixlaza
             // Mills and fields are not passed through Arrange, so they are never cloned; the
             // native counts must already match the layout.
             BuildSlot[] fields = Slots("Field");
-            Vector2[] farmPositions = MapLayout.Positions("Mill");
-            if (mills.Length != farmPositions.Length) throw new InvalidOperationException("Unexpected native farm count: " + mills.Length);
+            Vector2[] millPositions = MapLayout.Positions("Mill");
+            if (mills.Length != millPositions.Length) throw new InvalidOperationException("Unexpected native farm count: " + mills.Length);
             for (int i = 0; i < mills.Length; i++)
             {
-                Move(mills[i], farmPositions[i]);
+                Move(mills[i], millPositions[i]);
                 // Fields are matched to their authored positions in a stable order (activator
                 // level, then ordinal name), so the same field lands on the same coordinate on
                 // every load.
@@ -65,7 +65,7 @@ namespace Ixlaza
                 // The 14-unit radius selects the authored field sites belonging to this mill; two
                 // mills closer than that would share field sites and fail the count check below.
                 Vector2[] dependentPositions = MapLayout.Sites
-                    .Where(s => s.Building == "Field" && Vector2.Distance(s.Position, farmPositions[i]) < 14f)
+                    .Where(s => s.Building == "Field" && Vector2.Distance(s.Position, millPositions[i]) < 14f)
                     .Select(s => s.Position).ToArray();
                 if (dependents.Length != dependentPositions.Length) throw new InvalidOperationException("Native farm dependency count differs from its authored field sites: " + mills[i].name);
                 for (int j = 0; j < dependents.Length; j++) Move(dependents[j], dependentPositions[j]);
@@ -302,9 +302,8 @@ namespace Ixlaza
                 + " territories=" + Outposts.Length + " plannedSites=" + PlannedSiteCount + " plannedClones=" + PlannedCloneCount);
             foreach (MapLayout.Route route in MapLayout.Routes)
             {
-                Transform spawn;
                 report.AppendLine("ROUTE " + route.Key + " length=" + route.Length.ToString("F1")
-                    + " width=" + (route.HalfWidth * 2f) + " spawn=" + (routeSpawns.TryGetValue(route.Key, out spawn) ? spawn.position.ToString() : "pending"));
+                    + " width=" + (route.HalfWidth * 2f) + " spawn=" + (routeSpawns.TryGetValue(route.Key, out Transform spawn) ? spawn.position.ToString() : "pending"));
             }
             // Ordinal sorting keeps the report identical between runs.
             report.AppendLine("ENEMY CATALOGUE " + string.Join(", ", enemyPrefabs.Keys.OrderBy(k =>
@@ -327,7 +326,7 @@ namespace Ixlaza
                 int staticBatches = slot.GetComponentsInChildren<MeshRenderer>(true).Count(r => r.isPartOfStaticBatch);
                 BuildingFXProcessor[] effects = slot.GetComponentsInChildren<BuildingFXProcessor>(true);
                 int effectCallbacks = effects.Count(f => HasListener(slot.OnUpgrade, f, "OnBuildingUpgrade"));
-                report.AppendLine((slot.name) + " | " + slot.buildingName + " | " + slot.transform.position + " | clone=" + ClonedBuildings.Contains(slot)
+                report.AppendLine(slot.name + " | " + slot.buildingName + " | " + slot.transform.position + " | clone=" + ClonedBuildings.Contains(slot)
                     + " | GUID=" + (entity ? entity.GUID : "MISSING") + " | active=" + slot.gameObject.activeInHierarchy
                     + " | level=" + slot.Level + " | castleUnlock=" + (slot.buildingName == "Field" ? "via-mill" : (slot.buildingName == "Castle Center" ? 0 : slot.ActivatorLevel + 1).ToString())
                     + " | castlePrerequisite=" + (slot.buildingName == "Castle Center" ? 0 : slot.buildingName == "Field" ? activator.ActivatorLevel + 1 : slot.ActivatorLevel + 1)

@@ -40,9 +40,9 @@ internal static class MapFeedbackLab {
       // Types are matched by name because the reading here goes through reflection rather than
       // compile-time references.
       var processors = components.Where(c => c.GetType().Name == "BuildingFXProcessor").ToArray();
-      var players0 = components.Where(c => c.GetType().FullName == PlayerType).ToArray();
-      var guid = site.GetComponent<SaveLoadEntity>();
-      text.AppendLine($"SITE {site.name} type={site.buildingName} level={site.Level} clone={MapBuilder.ClonedBuildings.Contains(site)} active={site.gameObject.activeInHierarchy} guid={(guid ? guid.GUID : "missing")} players={players0.Length}");
+      var sitePlayers = components.Where(c => c.GetType().FullName == PlayerType).ToArray();
+      var entity = site.GetComponent<SaveLoadEntity>();
+      text.AppendLine($"SITE {site.name} type={site.buildingName} level={site.Level} clone={MapBuilder.ClonedBuildings.Contains(site)} active={site.gameObject.activeInHierarchy} guid={(entity ? entity.GUID : "missing")} players={sitePlayers.Length}");
       foreach(var processor in processors) {
         text.AppendLine($" PROCESSOR {Location(processor)} targetBuilding={Value(Read(processor, "targetBuilding"))}");
         foreach(var name in BindingNames) {
@@ -54,7 +54,7 @@ internal static class MapFeedbackLab {
           text.AppendLine($"  BIND {name}={Location(binding)} ownSite={ownSite}");
         }
       }
-      foreach(var player in players0) {
+      foreach(var player in sitePlayers) {
         players++;
         text.AppendLine($" PLAYER {Location(player)} id={player.GetInstanceID()} activeSelf={player.gameObject.activeSelf} activeHierarchy={player.gameObject.activeInHierarchy} enabled={(player is Behaviour b ? b.enabled.ToString() : null)} mode={Value(Read(player, "InitializationMode"))} autoEnable={Value(Read(player, "AutoPlayOnEnable"))} autoStart={Value(Read(player, "AutoPlayOnStart"))} playing={Value(Read(player, "IsPlaying"))}");
         if(Read(player, "FeedbacksList") is not IEnumerable list) { text.AppendLine("  FeedbacksList=null"); continue; }
@@ -64,7 +64,7 @@ internal static class MapFeedbackLab {
           var init = Read(feedback, "_initialized");
           // A missing flag reads as the "unavailable" string, which is not a bool, so it is not
           // counted as uninitialized.
-          bool uninit = init is bool b_ && !b_;
+          bool uninit = init is bool initialized && !initialized;
           if(uninit) uninitialized++;
           bool active = Read(feedback, "Active") is bool a && a;
           // Counted only when the feedback is marked active and its player is active in the

@@ -260,8 +260,8 @@ internal static class MapSiteVerification {
 	static void CheckIdentities(Report report) {
 		// Collects save entities under every kept site, so a copied GUID on a clone shows up as a
 		// duplicate. Ordinal comparison treats strings that differ only in case as distinct.
-		var unique = MapBuilder.KeptBuildings.SelectMany(s => s.GetComponentsInChildren<SaveLoadEntity>(true)).ToArray();
-		report.Check(unique.All(e => !string.IsNullOrEmpty(e.GUID)) && unique.Select(e => e.GUID).Distinct(StringComparer.Ordinal).Count() == unique.Length,
+		var entities = MapBuilder.KeptBuildings.SelectMany(s => s.GetComponentsInChildren<SaveLoadEntity>(true)).ToArray();
+		report.Check(entities.All(e => !string.IsNullOrEmpty(e.GUID)) && entities.Select(e => e.GUID).Distinct(StringComparer.Ordinal).Count() == entities.Length,
 			"All site save identities remain nonempty and unique");
 		report.Check(MapBuilder.KeptBuildings.All(s => s.gameObject.scene == MapBuilder.Root.scene && s.transform.IsChildOf(MapBuilder.Root.transform)),
 			"All native sites belong to the custom map root and scene");
@@ -282,7 +282,7 @@ internal static class MapSiteVerification {
 		foreach (var upgrade in slot.OwnUpgrades) {
 			text.Append(upgrade.cost).Append('/').Append(upgrade.disableInThisMode).Append(':');
 			foreach (var branch in upgrade.upgradeBranches) {
-				text.Append(branch.hpChange).Append('/').Append(branch.goldIncomeChange).Append('/').Append((object)branch.choiceDetails?.disabledInThisMode).Append('/');
+				text.Append(branch.hpChange).Append('/').Append(branch.goldIncomeChange).Append('/').Append(branch.choiceDetails?.disabledInThisMode).Append('/');
 				text.Append(branch.replacementMesh ? branch.replacementMesh.GetInstanceID() : 0).Append('/');
 				foreach (var o in branch.objectsToActivate) text.Append(o ? o.GetInstanceID() : 0).Append(',');
 				text.Append('|');

@@ -422,7 +422,7 @@ internal static class MapTopology
     private static float SegmentDistance(Vector2 p, Vector2 a, Vector2 b)
     {
         Vector2 span = b - a;
-        float length = span.sqrMagnitude;
-        return Vector2.Distance(p, length > 0f ? a + span * Mathf.Clamp01(Vector2.Dot(p - a, span) / length) : a);
+        float lengthSquared = span.sqrMagnitude;
+        return Vector2.Distance(p, lengthSquared > 0f ? a + span * Mathf.Clamp01(Vector2.Dot(p - a, span) / lengthSquared) : a);
     }
 }
